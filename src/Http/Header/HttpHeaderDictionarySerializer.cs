@@ -1,0 +1,22 @@
+namespace Shared.Http.Header
+{
+    public static class HttpHeaderDictionarySerializer
+    {
+        public static string Serialize(HttpHeaderDictionary dictionary)
+        {
+            var headers = string.Empty;
+
+            var first = true;
+            foreach (var key in dictionary.Headers)
+            {
+                if (!first)
+                {
+                    headers += "\r\n";
+                }
+                headers += key.Key + ": " + key.Value;
+                first = false;
+            }
+            return headers;
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using Shared.Service.Configurator;
+using Shared.Service.Interfaces;
+
+namespace Shared.Service.Headless
+{
+    /// <summary>
+    /// Gives each RPC connection its own service object, all sharing one parser and one UI handler.
+    /// </summary>
+    public class HeadlessConnectionFactory : IJsonRpcServiceOnConnectionFactory
+    {
+        private readonly ConfigureParser _configureParser;
+        private readonly ServiceUiHandler _serviceUiHandler;
+
+        public HeadlessConnectionFactory(ConfigureParser configureParser, ServiceUiHandler serviceUiHandler)
+        {
+            _configureParser = configureParser;
+            _serviceUiHandler = serviceUiHandler;
+        }
+
+        public object CreateService()
+        {
+            return new HeadlessJsonRpcService(_configureParser, _serviceUiHandler);
+        }
+    }
+}
