@@ -182,9 +182,9 @@ namespace Shared.Cryptography {
                     store.Remove(c);
                 }
 
-                // The alias is written into FriendlyName, which is the only key FindCert later
-                // matches on.
-                certificate.FriendlyName = alias;
+                // The alias is written into FriendlyName, which FindCert later matches on; other
+                // systems cannot store one, so there the certificate's own name is its alias.
+                if (OperatingSystem.IsWindows()) certificate.FriendlyName = alias;
                 store.Add(certificate);
             } catch (CryptographicException e) {
                 Log.Error($"Failed to store '{alias}' p12 certificate in the store. Reason: {e.Message}");
@@ -216,7 +216,8 @@ namespace Shared.Cryptography {
             var expirationSorted = certificateCollection.Cast<X509Certificate2>()
                 .Where(certificate => certificate.NotAfter > validTime);
 
-            return expirationSorted.FirstOrDefault(certificate => certificate.FriendlyName == alias);
+            return expirationSorted.FirstOrDefault(certificate => certificate.FriendlyName == alias ||
+                !OperatingSystem.IsWindows() && certificate.GetNameInfo(X509NameType.SimpleName, false) == alias);
         }
 
         private void DeleteCert(string alias) {

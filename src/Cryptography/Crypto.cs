@@ -75,9 +75,9 @@ namespace Shared.Cryptography {
                                 CryptoStreamMode.Read)) {
                                 // Padding makes ciphertext at least as long as the plaintext, so
                                 // this buffer is large enough; only decryptedByteCount bytes are
-                                // decoded.
+                                // decoded. One Read may return less than is there, so read to the end.
                                 var plainTextBytes = new byte[cipherTextBytes.Length];
-                                var decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                var decryptedByteCount = cryptoStream.ReadAtLeast(plainTextBytes, plainTextBytes.Length, false);
                                 return Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);
                             }
                         }

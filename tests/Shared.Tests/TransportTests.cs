@@ -1,0 +1,120 @@
+using System;
+using System.IO;
+using System.Net.Sockets;
+using System.Text;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Communication.Rest.Server;
+using Shared.Communication.Rest.Server.Factory.Interfaces;
+using Shared.Communication.Rpc.Fetcher.Factory;
+using Shared.Http.Exceptions;
+using Shared.Http.Server.Factory;
+using Shared.Openssl.Exceptions;
+using Xunit;
+
+namespace Shared.Tests
+{
+    public class TransportTests
+    {
+        public class Answer
+        {
+            public string Status { get; set; }
+        }
+
+        private static T Fetch<T>(string url, string caPem) where T : new()
+        {
+            using var fetcher = new MultiFetcherEndpoint(5).GetFetcher(new ControllerUrl(new Uri(url), null), caPem);
+            return fetcher.Fetch<T, object>("post:/status", new Answer { Status = "asked" }, null);
+        }
+
+        [Fact]
+        public void FetchOverTlsChecksTheServerAgainstTheGivenCa()
+        {
+            var certificates = new TestCertificates();
+            using var server = new LoopbackHttpServer(_ => (200, "{\"status\":\"ok\"}"), certificates.Issue("127.0.0.1"));
+
+            var answer = Fetch<Answer>($"https://127.0.0.1:{server.Port}", certificates.CaPem);
+
+            Assert.Equal("ok", answer.Status);
+            Assert.StartsWith("POST /status HTTP/1.1", server.LastRequest);
+            Assert.Contains("{\"Status\":\"asked\"}", server.LastRequest);
+            Assert.Throws<CertificateInvalidException>(() =>
+                Fetch<Answer>($"https://127.0.0.1:{server.Port}", new TestCertificates("Other CA").CaPem));
+        }
+
+        [Fact]
+        public void ErrorStatusesBecomeTypedExceptions()
+        {
+            var code = 401;
+            using var server = new LoopbackHttpServer(_ => (code, "{\"error\":\"no\"}"));
+            var url = $"http://127.0.0.1:{server.Port}";
+
+            var unauthorized = Assert.Throws<HttpUnauthorizedException>(() => Fetch<Answer>(url, null));
+            Assert.Equal("{\"error\":\"no\"}", unauthorized.Body);
+            code = 406;
+            Assert.Throws<HttpNotAcceptableException>(() => Fetch<Answer>(url, null));
+            code = 500;
+            Assert.Throws<HttpInternalServerError>(() => Fetch<Answer>(url, null));
+        }
+
+        [Fact]
+        public void UnreachableServerFailsWithIoException()
+        {
+            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            Assert.ThrowsAny<IOException>(() => Fetch<Answer>($"https://127.0.0.1:{port}", null));
+        }
+
+        public class EchoService : IRestServerService
+        {
+            public Answer PostEcho(Answer request) => new Answer { Status = "echo " + request.Status };
+        }
+
+        [Fact]
+        public void LocalServerAnswersJsonRequestsThroughTheService()
+        {
+            using var server = HttpServerFactory.CreateServer(FreePort(), new JsonRestServerExecutor(new EchoService()));
+            server.Start();
+            var port = _lastPort;
+
+            Assert.Contains("{\"Status\":\"echo hi\"}", Send(port, "POST /echo", "application/json; charset=utf-8", "{\"status\":\"hi\"}"));
+            Assert.StartsWith("HTTP/1.1 415", Send(port, "POST /echo", "text/plain", "hi"));
+            Assert.StartsWith("HTTP/1.1 404", Send(port, "POST /other", "application/json", "{}"));
+        }
+
+        private static int _lastPort;
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            _lastPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return _lastPort;
+        }
+
+        private static string Send(int port, string requestLine, string contentType, string body)
+        {
+            for (var attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    using var client = new TcpClient("127.0.0.1", port);
+                    var stream = client.GetStream();
+                    var request = $"{requestLine} HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Type: {contentType}\r\n" +
+                                  $"Content-Length: {Encoding.UTF8.GetByteCount(body)}\r\n\r\n{body}";
+                    stream.Write(Encoding.UTF8.GetBytes(request));
+                    var buffer = new byte[4096];
+                    var read = stream.Read(buffer, 0, buffer.Length);
+                    return Encoding.UTF8.GetString(buffer, 0, read);
+                }
+                catch (SocketException) when (attempt < 20)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
+            }
+        }
+    }
+}
