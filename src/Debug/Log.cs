@@ -11,9 +11,9 @@ namespace Shared.Debug
 
         public static LogLevel Level { get; set; } = LogLevel.Info;
 
-        public static bool IsDebugEnabled => Level <= LogLevel.Debug;
+        public static bool IsDebugEnabled => Level >= LogLevel.Debug;
 
-        public static bool IsDumpEnabled => Level <= LogLevel.Dump;
+        public static bool IsDumpEnabled => Level >= LogLevel.Dump;
 
         public static void Dump(string message) => Write(LogLevel.Dump, message);
 
@@ -31,7 +31,7 @@ namespace Shared.Debug
 
         private static void Write(LogLevel level, string message)
         {
-            if (level < Level)
+            if (level > Level)
             {
                 return;
             }

@@ -1,17 +1,17 @@
 namespace Shared.Debug
 {
     /// <summary>
-    /// Log levels from the most verbose to the least; a message is written when its level is at
-    /// least Log.Level.
+    /// Log levels from the least verbose to the most; a message is written when its level is at
+    /// most Log.Level.
     /// </summary>
     public enum LogLevel
     {
-        Dump,
-        Trace,
-        Debug,
-        Info,
-        Warn,
+        Fatal,
         Error,
-        Fatal
+        Warn,
+        Info,
+        Debug,
+        Trace,
+        Dump
     }
 }

@@ -76,7 +76,7 @@ namespace Shared.WebSocket
             public void Log(LogLevel level, string message)
             {
                 var callback = LogCallback;
-                if (callback != null && (int)level >= LogLevel)
+                if (callback != null && (int)level <= LogLevel)
                     callback(message, (int)level);
             }
 
@@ -131,7 +131,7 @@ namespace Shared.WebSocket
         }
 
         /// <summary>
-        /// Log lines at level or above it (managed LogLevel numbering, as Log.Level) go to the callback.
+        /// Log lines at level or less verbose (managed LogLevel numbering, as Log.Level) go to the callback.
         /// </summary>
         public static void sdp_proxy_set_logcallback(IntPtr proxy, ProxyLogCallback callback, int level)
         {

@@ -69,7 +69,7 @@ namespace Shared.Client.App
 		private static void SetShimLogging()
 		{
 			// Levels below DEBUG map to Info for the shim; DEBUG and above forward Debug messages.
-			var shimLogLevel = Log.Level < LogLevel.DEBUG ? OpenSslWrapper.ShimLogLevel.Info : OpenSslWrapper.ShimLogLevel.Debug;
+			var shimLogLevel = Log.Level < LogLevel.Debug ? OpenSslWrapper.ShimLogLevel.Info : OpenSslWrapper.ShimLogLevel.Debug;
 			OpenSslWrapper.set_log_callback(LogCallback, shimLogLevel);
 		}
 

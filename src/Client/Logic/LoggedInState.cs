@@ -59,10 +59,10 @@ namespace Shared.Client.Logic
                         // Deactivated so the timeout fires once per connecting window, until a
                         // later Connected resets it.
                         _connectingTimeout.TimeoutBehavior = Timeout.Behavior.Inactive;
-                        // No sites at all means NotConnected; some but not all means Disconnected.
+                        // No sites at all means NoneConnected; some but not all means PartiallyConnected.
                         newConnectionStatus = connectedSites == BusinessLogic.ConnectedSitesStatus.None
-                            ? ConnectionStatus.NotConnected
-                            : ConnectionStatus.Disconnected;
+                            ? ConnectionStatus.NoneConnected
+                            : ConnectionStatus.PartiallyConnected;
                     }
                 }
             }

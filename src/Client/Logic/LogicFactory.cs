@@ -109,7 +109,7 @@ namespace Shared.Client.Logic
 
             // The certificate provider is created before the controller API because that API and
             // most factories depend on it.
-            _certificateProvider = new CertificateProvider(appConfig.SecureStorage, _tokenProvider);
+            _certificateProvider = new Provider.CertificateProvider(appConfig.SecureStorage, _tokenProvider);
 
 
             var deviceInfo = appConfig.SystemInformationProvider.DeviceInfo;

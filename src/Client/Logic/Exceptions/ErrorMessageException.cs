@@ -1,4 +1,5 @@
 using System;
+using Shared.Client.Logic.Components.Ui.Types;
 
 namespace Shared.Client.Logic.Exceptions
 {
@@ -10,5 +11,17 @@ namespace Shared.Client.Logic.Exceptions
         public ErrorMessageException(string message) : base(message)
         {
         }
+
+        /// <summary>
+        /// extraMessage is shown below the message, for example the server's own explanation.
+        /// </summary>
+        public ErrorMessageException(string message, string extraMessage) : base(message)
+        {
+            ExtraErrorMessage = extraMessage == null ? null : new ErrorMessage(extraMessage);
+        }
+
+        public ErrorMessage ErrorMessage => new ErrorMessage(Message);
+
+        public ErrorMessage ExtraErrorMessage { get; }
     }
 }

@@ -187,7 +187,7 @@ namespace Shared.Client.Logic.Profile
             _secureStorage.RemoveProfile(id);
         }
 
-        private IList<Profile> FetchAllProfiles()
+        public IList<Profile> FetchAllProfiles()
         {
             var ids = _secureStorage.FetchProfileIds();
             // A single unreadable entry throws out of the whole listing. Callers catch

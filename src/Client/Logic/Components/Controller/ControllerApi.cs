@@ -399,7 +399,7 @@ namespace Shared.Client.Logic.Components.Controller
                 if (httpException.StatusCode == 401)
                 {
                     var contract =
-                        Json.Serializer.ToObject<ControllerErrorContract>(httpException.Body);
+                        Utility.Json.Serializer.ToObject<ControllerErrorContract>(httpException.Body);
                     serverMessage = contract.Message;
                 }
 

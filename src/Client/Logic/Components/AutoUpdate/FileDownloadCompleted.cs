@@ -1,0 +1,4 @@
+namespace Shared.Client.Logic.Components.AutoUpdate
+{
+    public delegate void FileDownloadCompleted(string filePath);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace Shared.Client.Logic.Components.AutoUpdate
+{
+    public delegate void FileDownloadErrored(Exception exception);
+}

@@ -1,0 +1,4 @@
+namespace Shared.Client.Logic.Components.ClientIdle
+{
+    public delegate void ClientIdleTriggerDelegate();
+}

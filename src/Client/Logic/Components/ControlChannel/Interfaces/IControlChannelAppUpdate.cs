@@ -1,0 +1,10 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
+{
+    /// <summary>
+    /// Raises the app shortcuts a gateway sends.
+    /// </summary>
+    public interface IControlChannelAppUpdate
+    {
+        event AppUpdateDelegate OnAppUpdate;
+    }
+}

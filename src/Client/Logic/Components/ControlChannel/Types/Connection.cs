@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Types
+{
+    public enum Connection
+    {
+        Connected,
+        Disconnected
+    }
+}

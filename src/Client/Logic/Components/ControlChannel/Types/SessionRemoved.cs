@@ -1,0 +1,15 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Types
+{
+    /// <summary>
+    /// The gateway dropped the session.
+    /// </summary>
+    public class SessionRemoved
+    {
+        public string Reason { get; }
+
+        public SessionRemoved(string reason)
+        {
+            Reason = reason;
+        }
+    }
+}

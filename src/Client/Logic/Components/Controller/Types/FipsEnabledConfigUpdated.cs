@@ -1,0 +1,4 @@
+namespace Shared.Client.Logic.Components.Controller.Types
+{
+    public delegate void FipsEnabledConfigUpdated(bool fipsEnabled);
+}

@@ -1,0 +1,4 @@
+namespace Shared.Client.Logic.Components.VpnDriver.Interfaces
+{
+    public delegate void VpnDriverControlChannelErrorDelegate(string siteId);
+}

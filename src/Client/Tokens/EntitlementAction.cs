@@ -1,0 +1,27 @@
+using System.Collections.Generic;
+using System.Runtime.Serialization;
+
+namespace Shared.Client.Tokens
+{
+    /// <summary>
+    /// What an entitlement allows or blocks: a kind of traffic to some hosts and ports.
+    /// </summary>
+    [DataContract]
+    public class EntitlementAction
+    {
+        [DataMember(Name = "action")]
+        public string Action { get; set; }
+
+        [DataMember(Name = "subtype")]
+        public string Subtype { get; set; }
+
+        [DataMember(Name = "hosts")]
+        public List<string> Hosts { get; set; }
+
+        [DataMember(Name = "ports")]
+        public List<string> Ports { get; set; }
+
+        [DataMember(Name = "types")]
+        public List<string> Types { get; set; }
+    }
+}
