@@ -40,7 +40,10 @@ namespace Shared.Client.App.Platform
 
 		public string DisplayName { get => _file.Get<string>(nameof(DisplayName)); set => _file.Set(nameof(DisplayName), value); }
 
-		public bool HasUserApproval { get => _file.Get<bool>(nameof(HasUserApproval)); set => _file.Set(nameof(HasUserApproval), value); }
+		/// <summary>
+		/// The headless service has no user to ask: whoever configures it approves.
+		/// </summary>
+		public bool HasUserApproval { get => _file.Get<bool?>(nameof(HasUserApproval)) ?? IsService; set => _file.Set(nameof(HasUserApproval), value); }
 
 		public string PreferredAuthenticationCertificateName
 		{
