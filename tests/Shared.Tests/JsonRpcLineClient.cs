@@ -99,6 +99,26 @@ namespace Shared.Tests
         }
 
         /// <summary>
+        /// Calls again while the program answers that the prompt it is for is not pending yet, as a
+        /// UI does whose login view shows before the prompt arrives.
+        /// </summary>
+        public JToken CallWhenPending(string method, object parameters = null, int timeoutSeconds = 30)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
+            while (true)
+            {
+                try
+                {
+                    return Call(method, parameters);
+                }
+                catch (InvalidOperationException e) when (e.Message.StartsWith("No pending") && DateTime.UtcNow < deadline)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        /// <summary>
         /// The params of the next notification of that method that fits the condition.
         /// </summary>
         public JObject WaitFor(string method, Func<JObject, bool> condition = null, int timeoutSeconds = 60)
