@@ -37,6 +37,29 @@ namespace Shared.Tests
 
         public string ControllerUrl => $"https://127.0.0.1:{ControllerPort}";
 
+        public StandIn Gateway { get; private set; }
+
+        public int DriverPort { get; } = StartTests.FreePort();
+
+        /// <summary>
+        /// Starts the gateway and VPN driver stand-in with the policy JSON; with TLS ports, its
+        /// gateways for the Lite client listen there.
+        /// </summary>
+        public StandIn StartGateway(string policy = "{\"sites\":{}}", string tlsPorts = null)
+        {
+            var policyFile = Path.Combine(ControllerState, "gateway.json");
+            File.WriteAllText(policyFile, policy);
+            var args = new[]
+            {
+                "--driver-port", DriverPort.ToString(), "--controller-state", ControllerState, "--policy", policyFile,
+                "--tls-port", tlsPorts ?? StartTests.FreePort().ToString()
+            };
+
+            Gateway = new StandIn("Gateway", args);
+            Gateway.WaitForLine("VPN driver stand-in on");
+            return Gateway;
+        }
+
         /// <summary>
         /// The controller's address with a profile link config naming the CA fingerprint and the
         /// identity provider.
@@ -58,7 +81,8 @@ namespace Shared.Tests
             var port = StartTests.FreePort();
             var args = new System.Collections.Generic.List<string>
             {
-                mode, "--data", DataFolder, mode == "service" ? "--config-port" : "--ui-port", port.ToString()
+                mode, "--data", DataFolder, mode == "service" ? "--config-port" : "--ui-port", port.ToString(),
+                "--driver-port", DriverPort.ToString()
             };
             args.AddRange(options);
             StartTests.Start(args.ToArray());
@@ -81,6 +105,7 @@ namespace Shared.Tests
 
         public void Dispose()
         {
+            Gateway?.Dispose();
             Controller.Dispose();
         }
     }

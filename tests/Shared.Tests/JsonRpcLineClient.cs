@@ -19,8 +19,11 @@ namespace Shared.Tests
         private readonly ConcurrentDictionary<int, JObject> _responses = new ConcurrentDictionary<int, JObject>();
         private int _nextId;
 
+        public int Port { get; }
+
         public JsonRpcLineClient(int port)
         {
+            Port = port;
             for (var attempt = 0; ; attempt++)
             {
                 try

@@ -18,6 +18,19 @@ namespace Shared.Tests
             return port;
         }
 
+        public static bool IsListening(int port)
+        {
+            try
+            {
+                using var client = new TcpClient("127.0.0.1", port);
+                return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
         public static string NewDataFolder()
         {
             return Path.Combine(Path.GetTempPath(), "shared-tests-" + Guid.NewGuid().ToString("N"));

@@ -249,6 +249,11 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 		{
 			ActionCenter.Shutdown();
 		}
+
+		public void WipeData()
+		{
+			ActionCenter.WipeData();
+		}
 		
 		public void Ready(ReadyParams readyParams)
 		{

@@ -46,6 +46,7 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
         void AppCanceled();
         void Logout(ErrorMessage errorMessage, bool clearCredentials);
         void Shutdown();
+        void WipeData();
         void Ready(ReadyParams readyParams);
     }
 }

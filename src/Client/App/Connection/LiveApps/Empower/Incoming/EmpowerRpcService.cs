@@ -16,6 +16,11 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming
 		private readonly EmpowerIncomingContractLogic _incomingContractLogic;
 		private readonly bool _isMainConnection;
 
+		/// <summary>
+		/// When a main UI last sent a request (UTC), the user's last input the client sees.
+		/// </summary>
+		public static DateTime LastRequestTime { get; private set; } = DateTime.UtcNow;
+
 		public EmpowerRpcService(EmpowerActionCenter empowerActionCenter, EmpowerIncomingContractLogic incomingContractLogic, bool isMainConnection)
 		{
 			_empowerActionCenter = empowerActionCenter;
@@ -115,6 +120,16 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming
 		{
 			RequireMainConnection();
 			_empowerActionCenter.ShutdownClient();
+		}
+
+		/// <summary>
+		/// Forgets the stored settings, profiles and certificates.
+		/// </summary>
+		[JsonRpcMethod("wipeData")]
+		public void WipeData()
+		{
+			RequireMainConnection();
+			_empowerActionCenter.WipeData();
 		}
 
 		[JsonRpcMethod("createProfile")]
@@ -235,6 +250,8 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming
 			{
 				throw new InvalidOperationException("Only the main UI connection may send this request");
 			}
+
+			LastRequestTime = DateTime.UtcNow;
 		}
 	}
 }
