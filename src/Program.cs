@@ -50,7 +50,8 @@ namespace Shared
             var secureStorage = new FileSecureStorage(dataFolder);
             var platformTools = new NullPlatformTools();
             var appConfig = new AppConfiguration(settings, secureStorage, platformTools,
-                new NullSystemInformationProvider(), new OnDemandClaimProvider(), new NullDeviceScriptHandler(),
+                new UiIdleSystemInformationProvider(), new OnDemandClaimProvider(),
+                new DeviceScriptHandler(Path.Combine(dataFolder, "scripts"), new ShellScriptExtensionHandler()),
                 isService ? new FIDO2NullCommunication() : new FIDO2OverUSBCommunication());
             var driverChannel = new TcpTextCommunicationFactory(options["driver-host"], int.Parse(options["driver-port"]));
 
@@ -71,10 +72,11 @@ namespace Shared
 
             var clientType = args[0] == "lite" ? ClientType.Lite : ClientType.Full;
             var clientActionCenter = new ActionCenter(new ShortcutHandler(), clientType);
+            var updateLogic = new InstallerVersionUpdateLogic(settings, Path.Combine(dataFolder, "update") + Path.DirectorySeparatorChar);
             var clientLogicFactory = clientType == ClientType.Lite
                 ? LogicFactory.Proxy(appConfig, new ProxyVpnDriver(new ProxyVpnDevice()), clientActionCenter,
-                    new NullVersionUpdateLogic())
-                : new LogicFactory(appConfig, driverChannel, clientActionCenter, new NullVersionUpdateLogic(), clientType);
+                    updateLogic)
+                : new LogicFactory(appConfig, driverChannel, clientActionCenter, updateLogic, clientType);
             var liveAppHandler = new LiveAppHandler(clientActionCenter, App.DefaultQuitOnConnectionLost);
             using (var app = new App(clientLogicFactory, new LiveAppListenerFactory(
                        new TcpCommunicationServerFactory(int.Parse(options["ui-port"]), "LiveApp"), liveAppHandler)))

@@ -28,6 +28,12 @@ namespace Shared.Cryptography {
         }
 
         /// <summary>
+        /// The computer's store; Linux has no personal computer store, so there it is the user's.
+        /// </summary>
+        public static StoreLocation ComputerStoreLocation =>
+            OperatingSystem.IsLinux() ? StoreLocation.CurrentUser : StoreLocation.LocalMachine;
+
+        /// <summary>
         /// Returns the DER bytes of the first unexpired certificate with this alias, or null when
         /// none exists.
         /// </summary>
@@ -60,7 +66,7 @@ namespace Shared.Cryptography {
         /// </summary>
         public List<X509Certificate2> FindAuthenticationCertificates(bool useLocalComputer = false) {
             var store = useLocalComputer
-                ? new X509Store(StoreName.My, StoreLocation.LocalMachine)
+                ? new X509Store(StoreName.My, ComputerStoreLocation)
                 : new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
             var foundCerts = store.Certificates.Cast<X509Certificate2>()

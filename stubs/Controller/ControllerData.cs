@@ -22,6 +22,10 @@ namespace ControllerStub
         public List<JsonElement> RingfenceRules { get; set; } = new List<JsonElement>();
         public string ClientUpdateUrl { get; set; }
         public int InactivityTimeoutMinutes { get; set; }
+        /// <summary>
+        /// The on-demand claims asked of every client ({command, parameters, claimName}), handed on as written.
+        /// </summary>
+        public List<JsonElement> OnDemandClaims { get; set; } = new List<JsonElement>();
         public List<DeviceScriptData> DeviceScripts { get; set; } = new List<DeviceScriptData>();
 
         public static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web)
@@ -71,10 +75,17 @@ namespace ControllerStub
         public string Name { get; set; }
         public string DisplayName { get; set; }
         /// <summary>
-        /// "Credentials" or "Certificate" (the client matches the type case-insensitively).
+        /// "Credentials", "Certificate" or "Saml" (the client matches the type case-insensitively).
         /// </summary>
         public string Type { get; set; }
+        /// <summary>
+        /// For SAML providers; when left out, this stand-in's own identity provider page /saml/{name}.
+        /// </summary>
         public string RedirectUrl { get; set; }
+        /// <summary>
+        /// For SAML providers: the user signed in at the identity provider (its page asks nothing).
+        /// </summary>
+        public string SamlUser { get; set; }
 
         public bool IsType(string type) => string.Equals(Type, type, StringComparison.OrdinalIgnoreCase);
     }
@@ -94,6 +105,39 @@ namespace ControllerStub
         /// Ids of the sites the user is entitled to.
         /// </summary>
         public List<string> Sites { get; set; } = new List<string>();
+        /// <summary>
+        /// When set, a device without this controller's on-boarding cookie must pass this second factor first.
+        /// </summary>
+        public OnBoardingData OnBoarding { get; set; }
+        /// <summary>
+        /// The second factor of the gateways' OTP remedy (type "Code": secret and code).
+        /// </summary>
+        public OnBoardingData Otp { get; set; }
+    }
+
+    public class OnBoardingData
+    {
+        /// <summary>
+        /// "Code" (a typed code), "Push" or "Fido2".
+        /// </summary>
+        public string Type { get; set; }
+        /// <summary>
+        /// The prompt text the client shows (optional).
+        /// </summary>
+        public string Message { get; set; }
+        /// <summary>
+        /// Code: the seed shown for an authenticator app, and the one code accepted.
+        /// </summary>
+        public string Secret { get; set; }
+        public string Code { get; set; }
+        /// <summary>
+        /// Push: whether the user approves the push (answered after a second).
+        /// </summary>
+        public bool Approve { get; set; }
+        /// <summary>
+        /// Fido2: whether the key must verify the user (userVerification "required", so a PIN).
+        /// </summary>
+        public bool Pin { get; set; }
     }
 
     public class SiteData
@@ -111,6 +155,11 @@ namespace ControllerStub
         /// </summary>
         public List<string> Routes { get; set; } = new List<string>();
         public string SpaKey { get; set; }
+        /// <summary>
+        /// The client's address on the site, and whether the gateway sends the site's routes (ROUTES); for the Lite client.
+        /// </summary>
+        public string Ip4 { get; set; }
+        public bool EntitlementBasedRouting { get; set; }
         /// <summary>
         /// The site's entitlements, handed on in the entitlement token as written.
         /// </summary>

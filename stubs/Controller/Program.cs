@@ -5,7 +5,12 @@
 // certificate (127.0.0.1, localhost), signs the tokens (compact JWT, RS256) and the clients' VPN certificates.
 // Usage: dotnet run --project stubs/Controller -- --port 8443 --data stubs/Controller/controller.json --state <folder>
 // State folder: ca.pem and ca.key (the CA); a next-ca.pem put there is served as the next CA.
-// Not served yet: on-boarding second factor, OTP remedy and SAML.
+// A user with "onBoarding" in the file must first pass that second factor on each new device (412, then
+// /authentication/on-boarding/otp/initialize/ and /authentication/on-boarding/otp/, which hands out the cookie).
+// SAML providers point the client's browser at /saml/{name} here, which redirects to the client's redirect_uri with
+// a SAMLResponse (a token naming the provider's samlUser) that the client then signs in with.
+// The gateways' remedies: enter-password, and OTP for a user with "otp" in the file (its seed at
+// /authentication/otp/initialize/, its code at /authentication/otp/); each adds a claim to a new claims token.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -45,6 +50,8 @@ namespace ControllerStub
         private static ControllerData _data;
         private static CertificateAuthority _ca;
         private static Tokens _tokens;
+        private static readonly OnBoarding _onBoarding = new OnBoarding();
+        private static int _port;
 
         public static int Main(string[] args)
         {
@@ -55,7 +62,7 @@ namespace ControllerStub
                 return 2;
             }
 
-            var port = options.TryGetValue("port", out var portText) ? int.Parse(portText) : 8443;
+            var port = _port = options.TryGetValue("port", out var portText) ? int.Parse(portText) : 8443;
             _data = ControllerData.Load(options["data"]);
             _ca = new CertificateAuthority(options["state"]);
             _tokens = new Tokens(_ca.Key);
@@ -110,6 +117,11 @@ namespace ControllerStub
             app.MapPost("/authentication/", Authenticate);
             app.MapGet("/authentication/refresh-token", RefreshToken);
             app.MapPost("/authentication/enter-password", EnterPassword);
+            app.MapPost("/authentication/otp/initialize/", InitializeOtp);
+            app.MapPost("/authentication/otp/", ValidateOtp);
+            app.MapPost("/authentication/on-boarding/otp/initialize/", InitializeOnBoarding);
+            app.MapPost("/authentication/on-boarding/otp/", OnBoard);
+            app.MapGet("/saml/{name}", SamlIdentityProvider);
             app.MapGet("/authorization/", Authorize);
             app.MapGet("/device-scripts/download", DownloadScripts);
         }
@@ -118,7 +130,8 @@ namespace ControllerStub
         {
             var match = AcceptVersion.Match(context.Request.Headers.Accept.ToString());
             var version = match.Success ? int.Parse(match.Groups[1].Value) : 0;
-            if (version < MinApiVersion || version > MaxApiVersion)
+            // The identity provider's page is for the browser, which sends no API version.
+            if ((version < MinApiVersion || version > MaxApiVersion) && !context.Request.Path.StartsWithSegments("/saml"))
             {
                 await Reply(context, StatusCodes.Status406NotAcceptable, new
                 {
@@ -184,7 +197,8 @@ namespace ControllerStub
 
         private static object ProviderObject(IdentityProviderData provider)
         {
-            return new { name = provider.Name, displayName = provider.DisplayName, type = provider.Type, redirectUrl = provider.RedirectUrl };
+            var redirectUrl = provider.RedirectUrl ?? (provider.IsType("Saml") ? $"https://127.0.0.1:{_port}/saml/{Uri.EscapeDataString(provider.Name)}" : null);
+            return new { name = provider.Name, displayName = provider.DisplayName, type = provider.Type, redirectUrl };
         }
 
         private static Task GetProviders(HttpContext context)
@@ -224,28 +238,116 @@ namespace ControllerStub
             Console.WriteLine($"  sign-in at '{provider.Name}' from device '{login.DeviceId}' ({login.Platform}, {login.Hostname})" +
                               (current != null ? $", renewing for '{current["username"]}'" : ""));
 
-            UserData user = null;
-            if (provider.IsType("Credentials"))
-            {
-                user = _data.FindUser(login.Username);
-                if (user?.Password == null || user.Password != login.Password)
-                {
-                    user = null;
-                }
-            }
-            else if (provider.IsType("Certificate"))
-            {
-                user = CertificateUser(login.SignedData, null);
-            }
-
+            var user = PrimaryUser(login, provider);
             if (user == null)
             {
                 await Error(context, StatusCodes.Status401Unauthorized, "AuthenticationFailed", "Authentication failed.");
                 return;
             }
 
+            if (!_onBoarding.IsOnBoarded(user, login.OnBoardingCookie))
+            {
+                Console.WriteLine($"  '{user.Username}' needs on-boarding ({user.OnBoarding.Type})");
+                await Reply(context, StatusCodes.Status412PreconditionFailed, new
+                {
+                    id = "OnBoardingRequired",
+                    message = "On-boarding is required.",
+                    otpRequired = true,
+                    otpMessage = user.OnBoarding.Message,
+                    username = user.Username
+                });
+                return;
+            }
+
             Console.WriteLine($"  '{user.Username}' signed in");
             await ReplyClaimsToken(context, _tokens.IssueClaimsToken(user, provider.Name, null));
+        }
+
+        /// <summary>
+        /// The user the provider's proof in the login names (password, signed time stamp or SAML response), or null.
+        /// </summary>
+        private static UserData PrimaryUser(LoginRequest login, IdentityProviderData provider)
+        {
+            if (provider.IsType("Credentials"))
+            {
+                var user = _data.FindUser(login.Username);
+                return user?.Password != null && user.Password == login.Password ? user : null;
+            }
+
+            if (provider.IsType("Certificate"))
+            {
+                return CertificateUser(login.SignedData, null);
+            }
+
+            var saml = provider.IsType("Saml") ? _tokens.VerifyToken(login.SamlResponse, "saml") : null;
+            return saml?["identityProvider"]?.GetValue<string>() == provider.Name ? _data.FindUser(saml["username"]?.GetValue<string>()) : null;
+        }
+
+        /// <summary>
+        /// The primary sign-in of an on-boarding request and its user with a second factor; null after an error reply.
+        /// </summary>
+        private static async Task<(LoginRequest, UserData)> OnBoardingUser(HttpContext context)
+        {
+            var login = await ReadBody<LoginRequest>(context);
+            var provider = login == null ? null : _data.FindProvider(login.ProviderName);
+            var user = provider == null ? null : PrimaryUser(login, provider);
+            if (user?.OnBoarding == null)
+            {
+                await Error(context, StatusCodes.Status401Unauthorized, "AuthenticationFailed", "Authentication failed.");
+                return (null, null);
+            }
+            return (login, user);
+        }
+
+        private static async Task InitializeOnBoarding(HttpContext context)
+        {
+            var (_, user) = await OnBoardingUser(context);
+            if (user != null)
+            {
+                await Reply(context, StatusCodes.Status200OK, _onBoarding.Seed(user));
+            }
+        }
+
+        private static async Task OnBoard(HttpContext context)
+        {
+            var (login, user) = await OnBoardingUser(context);
+            if (user == null)
+            {
+                return;
+            }
+
+            var cookie = await _onBoarding.Check(user, login.Otp?.Otp);
+            if (cookie == null)
+            {
+                await Error(context, StatusCodes.Status401Unauthorized, "OnBoardingFailed", "The second factor was not accepted.");
+                return;
+            }
+
+            Console.WriteLine($"  '{user.Username}' signed in");
+            await ReplyClaimsToken(context, _tokens.IssueClaimsToken(user, login.ProviderName, null), cookie);
+        }
+
+        /// <summary>
+        /// The SAML identity provider's page: it signs in the provider's samlUser without asking and sends the
+        /// browser back to the client's loopback redirect_uri with the SAMLResponse in the query.
+        /// </summary>
+        private static Task SamlIdentityProvider(HttpContext context)
+        {
+            var provider = _data.FindProvider((string)context.Request.RouteValues["name"]);
+            var redirectUri = context.Request.Query["redirect_uri"].ToString();
+            if (provider == null || !provider.IsType("Saml") || _data.FindUser(provider.SamlUser) == null ||
+                !Regex.IsMatch(redirectUri, @"^http://(127\.0\.0\.1|localhost):\d+/"))
+            {
+                return Error(context, StatusCodes.Status400BadRequest, "BadRequest", "Unknown SAML provider or redirect_uri.");
+            }
+
+            var separator = redirectUri.Contains('?') ? "&" : "?";
+            Console.WriteLine($"  SAML: '{provider.SamlUser}' signed in at '{provider.Name}'");
+            context.Response.StatusCode = StatusCodes.Status302Found;
+            context.Response.Headers.Location = redirectUri + separator + "SAMLResponse=" +
+                Uri.EscapeDataString(_tokens.IssueSamlResponse(provider.SamlUser, provider.Name));
+            context.Response.ContentLength = 0;
+            return Task.CompletedTask;
         }
 
         private static async Task RefreshToken(HttpContext context)
@@ -296,6 +398,43 @@ namespace ControllerStub
             var newClaims = claims["claims"]?.DeepClone() as JsonObject ?? new JsonObject();
             newClaims["password" + request.ClaimSuffix] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             Console.WriteLine($"  '{user.Username}' entered the password (claim suffix '{request.ClaimSuffix}', provider '{request.ProviderId}')");
+            await ReplyClaimsToken(context, _tokens.IssueClaimsToken(user, claims["identityProvider"]?.GetValue<string>(), newClaims));
+        }
+
+        /// <summary>
+        /// The OTP remedy's seed: the secret of the token user's "otp" code, given as on-boarding gives it.
+        /// </summary>
+        private static async Task InitializeOtp(HttpContext context)
+        {
+            var claims = RequireClaimsToken(context, out _);
+            var user = claims == null ? null : _data.FindUser(claims["username"]?.GetValue<string>());
+            if (user?.Otp == null)
+            {
+                await Unauthorized(context);
+                return;
+            }
+
+            await Reply(context, StatusCodes.Status200OK, _onBoarding.Seed(new UserData { Username = user.Username, OnBoarding = user.Otp }));
+        }
+
+        /// <summary>
+        /// The OTP remedy's answer: a right code gives a new claims token with claims["otp" + claimSuffix] = the time.
+        /// </summary>
+        private static async Task ValidateOtp(HttpContext context)
+        {
+            var claims = RequireClaimsToken(context, out _);
+            var user = claims == null ? null : _data.FindUser(claims["username"]?.GetValue<string>());
+            var request = await ReadBody<OtpRequest>(context);
+            if (user?.Otp == null || request?.Otp == null || request.Otp != user.Otp.Code)
+            {
+                Console.WriteLine($"  OTP of '{user?.Username}' refused");
+                await Error(context, StatusCodes.Status401Unauthorized, "InvalidOtp", "The code was not accepted.");
+                return;
+            }
+
+            var newClaims = claims["claims"]?.DeepClone() as JsonObject ?? new JsonObject();
+            newClaims["otp" + request.ClaimSuffix] = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            Console.WriteLine($"  '{user.Username}' passed the OTP (claim suffix '{request.ClaimSuffix}', provider '{request.ProviderId}')");
             await ReplyClaimsToken(context, _tokens.IssueClaimsToken(user, claims["identityProvider"]?.GetValue<string>(), newClaims));
         }
 
@@ -360,12 +499,13 @@ namespace ControllerStub
             return Key(a) == Key(b);
         }
 
-        private static Task ReplyClaimsToken(HttpContext context, string claimsToken)
+        private static Task ReplyClaimsToken(HttpContext context, string claimsToken, string onBoardingCookie = null)
         {
             return Reply(context, StatusCodes.Status200OK, new
             {
                 claimsToken,
-                onDemandClaims = Array.Empty<object>(),
+                onBoardingCookie,
+                onDemandClaims = _data.OnDemandClaims,
                 deviceScriptChecksums = _data.DeviceScripts.Select(script => new
                 {
                     name = script.Name,
@@ -494,6 +634,21 @@ namespace ControllerStub
         public string Hostname { get; set; }
         public SignedDataRequest SignedData { get; set; }
         public string OnBoardingCookie { get; set; }
+        public string SamlResponse { get; set; }
+        public OnBoardingOtpRequest Otp { get; set; }
+    }
+
+    public class OnBoardingOtpRequest
+    {
+        public string Otp { get; set; }
+        public string State { get; set; }
+    }
+
+    public class OtpRequest
+    {
+        public string ClaimSuffix { get; set; }
+        public string Otp { get; set; }
+        public string ProviderId { get; set; }
     }
 
     public class EnterPasswordRequest

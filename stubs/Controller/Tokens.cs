@@ -69,7 +69,9 @@ namespace ControllerStub
                 ["shortName"] = site.ShortName,
                 ["description"] = site.Description,
                 ["gateways"] = gateways,
-                ["routes"] = JsonSerializer.SerializeToNode(site.Routes)
+                ["routes"] = JsonSerializer.SerializeToNode(site.Routes),
+                ["ip4"] = site.Ip4,
+                ["entitlementBasedRouting"] = site.EntitlementBasedRouting
             };
             if (site.SpaKey != null)
             {
@@ -100,9 +102,27 @@ namespace ControllerStub
         }
 
         /// <summary>
-        /// The payload of a claims token this controller signed and that has not expired; null otherwise.
+        /// The SAML identity provider's answer: a token of type "saml" naming the user, valid for five minutes.
         /// </summary>
-        public JsonObject VerifyClaimsToken(string token)
+        public string IssueSamlResponse(string username, string providerName)
+        {
+            var now = DateTimeOffset.UtcNow;
+            return Sign(new JsonObject
+            {
+                ["jti"] = Guid.NewGuid().ToString(),
+                ["tokenType"] = "saml",
+                ["exp"] = now.AddMinutes(5).ToUnixTimeSeconds(),
+                ["username"] = username,
+                ["identityProvider"] = providerName
+            });
+        }
+
+        public JsonObject VerifyClaimsToken(string token) => VerifyToken(token, "claims");
+
+        /// <summary>
+        /// The payload of a token of that type this controller signed and that has not expired; null otherwise.
+        /// </summary>
+        public JsonObject VerifyToken(string token, string tokenType)
         {
             var parts = token?.Split('.');
             if (parts == null || parts.Length != 3)
@@ -119,7 +139,7 @@ namespace ControllerStub
                 }
 
                 var payload = DecodePayload(token);
-                if (payload?["tokenType"]?.GetValue<string>() != "claims" ||
+                if (payload?["tokenType"]?.GetValue<string>() != tokenType ||
                     payload["exp"]?.GetValue<long>() < DateTimeOffset.UtcNow.ToUnixTimeSeconds())
                 {
                     return null;

@@ -10,7 +10,8 @@
 //   them apart) and keeps the site of its first login.
 // Gateway logic (both): answers "login" and "update-tokens" (tokens decoded, RS256 signature checked against the CA,
 // the entitlement token must name the site) with true or the error codes the client maps; after the first login it
-// sends the gateway-to-client calls the policy file lists for the site and logs whether the remedies get answered.
+// sends the gateway-to-client calls the policy file lists for the site and logs whether the remedies get answered;
+// an app's answered remedy is lifted with a new "app-update" (the app unblocked once none of its remedies is active).
 // Usage: dotnet run --project stubs/Gateway -- --driver-port 9700 --tls-port 9443 --controller-state <folder>
 //        --policy stubs/Gateway/gateway.json   (--tls-port takes a comma list; without --controller-state no TLS)
 using System;
@@ -73,7 +74,8 @@ namespace GatewayStub
     /// <summary>
     /// The policy file, read at each use so an edit applies to the next login:
     /// {"pingSeconds": n, "sites": {"&lt;site name or id&gt;": {"routes": [...], "appHealth": {"total", "unhealthy"},
-    /// "calls": [{"method", "delaySeconds", "params"}]}}}.
+    /// "calls": [{"method", "delaySeconds", "params"}]}}}. TLS only: "routeUpdates": [{"delaySeconds", "routes"}] are
+    /// later ROUTES; "dropAfterSeconds": n closes the first tunnel on the site's port n seconds after its login.
     /// </summary>
     public static class Policy
     {
@@ -171,7 +173,8 @@ namespace GatewayStub
         private readonly Action<JObject> _send;
         private readonly Action<JObject> _afterFirstLogin;
         private readonly object _lock = new object();
-        private readonly List<(string Kind, string Suffix, string From)> _expected = new List<(string, string, string)>();
+        private readonly List<(string Kind, string Suffix, string From, JObject Remedy)> _expected = new List<(string, string, string, JObject)>();
+        private JObject _apps;
         private string _site;
         private string _siteId;
         private JObject _claims;
@@ -221,6 +224,7 @@ namespace GatewayStub
             }
 
             JObject reply;
+            JObject apps = null;
             var startPolicy = false;
             lock (_lock)
             {
@@ -242,7 +246,7 @@ namespace GatewayStub
                     {
                         reply = new JObject { ["jsonrpc"] = "2.0", ["id"] = id, ["result"] = true };
                         Log($"{method} ({id}) accepted: {text}");
-                        CheckRemedies();
+                        apps = CheckRemedies() ? _apps : null;
                         startPolicy = method == "login" && !_policyStarted;
                         _policyStarted |= startPolicy;
                     }
@@ -260,6 +264,11 @@ namespace GatewayStub
             }
 
             _send(reply);
+            if (apps != null)
+            {
+                SendCall("app-update", apps);
+            }
+
             if (startPolicy)
             {
                 StartPolicy();
@@ -397,10 +406,11 @@ namespace GatewayStub
 
         /// <summary>
         /// A remedy is answered by the claim it names: claims["password" + suffix] or claims["otp" + suffix] in the
-        /// claims token, reason[suffix] in the untrusted claims token.
+        /// claims token, reason[suffix] in the untrusted claims token. True when an app's remedy was answered and lifted.
         /// </summary>
-        private void CheckRemedies()
+        private bool CheckRemedies()
         {
+            var appsChanged = false;
             foreach (var expected in _expected.ToList())
             {
                 var answer = expected.Kind == "reason"
@@ -411,12 +421,21 @@ namespace GatewayStub
                 {
                     Log($"remedy {expected.From} answered: claim {claim} = {answer.ToString(Formatting.None)}");
                     _expected.Remove(expected);
+                    if (expected.Remedy != null)
+                    {
+                        expected.Remedy["active"] = false;
+                        var app = (JObject)expected.Remedy.Parent.Parent.Parent;
+                        app["blocked"] = app.Value<bool>("blocked") && app["remedies"].Any(remedy => remedy.Value<bool?>("active") == true);
+                        appsChanged = true;
+                    }
                 }
                 else
                 {
                     Log($"remedy {expected.From} not answered yet: no claim {claim}");
                 }
             }
+
+            return appsChanged;
         }
 
         private void StartPolicy()
@@ -485,13 +504,13 @@ namespace GatewayStub
             switch (method)
             {
                 case "otp-authentication":
-                    _expected.Add(("otp", fields?.Value<string>("claimSuffix") ?? "", $"'{method}'"));
+                    _expected.Add(("otp", fields?.Value<string>("claimSuffix") ?? "", $"'{method}'", null));
                     break;
                 case "password-authentication":
-                    _expected.Add(("password", fields?.Value<string>("claimSuffix") ?? "", $"'{method}'"));
+                    _expected.Add(("password", fields?.Value<string>("claimSuffix") ?? "", $"'{method}'", null));
                     break;
                 case "reason":
-                    _expected.Add(("reason", fields?.Value<string>("claimSuffix") ?? "", $"'{method}'"));
+                    _expected.Add(("reason", fields?.Value<string>("claimSuffix") ?? "", $"'{method}'", null));
                     break;
                 case "token-revocation":
                     var id = fields?.Value<string>("id");
@@ -501,6 +520,8 @@ namespace GatewayStub
                     }
                     break;
                 case "app-update":
+                    _apps = fields;
+                    _expected.RemoveAll(expected => expected.Remedy != null);
                     foreach (var app in fields?.Properties() ?? Enumerable.Empty<JProperty>())
                     {
                         foreach (var remedy in app.Value["remedies"] as JArray ?? new JArray())
@@ -514,7 +535,7 @@ namespace GatewayStub
                             };
                             if (kind != null && remedy.Value<bool?>("active") == true)
                             {
-                                _expected.Add((kind, remedy["params"]?.Value<string>("claimSuffix") ?? "", $"'{remedy["type"]}' of app '{app.Name}'"));
+                                _expected.Add((kind, remedy["params"]?.Value<string>("claimSuffix") ?? "", $"'{remedy["type"]}' of app '{app.Name}'", (JObject)remedy));
                             }
                         }
                     }
@@ -802,6 +823,7 @@ namespace GatewayStub
         private static X509Certificate2 _serverCertificate;
         private static X509Certificate2Collection _authorities;
         private static IReadOnlyList<RSA> _caKeys;
+        private static readonly ConcurrentDictionary<int, bool> Dropped = new ConcurrentDictionary<int, bool>();
 
         private readonly SslStream _ssl;
         private readonly int _port;
@@ -1059,6 +1081,22 @@ namespace GatewayStub
         /// </summary>
         private void SendSitePolicy(JObject policy)
         {
+            foreach (var update in policy["routeUpdates"] as JArray ?? new JArray())
+            {
+                Task.Delay(TimeSpan.FromSeconds(update.Value<double?>("delaySeconds") ?? 0))
+                    .ContinueWith(_ => SendSitePolicy(new JObject { ["routes"] = update["routes"] ?? new JArray() }));
+            }
+
+            var drop = policy.Value<double?>("dropAfterSeconds");
+            if (drop != null && Dropped.TryAdd(_port, true))
+            {
+                Task.Delay(TimeSpan.FromSeconds(drop.Value)).ContinueWith(_ =>
+                {
+                    Program.Log(_label, "dropping the tunnel");
+                    _ssl.Dispose();
+                });
+            }
+
             if (policy["routes"] is JArray routes)
             {
                 var entries = new MemoryStream();

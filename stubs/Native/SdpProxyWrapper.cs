@@ -287,7 +287,7 @@ namespace Shared.WebSocket
             var engine = Get(proxy);
             lock (engine)
                 engine.Routes.Add((address, prefixLength, id, false));
-            engine.Log(LogLevel.Debug, $"Route {address}/{prefixLength} through gateway {id}");
+            engine.Log(LogLevel.Info, $"Route {address}/{prefixLength} through gateway {id}");
         }
 
         public static void sdp_proxy_add_excluded_route(IntPtr proxy, string address, string prefixLength, long id)
@@ -295,7 +295,7 @@ namespace Shared.WebSocket
             var engine = Get(proxy);
             lock (engine)
                 engine.Routes.Add((address, prefixLength, id, true));
-            engine.Log(LogLevel.Debug, $"Excluded route {address}/{prefixLength} of gateway {id}");
+            engine.Log(LogLevel.Info, $"Excluded route {address}/{prefixLength} of gateway {id}");
         }
 
         public static void sdp_proxy_del_route(IntPtr proxy, string address, string prefixLength, long id)
@@ -303,7 +303,7 @@ namespace Shared.WebSocket
             var engine = Get(proxy);
             lock (engine)
                 engine.Routes.RemoveAll(r => !r.Excluded && r.GatewayId == id && r.Address == address && r.PrefixLength == prefixLength);
-            engine.Log(LogLevel.Debug, $"Route {address}/{prefixLength} of gateway {id} removed");
+            engine.Log(LogLevel.Info, $"Route {address}/{prefixLength} of gateway {id} removed");
         }
 
         public static void sdp_proxy_add_dns_server(IntPtr proxy, string server)

@@ -775,13 +775,13 @@ namespace Shared.Client.Logic
         }
 
         /// <summary>
-        /// The user action logic exists only while signed in; this handler assumes it is present.
+        /// The user action logic exists only while signed in; before that (a SAML sign-in) nothing is shown.
         /// </summary>
         private void HandleAppShortcutLaunched(string uri, string source, bool succeeded)
         {
             if (!succeeded)
             {
-                _userActionLifeCycleLogic.Consume(new UnsupportedShortcutConsumable(source));
+                _userActionLifeCycleLogic?.Consume(new UnsupportedShortcutConsumable(source));
             }
         }
 

@@ -107,7 +107,7 @@ namespace Shared.Client.Tokens
         private X509Certificate2 FindCertificate()
         {
             using (var store = new X509Store(StoreName.My,
-                       LocalComputer ? StoreLocation.LocalMachine : StoreLocation.CurrentUser))
+                       LocalComputer ? CertificateManager.ComputerStoreLocation : StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.ReadOnly);
                 return store.Certificates.Find(X509FindType.FindByThumbprint, Id ?? "", false)

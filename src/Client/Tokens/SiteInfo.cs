@@ -48,5 +48,11 @@ namespace Shared.Client.Tokens
 
         [DataMember(Name = "ip6")]
         public string Ip6 { get; set; }
+
+        /// <summary>
+        /// True when the site's gateway sends the routes (ROUTES control packets).
+        /// </summary>
+        [DataMember(Name = "entitlementBasedRouting")]
+        public bool EntitlementBasedRouting { get; set; }
     }
 }

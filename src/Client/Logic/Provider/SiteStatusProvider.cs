@@ -109,6 +109,7 @@ namespace Shared.Client.Logic.Provider
                 Routes = siteInfo.Routes ?? new List<string>(),
                 ExcludedRoutes = siteInfo.ExcludedRoutes ?? new List<string>(),
                 Gateways = siteInfo.Gateways ?? new List<VpnGateway>(),
+                EntitlementBasedRouting = siteInfo.EntitlementBasedRouting,
                 SpaConfigWithMode = new SpaConfigWithMode
                 {
                     Name = spa.Name,

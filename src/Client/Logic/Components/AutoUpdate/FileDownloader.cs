@@ -8,7 +8,8 @@ namespace Shared.Client.Logic.Components.AutoUpdate
 {
     public class FileDownloader
     {
-        private static readonly HttpClient Client = new HttpClient();
+        // Change max allowed size to 150MB
+        private static readonly HttpClient Client = new HttpClient { MaxResponseContentBufferSize = 150000000 };
 
         private readonly string _downloadDestinationPath;
         private bool _downloading;
@@ -21,9 +22,6 @@ namespace Shared.Client.Logic.Components.AutoUpdate
         public FileDownloader(string downloadDestinationPath)
         {
             _downloadDestinationPath = downloadDestinationPath;
-
-            // Change max allowed size to 150MB
-            Client.MaxResponseContentBufferSize = 150000000;
         }
 
         public virtual void SetFolderPermission(string path)
@@ -49,6 +47,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 }
 
                 HttpResponseMessage response = await Client.GetAsync(url);
+                response.EnsureSuccessStatusCode();
                 using (var fs = new FileStream(filePath, FileMode.CreateNew))
                 {
                     await response.Content.CopyToAsync(fs);
