@@ -74,7 +74,8 @@ namespace Shared.Tests
 
             SignIn(ui, "alice", "alice-password");
             ui.Call("logout");
-            ui.WaitFor("setModel", m => (string)m["view"] == "login" && !(bool)m["login"]["loginView"]["useStoredCredentials"]);
+            var signedOut = ui.WaitFor("setModel", m => (string)m["view"] == "login" && !(bool)m["login"]["loginView"]["useStoredCredentials"]);
+            Assert.False((bool)signedOut["sessionDetails"]["connected"]);
         }
 
         [Fact]

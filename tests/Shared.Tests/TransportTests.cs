@@ -2,9 +2,12 @@ using System;
 using System.IO;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Communication.Rest.Server;
 using Shared.Communication.Rest.Server.Factory.Interfaces;
+using Shared.Communication.Rpc;
 using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Http.Exceptions;
 using Shared.Http.Server.Factory;
@@ -65,6 +68,18 @@ namespace Shared.Tests
             listener.Stop();
 
             Assert.ThrowsAny<IOException>(() => Fetch<Answer>($"https://127.0.0.1:{port}", null));
+        }
+
+        [Fact]
+        public void RpcRequestConvertsItsResultOrFaultsItsTask()
+        {
+            var request = new RpcRequest<Answer> { TaskCompletion = new TaskCompletionSource<Answer>() };
+            Assert.True(request.TrySetResult(JObject.Parse("{\"status\":\"ok\"}")));
+            Assert.Equal("ok", request.TaskCompletion.Task.Result.Status);
+
+            var failing = new RpcRequest<Answer> { TaskCompletion = new TaskCompletionSource<Answer>() };
+            Assert.False(failing.TrySetResult(new JArray(1)));
+            Assert.True(failing.TaskCompletion.Task.IsFaulted);
         }
 
         public class EchoService : IRestServerService

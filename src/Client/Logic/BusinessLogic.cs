@@ -293,6 +293,7 @@ namespace Shared.Client.Logic
             _tokenProvider.CleanUp();
             _actionCenterProvider.SiteEntitlements = new List<SiteEntitlements>();
             _actionCenterProvider.RingfenceRules = new List<RingfenceRuleContract>();
+            HandleOnSessionDetailsChanged(new SessionDetailsContract());
             _platformTools.Pause = false;
             Log.Info("Logout done.");
         }
