@@ -64,9 +64,9 @@ namespace Shared.Tests
         /// The controller's address with a profile link config naming the CA fingerprint and the
         /// identity provider.
         /// </summary>
-        public string ProfileLink(string identityProviderName)
+        public string ProfileLink(string identityProviderName, string fingerprint = null)
         {
-            var config = new JObject { ["caFingerprint"] = Fingerprint, ["identityProviderName"] = identityProviderName };
+            var config = new JObject { ["caFingerprint"] = fingerprint ?? Fingerprint, ["identityProviderName"] = identityProviderName };
             var base64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(config.ToString(Newtonsoft.Json.Formatting.None)))
                 .TrimEnd('=').Replace('+', '-').Replace('/', '_');
             return $"{ControllerUrl}/?config={base64}";

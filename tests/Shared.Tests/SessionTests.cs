@@ -52,6 +52,18 @@ namespace Shared.Tests
         }
 
         [Fact]
+        public void ProfileLinkWithAnotherCaFingerprintIsRefused()
+        {
+            using var world = new EndToEnd();
+            using var ui = world.Start("client");
+            ui.Call("ready", new { autoLogin = false });
+
+            var refused = Assert.Throws<System.InvalidOperationException>(() =>
+                ui.Call("createProfile", new[] { world.ProfileLink("local", new string('0', 64)) }));
+            Assert.Equal("The server certificate is not trusted.", refused.Message);
+        }
+
+        [Fact]
         public void SignedInClientConnectsItsSitesThroughTheDriverAndSignsOut()
         {
             using var world = new EndToEnd();
