@@ -1,5 +1,3 @@
-using Shared.Client.Logic.Components.VpnDriver.Contracts;
-
 namespace Shared.Vpn
 {
     /// <summary>
@@ -9,21 +7,5 @@ namespace Shared.Vpn
     /// </summary>
     public interface IVpnDevice
     {
-        string Ip4 { get; }
-
-        string Ip6 { get; }
-
-        /// <summary>
-        /// Writes one IP packet into the device; a device that does not carry packets ignores it.
-        /// </summary>
-        bool WritePacket(byte[] pkt, int len);
-
-        void Deploy(string deploymentJson, string p12, string ca);
-
-        void SendToServer(VpnDriverControlChannelMessageContract contract);
-
-        void Restart();
-
-        void Logout(bool undeploy = true);
     }
 }

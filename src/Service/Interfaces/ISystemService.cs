@@ -7,9 +7,5 @@ namespace Shared.Service.Interfaces
     /// </summary>
     public interface ISystemService : IDisposable
     {
-        /// <summary>
-        /// With blocking set, returns only after the service has stopped.
-        /// </summary>
-        void StartService(bool blocking = false);
     }
 }

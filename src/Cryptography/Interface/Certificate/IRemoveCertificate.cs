@@ -2,6 +2,5 @@ namespace Shared.Cryptography.Interface.Certificate
 {
     public interface IRemoveCertificate
     {
-        void RemoveCertificate(string alias);
     }
 }

@@ -1,5 +1,3 @@
-using Shared.Client.Logic.Components.Ui.Types;
-
 namespace Shared.Client.Logic.Components.AutoUpdate
 {
     /// <summary>
@@ -14,9 +12,5 @@ namespace Shared.Client.Logic.Components.AutoUpdate
         /// Starts downloading the installer at url; false when no update is started.
         /// </summary>
         bool TriggerVersionUpdate(string url);
-
-        bool HasPendingVersionUpdate();
-
-        bool StartUpdating(out ErrorMessage errorMessage);
     }
 }

@@ -32,7 +32,6 @@ namespace Shared.Client.Logic.Components.Controller
         private readonly ControllerApi _controllerApi;
         private readonly ICertificateProvider _certificateProvider;
         private readonly ISecureStorage _secureStorage;
-        private readonly ITokenProvider _tokenProvider;
         private readonly DeviceInfo _deviceInfo;
 
         public ControllerLoginApi(ControllerApi controllerApi, ICertificateProvider certificateProvider,
@@ -41,7 +40,6 @@ namespace Shared.Client.Logic.Components.Controller
             _controllerApi = controllerApi;
             _certificateProvider = certificateProvider;
             _secureStorage = secureStorage;
-            _tokenProvider = tokenProvider;
             _deviceInfo = deviceInfo;
         }
 

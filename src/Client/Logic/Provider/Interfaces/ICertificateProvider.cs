@@ -11,9 +11,6 @@ namespace Shared.Client.Logic.Provider.Interfaces
     /// </summary>
     public interface ICertificateProvider
     {
-        event VpnCertificateInfoUpdated OnVpnCertificateUpdated;
-        event CaCertificateInfoUpdated OnCaCertificateUpdated;
-
         string CaCertificate { get; set; }
         string VpnCertificate { get; }
         CertificationForceUpdate CertificationForceUpdate { get; set; }

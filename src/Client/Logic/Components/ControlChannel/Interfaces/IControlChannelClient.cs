@@ -1,6 +1,4 @@
 using System;
-using Shared.Client.Logic.Components.ControlChannel.Types;
-using Shared.Client.Tokens;
 
 namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
 {
@@ -9,15 +7,5 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
     /// </summary>
     public interface IControlChannelClient : IDisposable
     {
-        Connection Connection { get; }
-
-        IControlChannelRequestHandler BeginLogin(ClaimsToken claimsToken, UntrustedClaimsToken untrustedClaimsToken,
-            EntitlementToken entitlementToken);
-
-        /// <summary>
-        /// Only the tokens that changed are given; the others are null.
-        /// </summary>
-        IControlChannelRequestHandler BeginUpdateTokens(ClaimsToken claimsToken, UntrustedClaimsToken untrustedClaimsToken,
-            EntitlementToken entitlementToken);
     }
 }

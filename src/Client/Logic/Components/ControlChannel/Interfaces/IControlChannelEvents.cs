@@ -5,13 +5,5 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
     /// </summary>
     public interface IControlChannelEvents
     {
-        event DisplayMessageDelegate OnDisplayMessage;
-        event OtpAuthenticationDelegate OnOtpAuth;
-        event RenewPasswordDelegate OnEnterPassword;
-        event ReasonDelegate OnReason;
-        event TokenRenewalDelegate OnTokenRenewal;
-        event TokenRevocationDelegate OnTokenRevocation;
-        event SessionRemovedDelegate OnSessionRemoved;
-        event ControlChannelClosedDelegate OnControlChannelClosed;
     }
 }

@@ -5,11 +5,8 @@ namespace Shared.Client.Logic.Components.ControlChannel.Types
     /// </summary>
     public class SessionRemoved
     {
-        public string Reason { get; }
-
         public SessionRemoved(string reason)
         {
-            Reason = reason;
         }
     }
 }

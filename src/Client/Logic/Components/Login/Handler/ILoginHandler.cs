@@ -18,8 +18,6 @@ namespace Shared.Client.Logic.Components.Login.Handler
         /// <summary>
         /// Shows the step's prompt; the task ends with the next state.
         /// </summary>
-        Task<LoginHandlerResult> StartAsync();
-
         Task<LoginHandlerResult> StartAsync(ErrorMessage errorMessage, ErrorMessage logoutErrorMessage = null);
 
         /// <summary>
