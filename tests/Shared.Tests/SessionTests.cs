@@ -68,10 +68,16 @@ namespace Shared.Tests
         {
             using var world = new EndToEnd();
             world.StartGateway();
-            using var ui = world.Start("client");
-            world.CreateProfile(ui);
-            SignIn(ui, "alice", "alice-password");
+            var first = world.Start("client");
+            world.CreateProfile(first);
+            SignIn(first, "alice", "alice-password");
+            first.Call("shutdown");
+            WaitUntil(() => !StartTests.IsListening(first.Port));
+            first.Dispose();
 
+            // The remembered sign-in signs in again after a restart, without a login call.
+            using var ui = world.Start("client");
+            ui.Call("ready", new { autoLogin = true });
             var connected = ui.WaitFor("setModel", m => (string)m["view"] == "connected");
             Assert.All(connected["connected"]["sites"], site => Assert.True((bool)site["connected"]));
             Assert.Equal(1, (int)connected["connected"]["sites"][0]["entitlementCount"]);
@@ -88,6 +94,8 @@ namespace Shared.Tests
             ui.Call("logout");
             var signedOut = ui.WaitFor("setModel", m => (string)m["view"] == "login" && !(bool)m["login"]["loginView"]["useStoredCredentials"]);
             Assert.False((bool)signedOut["sessionDetails"]["connected"]);
+            WaitUntil(() => File.ReadAllText(Path.Combine(world.DataFolder, "secure.json")) is var text &&
+                text.EndsWith("}") && !text.Contains("\"credentials\""));
         }
 
         [Fact]

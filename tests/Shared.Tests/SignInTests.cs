@@ -28,7 +28,7 @@ namespace Shared.Tests
             using var world = new EndToEnd();
             using var known = new StoredCertificate("CN=carol, O=Example");
             using var unknown = new StoredCertificate("CN=mallory, O=Example");
-            using var ui = world.Start("client");
+            var ui = world.Start("client");
             Assert.Equal("certificate", (string)world.CreateProfile(ui, "certificate")["login"]["loginView"]["type"]);
             var login = ui.WaitFor("setModel", m => m["login"]?["loginView"]?["certificateLogin"]?.HasValues == true);
             var listed = login["login"]["loginView"]["certificateLogin"]["certificates"].Select(c => (string)c["thumbprint"]).ToList();
@@ -38,8 +38,16 @@ namespace Shared.Tests
             var failed = ui.WaitFor("setModel", m => m["login"]?["loginView"]?["externalErrorMessage"] != null);
             Assert.Equal("Sign-in with the certificate failed.", (string)failed["login"]["loginView"]["externalErrorMessage"]);
 
-            ui.CallWhenPending("loginCertificate", new { thumbprint = known.Certificate.Thumbprint, rememberMe = false });
+            ui.CallWhenPending("loginCertificate", new { thumbprint = known.Certificate.Thumbprint, rememberMe = true });
             Assert.Equal("carol", (string)ui.WaitFor("setModel", m => (string)m["view"] == "connecting")["sessionDetails"]["username"]);
+            ui.Call("shutdown");
+            SessionTests.WaitUntil(() => !StartTests.IsListening(ui.Port));
+            ui.Dispose();
+
+            // The remembered certificate signs in again after a restart, without a login call.
+            using var again = world.Start("client");
+            again.Call("ready", new { autoLogin = true });
+            Assert.Equal("carol", (string)again.WaitFor("setModel", m => (string)m["view"] == "connecting")["sessionDetails"]["username"]);
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Shared.Client.Tokens;
 
 namespace Shared.Client.App.Interfaces
 {
@@ -38,6 +39,11 @@ namespace Shared.Client.App.Interfaces
 
 		string FetchOnBoardingCookie(string key);
 		void StoreOnBoardingCookie(string key, string cookie);
+
+		/// <summary>
+		/// The credentials of a remembered sign-in, or the service's configured ones.
+		/// </summary>
+		Credentials Credentials { get; set; }
 
 		void RemoveCredentials();
 		void Wipe();

@@ -14,7 +14,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 {
     /// <summary>
     /// Sign-in with a client-authentication certificate from the certificate store. A certificate
-    /// remembered without PIN signs in again without asking.
+    /// remembered without PIN is stored with the profile and signs in again without asking.
     /// </summary>
     public class ConnectCertificateLoginHandler : ConnectLoginHandler<CertificateLoginAction>
     {
@@ -62,6 +62,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
             _provider.SecureCertificate = certificate;
             _provider.RememberMe = action.RememberMe;
             Login(action);
+        }
+
+        protected override void LoggedIn()
+        {
+            ActionCenter.AppSettings.Setup.UpdateIdentityProvider(_provider);
         }
 
         protected override void HandleCancel(CertificateLoginAction action)

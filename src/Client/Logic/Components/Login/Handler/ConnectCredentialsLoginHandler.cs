@@ -9,18 +9,24 @@ using Shared.Client.Tokens;
 namespace Shared.Client.Logic.Components.Login.Handler
 {
     /// <summary>
-    /// Sign-in with user name and password. With remember-me, the credentials the user gave in
-    /// this run of the client sign in again without asking.
+    /// Sign-in with user name and password. With remember-me, the credentials the user gave are
+    /// kept in the secure storage and sign in again without asking, also after a restart.
     /// </summary>
     public class ConnectCredentialsLoginHandler : ConnectLoginHandler<CredentialsLoginAction>
     {
         private readonly CredentialProvider _provider;
+        private readonly ISecureStorage _secureStorage;
 
         public ConnectCredentialsLoginHandler(IActionCenterProvider actionCenter, IControllerLoginApi controllerLoginApi,
             ISecureStorage secureStorage, ISettingsManager settingsManager, LoginData loginData,
             CredentialProvider provider) : base(actionCenter, controllerLoginApi, loginData)
         {
             _provider = provider;
+            _secureStorage = secureStorage;
+            if (_provider.RememberMe && !HasStoredPassword)
+            {
+                _provider.Credentials = secureStorage.Credentials ?? _provider.Credentials;
+            }
         }
 
         private bool HasStoredPassword => !string.IsNullOrEmpty(_provider.Credentials?.Password);
@@ -49,6 +55,15 @@ namespace Shared.Client.Logic.Components.Login.Handler
             _provider.Credentials = new Credentials(action.Username ?? "", password ?? "");
             _provider.RememberMe = action.RememberMe;
             Login(action);
+        }
+
+        /// <summary>
+        /// The remember-me choice is stored with the profile, the credentials only with it.
+        /// </summary>
+        protected override void LoggedIn()
+        {
+            _secureStorage.Credentials = _provider.RememberMe ? _provider.Credentials : null;
+            ActionCenter.AppSettings.Setup.UpdateIdentityProvider(_provider);
         }
 
         protected override void HandleCancel(CredentialsLoginAction action)

@@ -37,6 +37,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             try
             {
                 var state = LoginApi.Login(LoginData);
+                LoggedIn();
                 Finish(state);
             }
             catch (ErrorMessageException ex)
@@ -45,6 +46,13 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 action.ErrorMessage = ex.ErrorMessage;
                 RequestNewInput(action);
             }
+        }
+
+        /// <summary>
+        /// Called once the controller has accepted the proof, before the step finishes.
+        /// </summary>
+        protected virtual void LoggedIn()
+        {
         }
     }
 }
