@@ -28,6 +28,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace ControllerStub
@@ -84,10 +85,11 @@ namespace ControllerStub
             app.Use(LogAndCheckApiVersion);
             MapEndpoints(app);
 
+            app.Start();
             Console.WriteLine($"Controller stand-in on https://127.0.0.1:{port}/");
             Console.WriteLine($"CA SHA-256 fingerprint: {_ca.FingerprintSha256}");
             Console.WriteLine($"CA PEM: {_ca.CaPemPath}");
-            app.Run();
+            app.WaitForShutdown();
             return 0;
         }
 
