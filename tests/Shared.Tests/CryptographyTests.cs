@@ -17,7 +17,10 @@ namespace Shared.Tests
 
             Assert.NotEqual(plain, cipher);
             Assert.Equal(plain, Crypto.Decrypt(cipher, "pass phrase"));
-            Assert.ThrowsAny<CryptographicException>(() => Crypto.Decrypt(cipher, "other phrase"));
+            // A wrong key fails the padding check, or about once in 256 passes it and gives other text.
+            string wrong;
+            try { wrong = Crypto.Decrypt(cipher, "other phrase"); } catch (CryptographicException) { wrong = null; }
+            Assert.NotEqual(plain, wrong);
         }
 
         [Fact]
