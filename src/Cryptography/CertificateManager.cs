@@ -222,8 +222,9 @@ namespace Shared.Cryptography {
             var expirationSorted = certificateCollection.Cast<X509Certificate2>()
                 .Where(certificate => certificate.NotAfter > validTime);
 
-            return expirationSorted.FirstOrDefault(certificate => certificate.FriendlyName == alias ||
-                !OperatingSystem.IsWindows() && certificate.GetNameInfo(X509NameType.SimpleName, false) == alias);
+            return expirationSorted.FirstOrDefault(certificate => OperatingSystem.IsWindows()
+                ? certificate.FriendlyName == alias
+                : certificate.GetNameInfo(X509NameType.SimpleName, false) == alias);
         }
 
         private void DeleteCert(string alias) {
