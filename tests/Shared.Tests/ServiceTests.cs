@@ -28,8 +28,13 @@ namespace Shared.Tests
 
             var answer = configurator.Call("configure", new
             {
-                controllerurl = world.ProfileLink("local"), username = "bob", password = "bob-password"
+                controllerurl = world.ProfileLink("local"), username = "bob", password = "wrong"
             });
+            Assert.True((bool)answer["success"]);
+            SessionTests.WaitUntil(() => configurator.Call("status")["errors"]?.ToString().Contains("The password is not valid.") == true, 60);
+
+            // New credentials alone keep the configured profile link.
+            answer = configurator.Call("configure", new { username = "bob", password = "bob-password" });
             Assert.True((bool)answer["success"]);
             WaitForStatus(configurator, "Connected");
             Assert.Equal("127.0.0.1", (string)Config(configurator, "controllerurl")["value"]);
@@ -63,6 +68,7 @@ namespace Shared.Tests
         public void CertificateFileIsStoredAndReportedBack()
         {
             using var world = new EndToEnd();
+            using var other = new SignInTests.StoredCertificate("CN=other-" + Guid.NewGuid().ToString("N"));
             using var configurator = world.Start("service");
             var name = "service-" + Guid.NewGuid().ToString("N");
             var certificate = new TestCertificates().Issue(name, true);
@@ -80,6 +86,9 @@ namespace Shared.Tests
                 var stored = Config(configurator, "authenticationcertificatepath");
                 Assert.True((bool)stored["configured"]);
                 Assert.Equal(name, (string)stored["value"]);
+                using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+                store.Open(OpenFlags.ReadOnly);
+                Assert.Single(store.Certificates.Find(X509FindType.FindByThumbprint, other.Certificate.Thumbprint, false));
             }
             finally
             {

@@ -236,7 +236,7 @@ namespace Shared.Tests
         /// A client-authentication certificate (issued by a test CA, with a SAN) in the user's personal store for
         /// the test's lifetime.
         /// </summary>
-        private sealed class StoredCertificate : IDisposable
+        internal sealed class StoredCertificate : IDisposable
         {
             public X509Certificate2 Certificate { get; }
 

@@ -49,7 +49,8 @@ namespace Shared.Service.Configurator
         }
 
         /// <summary>
-        /// The service stops using the removed configuration at once.
+        /// The stored configuration is removed and the setup read again; a session that is up stays
+        /// up until the service restarts or signs out, and the next sign-in finds no configuration.
         /// </summary>
         [JsonRpcMethod("removeConfig")]
         public GenericContract RemoveConfig()

@@ -40,7 +40,7 @@ namespace Shared.Service.Configurator
 
         public static ConfiguratorParams ParseFromContract(ConfigurationContract contract, string currentControllerUrl)
         {
-            // Keeps the selected profile's URL when the request omits it, so a credentials-only
+            // Keeps the stored controller URL when the request omits it, so a credentials-only
             // request still parses a URL.
             var controllerUrl = contract.ControllerUrl ?? currentControllerUrl;
             return new ConfiguratorParams

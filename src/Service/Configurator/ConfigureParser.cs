@@ -40,9 +40,9 @@ namespace Shared.Service.Configurator
         /// <returns>A list of <see cref="ParseResultContract"/> representing the stored configuration parameters.</returns>
         public List<ParseResultContract> ParseConfigureParams(ConfigurationContract configurationContract)
         {
-            // Without a selected profile the fallback URL is null, and the controller URL step is
+            // Without a stored controller URL the fallback is null, and the controller URL step is
             // skipped.
-            var configuratorParams = ConfiguratorParams.ParseFromContract(configurationContract, _setup.SelectedProfile?.ControllerUrl?.Url.ToString());
+            var configuratorParams = ConfiguratorParams.ParseFromContract(configurationContract, _configuratorManager.ControllerUrl?.ToString());
             // Order matters: the controller URL step sets the identity provider name read by the
             // next entry.
             var results = new List<ParseResultContract>

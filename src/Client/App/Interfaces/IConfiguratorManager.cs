@@ -11,7 +11,10 @@ namespace Shared.Client.App.Interfaces
 	/// </summary>
 	public interface IConfiguratorManager
 	{
-		Uri ControllerUrl { set; }
+		/// <summary>
+		/// The configured controller URL, the profile link the service's profile is made from.
+		/// </summary>
+		Uri ControllerUrl { get; set; }
 
 		string PreferredAuthenticationCertificateName { get; set; }
 

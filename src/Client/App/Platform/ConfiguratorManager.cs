@@ -25,7 +25,7 @@ namespace Shared.Client.App.Platform
 			_secureStorage = secureStorage;
 		}
 
-		public Uri ControllerUrl { set => _settings.ControllerUrl = value; }
+		public Uri ControllerUrl { get => _settings.ControllerUrl; set => _settings.ControllerUrl = value; }
 
 		public string PreferredAuthenticationCertificateName
 		{
