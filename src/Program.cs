@@ -50,7 +50,7 @@ namespace Shared
             var secureStorage = new FileSecureStorage(dataFolder);
             var platformTools = new NullPlatformTools();
             var appConfig = new AppConfiguration(settings, secureStorage, platformTools,
-                new UiIdleSystemInformationProvider(), new OnDemandClaimProvider(),
+                new SystemInformationProvider(dataFolder), new OnDemandClaimProvider(),
                 new DeviceScriptHandler(Path.Combine(dataFolder, "scripts"), new ShellScriptExtensionHandler()),
                 isService ? new FIDO2NullCommunication() : new FIDO2OverUSBCommunication());
             var driverChannel = new TcpTextCommunicationFactory(options["driver-host"], int.Parse(options["driver-port"]));

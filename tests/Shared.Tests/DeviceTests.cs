@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -111,12 +112,52 @@ namespace Shared.Tests
             var claims = DeviceClaims(world);
             Assert.Equal("full", (string)claims["clientType"]);
             Assert.False((bool)claims["isService"]);
-            Assert.NotNull(claims["os"]);
+            Assert.Equal(Environment.MachineName, (string)claims["os"]["hostname"]);
+            Assert.Equal(Environment.OSVersion.Version.ToString(), (string)claims["os"]["version"]);
+            Assert.Equal(typeof(Program).Assembly.GetName().Version.ToString(), (string)claims["clientVersion"]);
+            Assert.Equal(CultureInfo.CurrentCulture.Name, (string)claims["language"]);
             Assert.True((bool)claims["present"]);
             Assert.False((bool)claims["absent"]);
             Assert.True((bool)claims["dotnetRunning"]);
             Assert.Equal("hello alice", (string)claims["greeting"]);
             Assert.Equal("#!/bin/sh\necho \"hello $1\"\n", File.ReadAllText(Path.Combine(world.DataFolder, "scripts", "greet.sh")));
+        }
+
+        [Fact]
+        public void OnBoardedUserIsNotAskedAgainAfterARestartOnTheSameDevice()
+        {
+            using var world = new EndToEnd();
+            foreach (var restarted in new[] { false, true })
+            {
+                var port = StartTests.FreePort();
+                var main = StartTests.Start("client", "--data", world.DataFolder, "--ui-port", port.ToString(),
+                    "--driver-port", world.DriverPort.ToString());
+                using (var ui = new JsonRpcLineClient(port))
+                {
+                    if (restarted)
+                    {
+                        ui.Call("ready", new { autoLogin = false });
+                    }
+                    else
+                    {
+                        world.CreateProfile(ui);
+                    }
+
+                    ui.CallWhenPending("loginCredentials", new { username = "dave", password = "dave-password", rememberMe = false });
+                    if (!restarted)
+                    {
+                        ui.CallWhenPending("loginOtp", new { otp = "246810" });
+                    }
+
+                    ui.WaitFor("setModel", m => (string)m["view"] == "connecting");
+                }
+
+                Assert.True(main.Join(TimeSpan.FromSeconds(30)));
+            }
+
+            // "  sign-in at 'provider' from device 'id' (...)", from both starts.
+            var devices = world.Controller.Output.Where(line => line.Contains("sign-in at")).Select(line => line.Split('\'')[3]);
+            Assert.Single(devices.Distinct());
         }
 
         [Fact]
