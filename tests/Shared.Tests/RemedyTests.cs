@@ -42,6 +42,11 @@ namespace Shared.Tests
                 {
                     name = "Gopher", entitlementName = "Web servers", blocked = false,
                     data = new { description = "Old", uri = "gopher://10.10.1.30/", color = 1 }, remedies = new object[0]
+                }),
+                ["app-db"] = JObject.FromObject(new
+                {
+                    name = "Database", entitlementName = "Databases", blocked = false,
+                    data = new { description = "Not entitled", uri = "https://10.10.1.40/", color = 2 }, remedies = new object[0]
                 })
             });
         }
@@ -127,7 +132,9 @@ namespace Shared.Tests
             {
                 using var world = new EndToEnd();
                 using var ui = SignIn(world, Policy(Apps()));
-                var apps = ui.WaitFor("setModel", m => m["connected"]?["appShortcuts"]?.Count() == 2)["connected"]["appShortcuts"];
+                // The app of an entitlement alice lacks is left out; each app carries its site's short name.
+                var apps = ui.WaitFor("setModel", m => m["connected"]?["appShortcuts"]?.Count() == 2 &&
+                    m["connected"]["appShortcuts"].All(app => (string)app["siteShortName"] == "A"))["connected"]["appShortcuts"];
                 var admin = apps.First(app => (string)app["id"] == "app-admin");
                 Assert.False((bool)admin["isAvailable"]);
                 Assert.Equal("Reason", (string)admin["remedies"][0]["type"]);

@@ -99,11 +99,12 @@ namespace Shared.Client.Logic.Components.ClientApps
         }
 
         /// <summary>
-        /// The store is replaced and the UI told only when an app list or a site's connection
-        /// state differs from the last pass.
+        /// The store is replaced and the UI told only when an app list, a site's connection
+        /// state or the entitlements differ from the last pass.
         /// </summary>
         private void UpdateStore()
         {
+            ParseEntitlementToken(_actionCenter.SiteEntitlements);
             var sources = _appSourcesProvider.GetClientAppSources();
             var apps = sources.ToDictionary(source => source.Key, source => CreateStoredApps(source.Key, source.Value?.Apps));
 
@@ -142,6 +143,7 @@ namespace Shared.Client.Logic.Components.ClientApps
 
                 clientApp.Id = app.Key;
                 clientApp.SiteName = siteName;
+                clientApp.SiteShortName = _actionCenter.Sites?.Find(site => site.Name == siteName)?.ShortName;
                 if (_entitlementsBySite.TryGetValue(siteName, out var entitlements) &&
                     !entitlements.Contains(clientApp.EntitlementName))
                 {
