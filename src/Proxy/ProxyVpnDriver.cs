@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 
@@ -24,7 +25,11 @@ namespace Shared.Proxy
             _device.OnSiteStatusChanged += (sites, ip4, ip6) =>
                 OnStatusChanged?.Invoke(new VpnDriverStatusContract { Sites = sites, Ip4 = ip4, Ip6 = ip6 });
             _device.OnControlChannelMessageReceived += (site, message) =>
+            {
+                // The reply to the site's own login of cached tokens answers no request of the client.
+                if (message is JObject json && json["method"] == null && JToken.DeepEquals(json["id"], VpnProxySite.CachedTokensLoginId)) return;
                 OnControlChannelMessageReceived?.Invoke(new VpnDriverControlChannelMessageContract { SiteId = site, Message = message });
+            };
             _device.OnControlChannelErrorReceived += siteId => OnControlChannelErrorReceived?.Invoke(siteId);
         }
 

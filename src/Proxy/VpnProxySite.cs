@@ -88,6 +88,11 @@ namespace Shared.Proxy
 
         private List<string> _dynamicRoutes = new List<string>();
 
+        /// <summary>
+        /// The id of the login of cached tokens that the site sends itself after a reconnect.
+        /// </summary>
+        public const long CachedTokensLoginId = 13377331;
+
         // Cached tokens, resent after reconnect
         private String _entitlementToken = null;
         private String _claimsToken = null;
@@ -158,7 +163,7 @@ namespace Shared.Proxy
                     { "jsonrpc", "2.0" },
                     { "method", "login" },
                     { "params", methodObject },
-                    { "id", 13377331 }
+                    { "id", CachedTokensLoginId }
                 };
                 SendTo(cmd.ToString(), false);
             }

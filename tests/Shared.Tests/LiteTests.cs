@@ -103,6 +103,23 @@ namespace Shared.Tests
         }
 
         [Fact]
+        public void ReopenedTunnelsGatewayCallsReachTheUi()
+        {
+            int portA = StartTests.FreePort(), portB = StartTests.FreePort();
+            using var world = new EndToEnd(ControllerData(portA, $"127.0.0.1:{portB}"));
+            world.StartGateway(@"{""sites"": {""Site A"": {""dropAfterSeconds"": 4, ""calls"": [{""method"": ""display-message"", ""delaySeconds"": 0,
+                ""params"": {""message"": ""Welcome."", ""actionIdentifier"": ""welcome""}}]}}}", $"{portA},{portB}");
+            using var ui = SignIn(world);
+            Func<JObject, bool> shown = m => m["connected"]?["userActions"]?.Any(action => (string)action["id"] == "welcome") == true;
+
+            ui.WaitFor("setModel", shown);
+            ui.Call("submitAction", new[] { "welcome" });
+            ui.WaitFor("setModel", m => !shown(m));
+            WaitForGatewayLine(world, "login (13377331) accepted: user 'alice', site 'Site A'");
+            ui.WaitFor("setModel", shown);
+        }
+
+        [Fact]
         public void GatewayCertificateOfAnotherCaIsRefusedAndOnlyThatSiteStaysDown()
         {
             int portA = StartTests.FreePort(), portB = StartTests.FreePort();
