@@ -198,8 +198,12 @@ namespace Shared.Tests
         {
             using var world = new EndToEnd(DeviceTests.Data(d => d["inactivityTimeoutMinutes"] = 1));
             using var ui = DeviceTests.SignIn(world);
-            var lastRequest = DateTime.UtcNow;
             ui.WaitFor("setModel", m => (string)m["view"] == "connecting");
+
+            // Opening a shortcut is activity too.
+            System.Threading.Thread.Sleep(30000);
+            ui.Call("appTriggered", new[] { "app-none" });
+            var lastRequest = DateTime.UtcNow;
 
             var signedOut = ui.WaitFor("setModel", m => m["login"]?["loginView"]?["logoutMessage"] != null, 120);
             Assert.Equal("login", (string)signedOut["view"]);

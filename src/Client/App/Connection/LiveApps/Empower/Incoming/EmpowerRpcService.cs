@@ -31,18 +31,21 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming
 		[JsonRpcMethod("ready", UseSingleObjectParameterDeserialization = true)]
 		public void Ready(ReadyParams readyParams)
 		{
+			NoteRequest();
 			_empowerActionCenter.Ready(readyParams ?? new ReadyParams());
 		}
 
 		[JsonRpcMethod("appTriggered")]
 		public void AppTriggered(string id)
 		{
+			NoteRequest();
 			_empowerActionCenter.RespondToAppTriggered(id);
 		}
 
 		[JsonRpcMethod("appCanceled")]
 		public void AppCanceled()
 		{
+			NoteRequest();
 			_empowerActionCenter.RespondAppCanceled();
 		}
 
@@ -251,7 +254,15 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming
 				throw new InvalidOperationException("Only the main UI connection may send this request");
 			}
 
-			LastRequestTime = DateTime.UtcNow;
+			NoteRequest();
+		}
+
+		private void NoteRequest()
+		{
+			if (_isMainConnection)
+			{
+				LastRequestTime = DateTime.UtcNow;
+			}
 		}
 	}
 }
