@@ -27,6 +27,13 @@ namespace ControllerStub
         /// </summary>
         public List<JsonElement> OnDemandClaims { get; set; } = new List<JsonElement>();
         public List<DeviceScriptData> DeviceScripts { get; set; } = new List<DeviceScriptData>();
+        /// <summary>
+        /// The DNS settings handed to the client with each claims token.
+        /// </summary>
+        public List<string> DnsServers { get; set; } = new List<string>();
+        public List<string> DnsSearchDomains { get; set; } = new List<string>();
+        public bool FipsEnabled { get; set; }
+        public bool BlockLocalDnsRequests { get; set; }
 
         public static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web)
         {
@@ -110,7 +117,7 @@ namespace ControllerStub
         /// </summary>
         public OnBoardingData OnBoarding { get; set; }
         /// <summary>
-        /// The second factor of the gateways' OTP remedy (type "Code": secret and code).
+        /// The second factor of the gateways' OTP remedy (type "Code" and its secret).
         /// </summary>
         public OnBoardingData Otp { get; set; }
     }
@@ -126,10 +133,9 @@ namespace ControllerStub
         /// </summary>
         public string Message { get; set; }
         /// <summary>
-        /// Code: the seed shown for an authenticator app, and the one code accepted.
+        /// Code: the seed (base32) shown for an authenticator app; its time-based codes are accepted (see Totp.cs).
         /// </summary>
         public string Secret { get; set; }
-        public string Code { get; set; }
         /// <summary>
         /// Push: whether the user approves the push (answered after a second).
         /// </summary>

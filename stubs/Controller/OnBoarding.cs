@@ -78,7 +78,7 @@ namespace ControllerStub
             switch (onBoarding.Type?.ToLowerInvariant())
             {
                 case "code":
-                    passed = answer == onBoarding.Code;
+                    passed = Totp.Matches(onBoarding.Secret, answer);
                     break;
                 case "push":
                     await Task.Delay(TimeSpan.FromSeconds(1));

@@ -425,7 +425,7 @@ namespace ControllerStub
             var claims = RequireClaimsToken(context, out _);
             var user = claims == null ? null : _data.FindUser(claims["username"]?.GetValue<string>());
             var request = await ReadBody<OtpRequest>(context);
-            if (user?.Otp == null || request?.Otp == null || request.Otp != user.Otp.Code)
+            if (user?.Otp == null || request?.Otp == null || !Totp.Matches(user.Otp.Secret, request.Otp))
             {
                 Console.WriteLine($"  OTP of '{user?.Username}' refused");
                 await Error(context, StatusCodes.Status401Unauthorized, "InvalidOtp", "The code was not accepted.");
@@ -513,10 +513,10 @@ namespace ControllerStub
                     args = script.Args,
                     claimName = script.ClaimName
                 }).ToList(),
-                dnsServers = Array.Empty<string>(),
-                dnsSearchDomains = Array.Empty<string>(),
-                fipsEnabled = false,
-                blockLocalDnsRequests = false,
+                dnsServers = _data.DnsServers,
+                dnsSearchDomains = _data.DnsSearchDomains,
+                fipsEnabled = _data.FipsEnabled,
+                blockLocalDnsRequests = _data.BlockLocalDnsRequests,
                 inactivityTimeoutMinutes = _data.InactivityTimeoutMinutes
             });
         }

@@ -1,8 +1,8 @@
 // Stand-in for the site gateways and the VPN driver the client talks to, both served from one process:
 // - VPN driver (Full client): JSON-RPC 2.0, one message per line, on 127.0.0.1:<driver port>. "deploy" {deployment,
-//   p12, ca} checks the client certificate against the CA and reports every site "up" with the session's addresses
-//   ("site-status"); "logout", "restart"; "control-channel-message" {siteId, message} carries each site's control
-//   channel to the gateway logic below and back.
+//   p12, ca} checks the client certificate against the CA, logs the DNS settings and reports every site "up" with the
+//   session's addresses ("site-status"); "logout", "restart"; "control-channel-message" {siteId, message} carries each
+//   site's control channel to the gateway logic below and back.
 // - Site gateway (Lite client): TLS on 127.0.0.1 (and ::1):<tls port>, server certificate issued by the Controller
 //   stand-in's CA (read from its state folder), client certificate required; tunnel control packets: READY, PING/PONG,
 //   JSON-RPC (zlib over 100 bytes), FRAGMENT, and ROUTES/APPHEALTH as the policy says. A tunnel serves the site whose
@@ -603,7 +603,8 @@ namespace GatewayStub
         [JsonRpcMethod("deploy")]
         public async Task Deploy(string deployment, string p12, string ca)
         {
-            var sites = JObject.Parse(deployment ?? "{}")["sites"] as JArray ?? new JArray();
+            var deployed = JObject.Parse(deployment ?? "{}");
+            var sites = deployed["sites"] as JArray ?? new JArray();
             var authorities = new X509Certificate2Collection();
             authorities.ImportFromPem(ca ?? "");
             if (authorities.Count == 0)
@@ -638,7 +639,8 @@ namespace GatewayStub
                                  string.Join("; ", chain.ChainStatus.Select(status => status.StatusInformation.Trim())));
                 }
 
-                Program.Log("driver", $"deploy: {sites.Count} site(s), client certificate '{certificate.Subject}' issued by '{certificate.Issuer}'");
+                Program.Log("driver", $"deploy: {sites.Count} site(s), client certificate '{certificate.Subject}' issued by '{certificate.Issuer}', " +
+                                      $"DNS servers {deployed["dnsServers"]?.ToString(Formatting.None)}, search domains {deployed["searchDomains"]?.ToString(Formatting.None)}");
             }
 
             JObject status;

@@ -79,6 +79,7 @@ namespace Shared.Tests
             var secure = JObject.Parse(File.ReadAllText(Path.Combine(world.DataFolder, "secure.json")));
             Assert.Single((JObject)secure["clientCertificates"]);
             world.Gateway.WaitForLine("login (");
+            WaitUntil(() => world.Gateway.Output.Any(line => line.Contains("DNS servers [\"10.10.0.53\"], search domains [\"corp.example\"]")));
 
             ui.Call("disconnect");
             ui.WaitFor("setModel", m => (string)m["view"] == "login" && (bool)m["login"]["loginView"]["useStoredCredentials"]);

@@ -73,22 +73,23 @@ namespace Shared.Tests
         }
 
         [Fact]
-        public void OnBoardingShowsTheSeedRefusesAWrongCodeAndSignsInWithTheRightOne()
+        public void OnBoardingShowsTheSeedRefusesTheCodeOfAnotherTimeAndSignsInWithTheSeedsCode()
         {
             using var world = new EndToEnd();
             using var ui = world.Start("client");
             world.CreateProfile(ui);
             ui.CallWhenPending("loginCredentials", new { username = "dave", password = "dave-password", rememberMe = false });
             var seed = ui.WaitFor("setModel", m => (string)m["login"]?["loginView"]?["type"] == "mfaCode");
-            Assert.Equal("JBSWY3DPEHPK3PXP", (string)seed["login"]["mfa"]["otpSecret"]);
+            var secret = (string)seed["login"]["mfa"]["otpSecret"];
+            Assert.Equal("JBSWY3DPEHPK3PXP", secret);
             Assert.NotEmpty((string)seed["login"]["mfa"]["otpBarcode"]);
             Assert.Equal("Enter the code of your authenticator app.", (string)seed["login"]["mfa"]["otpMessage"]);
 
-            ui.CallWhenPending("loginOtp", new { otp = "111111" });
+            ui.CallWhenPending("loginOtp", new { otp = Totp.Code(secret, DateTimeOffset.UtcNow.AddSeconds(-60)) });
             var failed = ui.WaitFor("setModel", m => m["login"]?["loginView"]?["externalErrorMessage"] != null);
             Assert.Equal("The one-time code is not valid.", (string)failed["login"]["loginView"]["externalErrorMessage"]);
 
-            ui.CallWhenPending("loginOtp", new { otp = "246810" });
+            ui.CallWhenPending("loginOtp", new { otp = Totp.Code(secret, DateTimeOffset.UtcNow) });
             Assert.Equal("dave", (string)ui.WaitFor("setModel", m => (string)m["view"] == "connecting")["sessionDetails"]["username"]);
         }
 
