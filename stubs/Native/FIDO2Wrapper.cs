@@ -1,5 +1,7 @@
 // Stand-in for the native FIDO2 shim that talks to a USB security key (Shared.FIDO2.FIDO2Wrapper). It is a
-// plain software key, not the device: one ECDSA P-256 key pair and credential id for the process lifetime.
+// plain software key, not the device: one ECDSA P-256 key pair, kept like a real key's credential in the file
+// fido2-key.pem (PKCS#8 PEM) beside the program (AppContext.BaseDirectory, e.g. src/bin/Debug/net10.0), made there by
+// the first start that needs it and used by every later one; its credential id is the SHA-256 of its public key.
 // The request is the controller's challenge JSON, maybe with a "pin" field. When any "userVerification"
 // in it is "required" and no PIN is given, it answers FIDO_ERR_PIN_REQUIRED; authentication with an
 // "allowCredentials" list that lacks this key's id answers FIDO_ERR_NO_CREDENTIALS. Otherwise it signs the
@@ -7,11 +9,13 @@
 // {"credentialId", "publicKey" (SubjectPublicKeyInfo DER), "challenge", "signature" (DER ECDSA/SHA-256)},
 // binary values as base64.
 using System;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Shared.Base.Extensions;
 
 namespace Shared.FIDO2
 {
@@ -20,8 +24,9 @@ namespace Shared.FIDO2
     /// </summary>
     public static class FIDO2Wrapper
     {
-        private static readonly ECDsa _key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        private static readonly byte[] _credentialId = RandomNumberGenerator.GetBytes(32);
+        private static readonly string _keyPath = Path.Combine(AppContext.BaseDirectory, "fido2-key.pem");
+        private static readonly ECDsa _key = LoadKey();
+        private static readonly byte[] _credentialId = SHA256.HashData(_key.ExportSubjectPublicKeyInfo());
 
         public static string shim_fido2_register(string request, out FIDO2Error error)
         {
@@ -49,8 +54,8 @@ namespace Shared.FIDO2
 
             if (authenticate)
             {
-                var allowed = json.SelectTokens("$..allowCredentials[*].id").Select(t => FromBase64Url((string)t)).ToList();
-                if (allowed.Count > 0 && !allowed.Any(id => id != null && id.SequenceEqual(_credentialId)))
+                var allowed = json.SelectTokens("$..allowCredentials[*].id").Select(t => (string)t).ToList();
+                if (allowed.Count > 0 && !allowed.Any(IsThisKey))
                 {
                     error.error_code = FIDO2ErrorCode.FIDO_ERR_NO_CREDENTIALS;
                     return null;
@@ -73,23 +78,45 @@ namespace Shared.FIDO2
         }
 
         /// <summary>
-        /// Accepts base64 or base64url; null when the text is neither.
+        /// The key of the key file; the first start makes it (a start that loses the race to make it takes the winner's).
         /// </summary>
-        private static byte[] FromBase64Url(string text)
+        private static ECDsa LoadKey()
         {
-            if (text == null)
+            if (!File.Exists(_keyPath))
             {
-                return null;
+                var made = _keyPath + "." + Guid.NewGuid().ToString("N");
+                using (var key = ECDsa.Create(ECCurve.NamedCurves.nistP256))
+                {
+                    File.WriteAllText(made, key.ExportPkcs8PrivateKeyPem());
+                }
+
+                try
+                {
+                    File.Move(made, _keyPath);
+                }
+                catch (IOException)
+                {
+                    File.Delete(made);
+                }
             }
-            var base64 = text.Replace('-', '+').Replace('_', '/');
-            base64 = base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '=');
+
+            var stored = ECDsa.Create();
+            stored.ImportFromPem(File.ReadAllText(_keyPath));
+            return stored;
+        }
+
+        /// <summary>
+        /// Whether a credential id (base64 or base64url) is this key's.
+        /// </summary>
+        private static bool IsThisKey(string id)
+        {
             try
             {
-                return Convert.FromBase64String(base64);
+                return id != null && id.FromBase64Url().SequenceEqual(_credentialId);
             }
             catch (FormatException)
             {
-                return null;
+                return false;
             }
         }
     }

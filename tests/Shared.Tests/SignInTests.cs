@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -117,14 +118,17 @@ namespace Shared.Tests
         }
 
         [Fact]
-        public void SecurityKeyIsRegisteredOnTheFirstDeviceAndAuthenticatesOnTheNext()
+        public void SecurityKeyIsRegisteredOnTheFirstDeviceAndAuthenticatesOnTheNextInAStartOfItsOwn()
         {
             using var world = new EndToEnd();
             foreach (var step in new[] { "registration", "authentication" })
             {
                 var port = StartTests.FreePort();
-                StartTests.Start("client", "--data", StartTests.NewDataFolder(), "--ui-port", port.ToString(),
-                    "--driver-port", world.DriverPort.ToString());
+                var args = new[] { "client", "--data", StartTests.NewDataFolder(), "--ui-port", port.ToString(), "--driver-port", world.DriverPort.ToString() };
+                // The second start is a process of its own, which has the key only from the key file.
+                using var process = step == "registration" ? null
+                    : Process.Start("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Shared.dll") }.Concat(args));
+                if (process == null) StartTests.Start(args);
                 using var ui = new JsonRpcLineClient(port);
                 world.CreateProfile(ui);
                 ui.CallWhenPending("loginCredentials", new { username = "gina", password = "gina-password", rememberMe = false });
