@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -81,22 +82,23 @@ namespace Shared.Tests
         }
 
         [Fact]
-        public void OnBoardingShowsTheSeedRefusesAWrongCodeAndSignsInWithTheRightOne()
+        public void OnBoardingShowsTheSeedRefusesTheCodeOfAnotherTimeAndSignsInWithTheSeedsCode()
         {
             using var world = new EndToEnd();
             using var ui = world.Start("client");
             world.CreateProfile(ui);
             ui.CallWhenPending("loginCredentials", new { username = "dave", password = "dave-password", rememberMe = false });
             var seed = ui.WaitFor("setModel", m => (string)m["login"]?["loginView"]?["type"] == "mfaCode");
-            Assert.Equal("JBSWY3DPEHPK3PXP", (string)seed["login"]["mfa"]["otpSecret"]);
+            var secret = (string)seed["login"]["mfa"]["otpSecret"];
+            Assert.Equal("JBSWY3DPEHPK3PXP", secret);
             Assert.NotEmpty((string)seed["login"]["mfa"]["otpBarcode"]);
             Assert.Equal("Enter the code of your authenticator app.", (string)seed["login"]["mfa"]["otpMessage"]);
 
-            ui.CallWhenPending("loginOtp", new { otp = "111111" });
+            ui.CallWhenPending("loginOtp", new { otp = Totp.Code(secret, DateTimeOffset.UtcNow.AddSeconds(-60)) });
             var failed = ui.WaitFor("setModel", m => m["login"]?["loginView"]?["externalErrorMessage"] != null);
             Assert.Equal("The one-time code is not valid.", (string)failed["login"]["loginView"]["externalErrorMessage"]);
 
-            ui.CallWhenPending("loginOtp", new { otp = "246810" });
+            ui.CallWhenPending("loginOtp", new { otp = Totp.Code(secret, DateTimeOffset.UtcNow) });
             Assert.Equal("dave", (string)ui.WaitFor("setModel", m => (string)m["view"] == "connecting")["sessionDetails"]["username"]);
         }
 
@@ -124,14 +126,17 @@ namespace Shared.Tests
         }
 
         [Fact]
-        public void SecurityKeyIsRegisteredOnTheFirstDeviceAndAuthenticatesOnTheNext()
+        public void SecurityKeyIsRegisteredOnTheFirstDeviceAndAuthenticatesOnTheNextInAStartOfItsOwn()
         {
             using var world = new EndToEnd();
             foreach (var step in new[] { "registration", "authentication" })
             {
                 var port = StartTests.FreePort();
-                StartTests.Start("client", "--data", StartTests.NewDataFolder(), "--ui-port", port.ToString(),
-                    "--driver-port", world.DriverPort.ToString());
+                var args = new[] { "client", "--data", StartTests.NewDataFolder(), "--ui-port", port.ToString(), "--driver-port", world.DriverPort.ToString() };
+                // The second start is a process of its own, which has the key only from the key file.
+                using var process = step == "registration" ? null
+                    : Process.Start("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "Shared.dll") }.Concat(args));
+                if (process == null) StartTests.Start(args);
                 using var ui = new JsonRpcLineClient(port);
                 world.CreateProfile(ui);
                 ui.CallWhenPending("loginCredentials", new { username = "gina", password = "gina-password", rememberMe = false });
