@@ -1,6 +1,4 @@
-namespace Shared.Cryptography.Interface.Certificate
-{
-    public interface IReadCertificate
-    {
+namespace Shared.Cryptography.Interface.Certificate {
+    public interface IReadCertificate {
     }
 }

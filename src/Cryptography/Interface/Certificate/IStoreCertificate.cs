@@ -1,6 +1,4 @@
-namespace Shared.Cryptography.Interface.Certificate
-{
-    public interface IStoreCertificate
-    {
+namespace Shared.Cryptography.Interface.Certificate {
+    public interface IStoreCertificate {
     }
 }

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Types;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
-using Log = Shared.Debug.Log;
+using Shared.Debug;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming
 {
