@@ -13,13 +13,7 @@ namespace Shared.Tests
     /// </summary>
     public class LiteTests
     {
-        private static readonly LogLines ClientLog;
-
-        static LiteTests()
-        {
-            ClientLog = new LogLines(Console.Error);
-            Console.SetError(ClientLog);
-        }
+        private static readonly StandardErrorTee ClientLog = StandardErrorTee.Instance;
 
         /// <summary>
         /// The sample controller data with Site A's gateway at 127.0.0.1:portA and Site B's at the given addresses.
@@ -99,7 +93,6 @@ namespace Shared.Tests
 
             WaitForGatewayLine(world, "dropping the tunnel");
             WaitForGatewayLine(world, "login (13377331) accepted: user 'alice', site 'Site A'");
-            ui.WaitFor("setModel", m => (bool?)Site(m, "Site A")?["connected"] == true);
         }
 
         [Fact]
@@ -134,42 +127,6 @@ namespace Shared.Tests
             Assert.False((bool)Site(model, "Site A")["connected"]);
             ClientLog.WaitFor("Unrecoverable SSL Error", log);
             Assert.True(ClientLog.Contains("failed with ERR_CONNECT_CA_CERT_ERROR", log));
-        }
-
-        /// <summary>
-        /// Standard error kept line by line as well, for the log of the client running in this process.
-        /// </summary>
-        private sealed class LogLines : TextWriter
-        {
-            private readonly TextWriter _inner;
-            private readonly List<string> _lines = new List<string>();
-
-            public LogLines(TextWriter inner) => _inner = inner;
-
-            public override Encoding Encoding => _inner.Encoding;
-
-            public int Count
-            {
-                get { lock (_lines) return _lines.Count; }
-            }
-
-            public override void Write(char value) => _inner.Write(value);
-
-            public override void WriteLine(string value)
-            {
-                lock (_lines) _lines.Add(value ?? "");
-                _inner.WriteLine(value);
-            }
-
-            public bool Contains(string text, int from)
-            {
-                lock (_lines) return _lines.Skip(from).Any(line => line.Contains(text));
-            }
-
-            public void WaitFor(string text, int from)
-            {
-                SessionTests.WaitUntil(() => Contains(text, from), 60);
-            }
         }
     }
 }

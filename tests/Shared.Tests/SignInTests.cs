@@ -15,13 +15,7 @@ namespace Shared.Tests
 {
     public class SignInTests
     {
-        private static readonly LogTee ClientLog;
-
-        static SignInTests()
-        {
-            ClientLog = new LogTee(Console.Error);
-            Console.SetError(ClientLog);
-        }
+        private static readonly StandardErrorTee ClientLog = StandardErrorTee.Instance;
 
         [Fact]
         public void CertificateFromTheUserStoreSignsInAndAnUnknownOneShowsTheError()
@@ -276,44 +270,6 @@ namespace Shared.Tests
             }
 
             public void Dispose() => Remove(Certificate.Thumbprint);
-        }
-
-        /// <summary>
-        /// The program's log (standard error, shared by every program the tests start in this process), still
-        /// written through, with the addresses it opens in the browser kept for the test to follow.
-        /// </summary>
-        private sealed class LogTee : TextWriter
-        {
-            private static readonly Regex Launch = new Regex("Launching App with URL '(.*)'");
-            private readonly TextWriter _inner;
-            private readonly ConcurrentDictionary<string, bool> _urls = new ConcurrentDictionary<string, bool>();
-
-            public LogTee(TextWriter inner) => _inner = inner;
-
-            public override Encoding Encoding => _inner.Encoding;
-
-            public override void Write(char value) => _inner.Write(value);
-
-            public override void WriteLine(string value)
-            {
-                var match = Launch.Match(value ?? "");
-                if (match.Success) _urls[match.Groups[1].Value] = false;
-                _inner.WriteLine(value);
-            }
-
-            /// <summary>
-            /// The next address opened that starts with the prefix.
-            /// </summary>
-            public string WaitForUrl(string prefix)
-            {
-                for (var deadline = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < deadline; System.Threading.Thread.Sleep(100))
-                {
-                    var url = _urls.Keys.FirstOrDefault(u => u.StartsWith(prefix, StringComparison.Ordinal));
-                    if (url != null && _urls.TryRemove(url, out _)) return url;
-                }
-
-                throw new TimeoutException($"No address '{prefix}…' was opened.");
-            }
         }
     }
 }

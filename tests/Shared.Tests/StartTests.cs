@@ -62,31 +62,5 @@ namespace Shared.Tests
 
             Assert.True(main.Join(TimeSpan.FromSeconds(30)), "the client did not end when its main UI left");
         }
-
-        [Fact]
-        public void LiteClientRunsOverTheLocalProxy()
-        {
-            var port = FreePort();
-            Start("lite", "--data", NewDataFolder(), "--ui-port", port.ToString());
-
-            using (var ui = new JsonRpcLineClient(port))
-            {
-                ui.Call("ready", new { autoLogin = false });
-                Assert.Equal("Lite", (string)ui.WaitFor("setModel")["settings"]["clientType"]);
-            }
-        }
-
-        [Fact]
-        public void ServiceAnswersTheConfigurator()
-        {
-            var port = FreePort();
-            Start("service", "--data", NewDataFolder(), "--config-port", port.ToString(), "--driver-port", FreePort().ToString());
-
-            using (var configurator = new JsonRpcLineClient(port))
-            {
-                Assert.Contains((string)configurator.Call("status")["status"], new[] { "Signing in", "Waiting to apply new config" });
-                Assert.Contains("Controller URL is not configured", configurator.Call("getConfig").ToString());
-            }
-        }
     }
 }

@@ -62,12 +62,7 @@ namespace Shared.Tests
         [Fact]
         public void UnreachableServerFailsWithIoException()
         {
-            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            Assert.ThrowsAny<IOException>(() => Fetch<Answer>($"https://127.0.0.1:{port}", null));
+            Assert.ThrowsAny<IOException>(() => Fetch<Answer>($"https://127.0.0.1:{StartTests.FreePort()}", null));
         }
 
         [Fact]
@@ -90,24 +85,13 @@ namespace Shared.Tests
         [Fact]
         public void LocalServerAnswersJsonRequestsThroughTheService()
         {
-            using var server = HttpServerFactory.CreateServer(FreePort(), new JsonRestServerExecutor(new EchoService()));
+            var port = StartTests.FreePort();
+            using var server = HttpServerFactory.CreateServer(port, new JsonRestServerExecutor(new EchoService()));
             server.Start();
-            var port = _lastPort;
 
             Assert.Contains("{\"Status\":\"echo hi\"}", Send(port, "POST /echo", "application/json; charset=utf-8", "{\"status\":\"hi\"}"));
             Assert.StartsWith("HTTP/1.1 415", Send(port, "POST /echo", "text/plain", "hi"));
             Assert.StartsWith("HTTP/1.1 404", Send(port, "POST /other", "application/json", "{}"));
-        }
-
-        private static int _lastPort;
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
-            listener.Start();
-            _lastPort = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return _lastPort;
         }
 
         private static string Send(int port, string requestLine, string contentType, string body)
