@@ -37,7 +37,12 @@ namespace Shared.Client.Logic.Components.Login.Handler
             try
             {
                 var state = LoginApi.Login(LoginData);
-                LoggedIn();
+                // A sign-in that outlived its profile (the service configured anew) leaves the new one alone.
+                if (ActionCenter.AppSettings.Setup.SelectedProfile?.IdentityProvider == LoginData.IdentityProvider)
+                {
+                    LoggedIn();
+                }
+
                 Finish(state);
             }
             catch (ErrorMessageException ex)
@@ -49,7 +54,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
         }
 
         /// <summary>
-        /// Called once the controller has accepted the proof, before the step finishes.
+        /// Called once the controller has accepted the proof of the selected profile's provider, before
+        /// the step finishes.
         /// </summary>
         protected virtual void LoggedIn()
         {
