@@ -22,11 +22,10 @@ namespace ControllerStub
                 return false;
             }
 
-            var key = FromBase32(secret);
-            var step = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
+            var now = DateTimeOffset.UtcNow;
             for (var offset = -1; offset <= 1; offset++)
             {
-                if (Code(key, step + offset) == code)
+                if (Code(secret, now.AddSeconds(30 * offset)) == code)
                 {
                     return true;
                 }
@@ -34,11 +33,14 @@ namespace ControllerStub
             return false;
         }
 
-        private static string Code(byte[] key, long step)
+        /// <summary>
+        /// The secret's code at that time, as an authenticator app shows it (the tests compute codes with it too).
+        /// </summary>
+        public static string Code(string secret, DateTimeOffset time)
         {
             var counter = new byte[8];
-            BinaryPrimitives.WriteInt64BigEndian(counter, step);
-            var hash = HMACSHA1.HashData(key, counter);
+            BinaryPrimitives.WriteInt64BigEndian(counter, time.ToUnixTimeSeconds() / 30);
+            var hash = HMACSHA1.HashData(FromBase32(secret), counter);
             var value = BinaryPrimitives.ReadInt32BigEndian(hash.AsSpan(hash[^1] & 0x0F)) & 0x7FFFFFFF;
             return (value % 1000000).ToString("D6");
         }

@@ -146,7 +146,7 @@ namespace Shared.Tests
                     ui.CallWhenPending("loginCredentials", new { username = "dave", password = "dave-password", rememberMe = false });
                     if (!restarted)
                     {
-                        ui.CallWhenPending("loginOtp", new { otp = Totp.Code("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow) });
+                        ui.CallWhenPending("loginOtp", new { otp = ControllerStub.Totp.Code("JBSWY3DPEHPK3PXP", DateTimeOffset.UtcNow) });
                     }
 
                     ui.WaitFor("setModel", m => (string)m["view"] == "connecting");

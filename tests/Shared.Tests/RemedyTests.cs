@@ -95,7 +95,7 @@ namespace Shared.Tests
             ui.Call("submitAction", new[] { "message-1" });
             ui.Call("cancelAction", new[] { "message-2" });
             ui.Call("submitPassword", new[] { "password", "alice-password" });
-            ui.Call("submitOtp", new[] { "otp", Totp.Code(secret, DateTimeOffset.UtcNow) });
+            ui.Call("submitOtp", new[] { "otp", ControllerStub.Totp.Code(secret, DateTimeOffset.UtcNow) });
             ui.Call("submitReason", new[] { "reason", "maintenance" });
             ui.WaitFor("setModel", m => (string)m["view"] == "connected" && ids.All(id => Action(m, id) == null));
             Seen(world.Gateway, "remedy 'password-authentication' answered: claim 'passwordsiteA'");
@@ -160,7 +160,7 @@ namespace Shared.Tests
             using var ui = SignIn(world, Policy(Remedy("otp-authentication", "otp"), Remedy("password-authentication", "password"), Apps()));
             ui.WaitFor("setModel", m => Action(m, "otp") != null && Action(m, "password") != null && m["connected"]["appShortcuts"].HasValues);
 
-            ui.Call("submitOtp", new[] { "otp", Totp.Code("KRSXG5CTMVRXEZLU", DateTimeOffset.UtcNow.AddSeconds(-60)) });
+            ui.Call("submitOtp", new[] { "otp", ControllerStub.Totp.Code("KRSXG5CTMVRXEZLU", DateTimeOffset.UtcNow.AddSeconds(-60)) });
             ui.WaitFor("setModel", m => Error(m, "otp") == "The one-time code is not valid.");
             ui.Call("submitPassword", new[] { "password", "wrong" });
             ui.WaitFor("setModel", m => Error(m, "password") == "The password is not valid.");

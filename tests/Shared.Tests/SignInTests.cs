@@ -88,11 +88,11 @@ namespace Shared.Tests
             Assert.NotEmpty((string)seed["login"]["mfa"]["otpBarcode"]);
             Assert.Equal("Enter the code of your authenticator app.", (string)seed["login"]["mfa"]["otpMessage"]);
 
-            ui.CallWhenPending("loginOtp", new { otp = Totp.Code(secret, DateTimeOffset.UtcNow.AddSeconds(-60)) });
+            ui.CallWhenPending("loginOtp", new { otp = ControllerStub.Totp.Code(secret, DateTimeOffset.UtcNow.AddSeconds(-60)) });
             var failed = ui.WaitFor("setModel", m => m["login"]?["loginView"]?["externalErrorMessage"] != null);
             Assert.Equal("The one-time code is not valid.", (string)failed["login"]["loginView"]["externalErrorMessage"]);
 
-            ui.CallWhenPending("loginOtp", new { otp = Totp.Code(secret, DateTimeOffset.UtcNow) });
+            ui.CallWhenPending("loginOtp", new { otp = ControllerStub.Totp.Code(secret, DateTimeOffset.UtcNow) });
             Assert.Equal("dave", (string)ui.WaitFor("setModel", m => (string)m["view"] == "connecting")["sessionDetails"]["username"]);
         }
 
