@@ -8,7 +8,7 @@ namespace Shared.Http
 {
     public class HttpResponseReader
     {
-        private readonly byte[] _buffer = new byte[1024 * 100];
+        private byte[] _buffer = new byte[1024 * 100];
 
         private int _bufferPosition;
         private HttpReaderState _state;
@@ -32,6 +32,11 @@ namespace Shared.Http
             if (_state == HttpReaderState.WaitingForHeader)
             {
                 data = SkipToStart(data);
+            }
+
+            if (_bufferPosition + data.Length > _buffer.Length)
+            {
+                Array.Resize(ref _buffer, Math.Max(_buffer.Length * 2, _bufferPosition + data.Length));
             }
 
             Array.Copy(data, 0, _buffer, _bufferPosition, data.Length);
@@ -256,7 +261,7 @@ namespace Shared.Http
         {
             var data = new byte[_bufferPosition];
             Array.Copy(_buffer, data, _bufferPosition);
-            var result = Encoding.UTF8.GetString(data, 0, data.Length);
+            var result = Encoding.Latin1.GetString(data, 0, data.Length);
 
             var index = result.IndexOf("\r\n\r\n", StringComparison.Ordinal);
             if (index == -1)
@@ -276,9 +281,9 @@ namespace Shared.Http
             _lastResponse = VerifyHeader(headerString);
 
             // ReSharper disable once ConvertIfStatementToSwitchStatement
-            if (_lastResponse.Version != "HTTP/1.1")
+            if (_lastResponse.Version != "HTTP/1.1" && _lastResponse.Version != "HTTP/1.0")
             {
-                return null;
+                throw new IOException("Unsupported HTTP version '" + _lastResponse.Version + "'.");
             }
 
             _payloadIsChunked = false;

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -57,6 +58,38 @@ namespace Shared.Tests
             Assert.Throws<HttpNotAcceptableException>(() => Fetch<Answer>(url, null));
             code = 500;
             Assert.Throws<HttpInternalServerError>(() => Fetch<Answer>(url, null));
+        }
+
+        [Fact]
+        public void ResponsesOfHttp10LargeBodiesAndUtf8HeadersAreRead()
+        {
+            var large = "{\"status\":\"ok\",\"pad\":\"" + new string('x', 200000) + "\"}";
+            var responses = new[]
+            {
+                $"HTTP/1.0 200 OK\r\nContent-Length: 15\r\n\r\n{{\"status\":\"ok\"}}",
+                $"HTTP/1.1 200 OK\r\nContent-Length: {large.Length}\r\n\r\n{large}",
+                $"HTTP/1.1 200 OK\r\nX-Name: caf\u00e9\r\nContent-Length: 15\r\n\r\n{{\"status\":\"ok\"}}"
+            };
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(async () =>
+            {
+                foreach (var response in responses)
+                {
+                    using var client = await listener.AcceptTcpClientAsync();
+                    var stream = client.GetStream();
+                    var buffer = new byte[4096];
+                    var (request, read) = ("", 0);
+                    while (!request.Contains("\r\n\r\n") && (read = await stream.ReadAsync(buffer)) > 0)
+                        request += Encoding.UTF8.GetString(buffer, 0, read);
+                    await stream.WriteAsync(Encoding.UTF8.GetBytes(response));
+                    await Task.Delay(500);
+                }
+            });
+
+            foreach (var _ in responses)
+                Assert.Equal("ok", Fetch<Answer>($"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}", null).Status);
+            listener.Stop();
         }
 
         [Fact]
