@@ -123,6 +123,7 @@ namespace Shared.Tests
             server.Start();
 
             Assert.Contains("{\"Status\":\"echo hi\"}", Send(port, "POST /echo", "application/json; charset=utf-8", "{\"status\":\"hi\"}"));
+            Assert.Contains("{\"Status\":\"echo hi\"}", Send(port, "POST /echo?from=caf\u00e9", "application/json", "{\"status\":\"hi\"}"));
             Assert.StartsWith("HTTP/1.1 415", Send(port, "POST /echo", "text/plain", "hi"));
             Assert.StartsWith("HTTP/1.1 404", Send(port, "POST /other", "application/json", "{}"));
         }

@@ -177,7 +177,7 @@ namespace Shared.Http.Server
         {
             var data = new byte[_bufferPosition];
             Array.Copy(_buffer, data, _bufferPosition);
-            var result = Encoding.UTF8.GetString(data, 0, data.Length);
+            var result = Encoding.Latin1.GetString(data, 0, data.Length);
 
             int index = result.IndexOf("\r\n\r\n", StringComparison.Ordinal);
             if (index == -1)
