@@ -29,9 +29,12 @@ namespace Shared.Http.Server
         public void Dispose()
         {
             _server.Dispose();
-            foreach (var connection in _connections)
+            lock (_connections)
             {
-                connection.Dispose();
+                foreach (var connection in _connections)
+                {
+                    connection.Dispose();
+                }
             }
         }
 
@@ -42,8 +45,17 @@ namespace Shared.Http.Server
                     using (var serverConnection = new HttpServerConnection(connection, _executor))
                     {
                         Debug.Log.Info("A new HTTP connection has been opened to the client.");
-                        _connections.Add(serverConnection);
+                        lock (_connections)
+                        {
+                            _connections.Add(serverConnection);
+                        }
+
                         serverConnection.Process();
+
+                        lock (_connections)
+                        {
+                            _connections.Remove(serverConnection);
+                        }
                     }
                 }
             );
