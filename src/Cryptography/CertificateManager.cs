@@ -257,7 +257,7 @@ namespace Shared.Cryptography {
         /// requiresPin reports whether the container is inaccessible or protected.
         /// </summary>
         public static byte[] SignDataSHA512RSA(X509Certificate2 certificate, byte[] data, out bool requiresPin) {
-            using (var privateKey = certificate.PrivateKey as RSACryptoServiceProvider) {
+            using (var privateKey = certificate.GetRSAPrivateKey() as RSACryptoServiceProvider) {
                 if (privateKey == null) {
                     requiresPin = false;
                     return null;
