@@ -87,6 +87,7 @@ namespace Shared.Openssl.Server
                         if (_running)
                         {
                             Log.Warn(_name.CreateCallerLog($"Listener stopped working unexpectedly: '{se.Message}'."));
+                            _tcpListener.Stop();
                             StartNewListener();
                         }
                     }
@@ -102,7 +103,7 @@ namespace Shared.Openssl.Server
                 _tcpListener = new TcpListener(new IPEndPoint(IPAddress.Loopback, _port));
                 // A TTL of 1 keeps packets from this socket from being routed beyond the local
                 // host.
-                _tcpListener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.IpTimeToLive, 1);
+                _tcpListener.Server.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.IpTimeToLive, 1);
                 _tcpListener.Start();
                 Log.Debug(_name.CreateCallerLog("Started listening."));
             }
