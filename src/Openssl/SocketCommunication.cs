@@ -73,7 +73,7 @@ namespace Shared.Openssl
                 result = _socket.BeginConnect(endPoint, null, null);
             }
             // Waits at most _timeout ms; a timeout is reported only after EndConnect, which blocks
-            // until the attempt finishes.
+            // until the attempt finishes. A refused or failed attempt throws IOException.
             bool success = result.AsyncWaitHandle.WaitOne(_timeout);
             try
             {
@@ -82,6 +82,7 @@ namespace Shared.Openssl
             catch (SocketException se)
             {
                 Log.Debug($"Connect [{_debugName}] Exception: {se.Message}");
+                throw new IOException("Connection failed.", se);
             }
             if (!success)
             {
@@ -97,9 +98,9 @@ namespace Shared.Openssl
                 try
                 {
                     _socket.Shutdown(SocketShutdown.Both);
-                    _socket.Close();
                 }
                 catch {}
+                _socket.Close();
 
                 _socket = null;
             }
