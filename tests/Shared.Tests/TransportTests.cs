@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
@@ -10,8 +11,10 @@ using Shared.Communication.Rest.Server.Factory.Interfaces;
 using Shared.Communication.Rpc;
 using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Http.Exceptions;
+using Shared.Base.Stream.Factory;
 using Shared.Http.Server.Factory;
 using Shared.Openssl.Exceptions;
+using Shared.Openssl.Server;
 using Xunit;
 
 namespace Shared.Tests
@@ -63,6 +66,16 @@ namespace Shared.Tests
         public void UnreachableServerFailsWithIoException()
         {
             Assert.ThrowsAny<IOException>(() => Fetch<Answer>($"https://127.0.0.1:{StartTests.FreePort()}", null));
+            Assert.ThrowsAny<IOException>(() => new TcpTextCommunicationFactory("127.0.0.1", StartTests.FreePort()).CreateCommunication());
+        }
+
+        [Fact]
+        public void ListenerSocketLimitsItsTimeToLiveToOneHop()
+        {
+            using var listener = new TcpSocketListener(StartTests.FreePort(), "test", false);
+            listener.Start();
+            var tcpListener = (TcpListener)typeof(TcpSocketListener).GetField("_tcpListener", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(listener);
+            Assert.Equal(1, tcpListener.Server.Ttl);
         }
 
         [Fact]
