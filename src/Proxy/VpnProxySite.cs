@@ -864,7 +864,7 @@ namespace Shared.Proxy
                     fpacket[2] = (byte)((subpktLen + CTRL_FRAGMENT_HDR_SIZE) / 256);
                     fpacket[3] = (byte)((subpktLen + CTRL_FRAGMENT_HDR_SIZE) % 256);
                     fpacket[4] = VpnSubTypeJsonRpc; // The sub protocol, only JSONRPC in spec
-                    fpacket[5] = ZlibCompression;
+                    fpacket[5] = packet[4]; // compression of the whole message
                     // Next is the length of data remaining after this fragment
                     var totallength = data_len - pos - subpktLen;
                     fpacket[6] = (byte)((totallength >> 24) & 0xFF);
