@@ -30,6 +30,8 @@ namespace Shared.Proxy
         private static OsProxyConfig _currentOsProxyConfig = null;
         private bool _proxyRunning = false;
         private bool _keepConnecting = true;
+        private int _redeployRound = 0;
+        private int _connectingSites = 0;
         string _jsonDeployment;
         string _p12;
         string _ca;
@@ -254,14 +256,25 @@ namespace Shared.Proxy
             if (!(_vpnDeployment is null) && deploymentJson == _jsonDeployment && p12 == _p12 && ca == _ca)
                 return;
 
+            // An equal deployment keeps its sites, but renewed credentials are stored for the
+            // next (re)connect.
             var deployment = Serializer.ToObject<VpnDeployment>(deploymentJson);
             if (deployment.Equals(_vpnDeployment))
+            {
+                _p12 = p12;
+                _ca = ca;
+                _jsonDeployment = deploymentJson;
                 return;
+            }
 
             // The flag is set before any field is replaced, so close callbacks that fire during
-            // Redeploy do not start a competing reconnect.
+            // Redeploy do not start a competing reconnect. A restart that is redeploying stops
+            // waiting for its sites and is waited for first.
             lock (_redeployLock)
             {
+                Interlocked.Increment(ref _redeployRound);
+                while (_redeploying)
+                    Monitor.Wait(_redeployLock);
                 _redeploying = true;
             }
 
@@ -278,6 +291,7 @@ namespace Shared.Proxy
                 lock (_redeployLock)
                 {
                     _redeploying = false;
+                    Monitor.PulseAll(_redeployLock);
                 }
             }
         }
@@ -288,7 +302,7 @@ namespace Shared.Proxy
             // message that is sent is serialized again, unmasked.
             var log = Regex.Replace(Serializer.ToJson(contract), "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
             bool sent = false;
-            lock (_vpnDeployment.Sites)
+            lock (_vpnProxySites)
             {
                 // Throws KeyNotFoundException if the site is not registered, for example while it
                 // is still connecting.
@@ -311,7 +325,8 @@ namespace Shared.Proxy
         {
             Log.Info("Restarting connection with all sites");
             // Only one restart or redeploy may run at a time. A second call returns immediately
-            // instead of queueing.
+            // instead of queueing. A deploy that comes meanwhile takes the place of this redeploy.
+            var round = _redeployRound;
             lock (_redeployLock)
             {
                 if (_redeploying)
@@ -331,13 +346,15 @@ namespace Shared.Proxy
                     // time to settle first.
                     Logout(false);
                     Thread.Sleep(1000);
-                    Redeploy(false);
+                    if (round == _redeployRound)
+                        Redeploy(false);
                 }
                 finally
                 {
                     lock (_redeployLock)
                     {
                         _redeploying = false;
+                        Monitor.PulseAll(_redeployLock);
                     }
                 }
             });
@@ -395,6 +412,9 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
+                }
+                lock (_vpnProxySites)
+                {
                     _vpnProxySites.Clear();
                 }
             }
@@ -447,6 +467,8 @@ namespace Shared.Proxy
             string ip6 = null;
 
             _keepConnecting = true;
+            // Connect threads of an earlier round stop instead of registering their sites here.
+            var round = Interlocked.Increment(ref _redeployRound);
 
             // Any previously registered gateways are dropped in the native proxy before the sites
             // are rebuilt.
@@ -481,8 +503,8 @@ namespace Shared.Proxy
             Log.Info("Allocated IPv4: " + _ip4 + " IPv6: " + _ip6);
 
             bool empty = true;
-            // Waits until at least one site has registered. If every site fails with an
-            // unrecoverable SSL error, this loop never ends.
+            // Waits until at least one site has registered, every connect thread has given up
+            // (e.g. on unrecoverable SSL errors), a logout stops connecting or a deploy follows.
             do
             {
                 lock (_vpnProxySites)
@@ -490,7 +512,7 @@ namespace Shared.Proxy
                     empty = _vpnProxySites.Count == 0;
                 }
                 Thread.Sleep(500);
-            } while (empty);
+            } while (empty && _keepConnecting && _connectingSites > 0 && round == _redeployRound);
 
             bool isDnsEnabled = false;
             foreach (string dnsServer in _vpnDeployment.DnsServers ?? new List<string>())
@@ -579,7 +601,13 @@ namespace Shared.Proxy
                 Log.Info("Reconnecting to Site: '" + site.Name + "'");
             }
 
-            var thread = new Thread(() => ConnectSite(site))
+            var round = _redeployRound;
+            Interlocked.Increment(ref _connectingSites);
+            var thread = new Thread(() =>
+            {
+                ConnectSite(site, round);
+                Interlocked.Decrement(ref _connectingSites);
+            })
             {
                 IsBackground = true
             };
@@ -587,10 +615,10 @@ namespace Shared.Proxy
             Thread.Sleep(50);
         }
 
-        private void ConnectSite(VpnProxySite site)
+        private void ConnectSite(VpnProxySite site, int round)
         {
             // The deployment is read once, so a logout that clears the field after this check is
-            // caught by _keepConnecting in the loop.
+            // caught by _keepConnecting in the loop, and a later redeploy by its round.
             var deployment = _vpnDeployment;
             if (deployment is null)
             {
@@ -598,12 +626,17 @@ namespace Shared.Proxy
                 return;
             }
 
-            while (_keepConnecting)
+            while (_keepConnecting && round == _redeployRound)
             {
                 var error = site.Connect(_p12, _ca);
 
                 if (error == SslErrorCode.NO_ERROR)
                 {
+                    if (round != _redeployRound)
+                    {
+                        site.CloseTunnel(false);
+                        return;
+                    }
                     Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
                     // Neither handle is ever freed here. Each successful connect pins one more
                     // site handle and one more device handle.

@@ -128,5 +128,20 @@ namespace Shared.Tests
             ClientLog.WaitFor("Unrecoverable SSL Error", log);
             Assert.True(ClientLog.Contains("failed with ERR_CONNECT_CA_CERT_ERROR", log));
         }
+
+        [Fact]
+        public void GatewaysAllOfAnotherCaLeaveTheClientFreeToSignOut()
+        {
+            int portA = StartTests.FreePort(), portB = StartTests.FreePort();
+            using var foreign = new EndToEnd();
+            foreign.StartGateway(tlsPorts: $"{portA},{portB}");
+            using var world = new EndToEnd(ControllerData(portA, $"127.0.0.1:{portB}"));
+            world.StartGateway(tlsPorts: StartTests.FreePort().ToString());
+            using var ui = SignIn(world);
+
+            ui.WaitFor("setModel", m => Site(m, "Site A") != null && Site(m, "Site B") != null);
+            ui.Call("logout");
+            ui.WaitFor("setModel", m => (string)m["view"] == "login");
+        }
     }
 }
