@@ -146,13 +146,25 @@ namespace Shared.Tests
         public void SecurityKeyThatNeedsAPinAsksForItAndSignsIn()
         {
             using var world = new EndToEnd();
+            // A sign-in on a second device takes a new challenge, so the first device's answer is refused.
+            var port = StartTests.FreePort();
+            StartTests.Start("client", "--data", StartTests.NewDataFolder(), "--ui-port", port.ToString(), "--driver-port", world.DriverPort.ToString());
+            using var first = new JsonRpcLineClient(port);
             using var ui = world.Start("client");
-            world.CreateProfile(ui);
-            ui.CallWhenPending("loginCredentials", new { username = "hank", password = "hank-password", rememberMe = false });
-            ui.WaitFor("setModel", m => (string)m["login"]?["loginView"]?["type"] == "mfaFido2");
-            ui.CallWhenPending("loginOtp", new { });
-            ui.WaitFor("setModel", m => (string)m["login"]?["loginView"]?["type"] == "mfaFido2Pin");
-            ui.CallWhenPending("loginOtp", new { pin = "1234" });
+            foreach (var device in new[] { first, ui })
+            {
+                world.CreateProfile(device);
+                device.CallWhenPending("loginCredentials", new { username = "hank", password = "hank-password", rememberMe = false });
+                device.WaitFor("setModel", m => (string)m["login"]?["loginView"]?["type"] == "mfaFido2");
+            }
+            foreach (var device in new[] { first, ui })
+            {
+                device.CallWhenPending("loginOtp", new { });
+                device.WaitFor("setModel", m => (string)m["login"]?["loginView"]?["type"] == "mfaFido2Pin");
+                device.CallWhenPending("loginOtp", new { pin = "1234" });
+            }
+            var refused = first.WaitFor("setModel", m => m["login"]?["loginView"]?["externalErrorMessage"] != null);
+            Assert.Equal("Additional authentication failed.", (string)refused["login"]["loginView"]["externalErrorMessage"]);
             Assert.Equal("hank", (string)ui.WaitFor("setModel", m => (string)m["view"] == "connecting")["sessionDetails"]["username"]);
         }
 

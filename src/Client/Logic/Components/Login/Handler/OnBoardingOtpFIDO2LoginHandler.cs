@@ -11,6 +11,7 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Debug;
 using Shared.FIDO2;
+using Shared.Http.Exceptions;
 
 namespace Shared.Client.Logic.Components.Login.Handler
 {
@@ -234,8 +235,16 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 }
                 catch (ErrorMessageException ex)
                 {
-                    fido2Task.Canceled = true;
                     _backToLoginError = new ErrorMessage(ex.Message);
+                }
+                catch (HttpPreconditionFailedException)
+                {
+                    _backToLoginError = new ErrorMessage(DisplayMessages.OnBoardingFailedError);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error($"FIDO2 on-boarding failed: {ex.Message}");
+                    _backToLoginError = new ErrorMessage(DisplayMessages.FIDO2InternalError);
                 }
                 finally
                 {
