@@ -200,8 +200,6 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 // Unwraps the AggregateException so the mapping can match on the real RPC
                 // exception type.
                 var exception = task.Exception.InnerException ?? task.Exception;
-                // The mapping returns null for exception types it does not know, so such a fault
-                // reaches the handler as a result of false with no exception.
                 callback.Invoke(new AsyncRequestResult<T>(default(T), ConvertFromErrorCode(exception)), requesterName);
             }
             else if (task.IsCanceled)
@@ -220,13 +218,12 @@ namespace Shared.Client.Logic.Components.ControlChannel
             contract.Version = _clientVersion;
             try
             {
-                // The timeout source is disposed as soon as the call returns its task, before the
-                // request finishes; the catch blocks only handle exceptions thrown while the call
-                // is being started.
-                using (var tokenSource = CommunicationHelper.GetTimeoutTokenSource())
-                {
-                    return _rpc.InvokeWithParameterObjectAsync<T>(method, contract, tokenSource.Token);
-                }
+                // The timeout source lives until the request ends, so its timer can cancel it; the
+                // catch blocks only handle exceptions thrown while the call is being started.
+                var tokenSource = CommunicationHelper.GetTimeoutTokenSource();
+                var task = _rpc.InvokeWithParameterObjectAsync<T>(method, contract, tokenSource.Token);
+                task.ContinueWith(_ => tokenSource.Dispose(), TaskScheduler.Default);
+                return task;
             }
             catch (RpcException e)
             {
@@ -240,7 +237,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
 
         /// <summary>
         /// Maps RPC failures to client exception types; a lost connection becomes an IOException,
-        /// and anything else gives null.
+        /// and anything else an OperationFailedException.
         /// </summary>
         private Exception ConvertFromErrorCode(Exception e)
         {
@@ -257,7 +254,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 case ConnectionLostException _:
                     return new IOException();
                 default:
-                    return null;
+                    return new OperationFailedException(_debugName.CreateCallerLog($"Request failed. {e.Message}."), e);
             }
         }
 
