@@ -11,8 +11,8 @@ namespace Shared.Client.Logic.Components.ClientApps.Remedies
 
         public static RemedyType DisplayMessage => new RemedyType("DisplayMessage");
         public static RemedyType Otp => new RemedyType("OtpAuthentication");
-        public static RemedyType Password => new RemedyType("Reason");
-        public static RemedyType Reason => new RemedyType("PasswordAuthentication");
+        public static RemedyType Password => new RemedyType("PasswordAuthentication");
+        public static RemedyType Reason => new RemedyType("Reason");
         public static RemedyType Unknown => new RemedyType("Unknown");
 
         public bool IsDisplayMessage()
