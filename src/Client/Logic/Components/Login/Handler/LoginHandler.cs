@@ -76,10 +76,16 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         /// <summary>
         /// Subscribes to the action's events before showing it, so input arriving right after the
-        /// request is not missed; Finish unsubscribes them again.
+        /// request is not missed; Finish unsubscribes them again. A round that already ended gets a
+        /// fresh task source, so its stale result is not returned again.
         /// </summary>
         public Task<LoginHandlerResult> StartAsync()
         {
+            if (_taskSource.Task.IsCompleted)
+            {
+                _taskSource = new TaskCompletionSource<LoginHandlerResult>();
+            }
+
             DefaultActionData(_consumerLoginAction);
 
             var loginAction = _consumerLoginAction;
