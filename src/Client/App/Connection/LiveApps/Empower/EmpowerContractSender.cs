@@ -30,12 +30,18 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 		{
 			try
 			{
-				using (var timeoutTokenSource = CommunicationHelper.GetTimeoutTokenSource())
-				{
-					// The send is not awaited, so the catch sees only errors raised synchronously,
-					// and the token source is disposed right after the call returns.
-					_jsonRpc.NotifyWithParameterObjectAsync(method, contract).WithCancellation(timeoutTokenSource.Token);
-				}
+				// The send is not awaited, so the catch sees only errors raised synchronously; a later
+				// failure or timeout is logged when the send ends, and the token source lives until then.
+				var timeoutTokenSource = CommunicationHelper.GetTimeoutTokenSource();
+				_jsonRpc.NotifyWithParameterObjectAsync(method, contract).WithCancellation(timeoutTokenSource.Token)
+					.ContinueWith(task =>
+					{
+						timeoutTokenSource.Dispose();
+						if (!task.IsCompletedSuccessfully)
+						{
+							Log.Error("Sending empower contract failed: " + (task.Exception?.InnerException?.Message ?? "timed out"));
+						}
+					}, TaskScheduler.Default);
 			}
 			catch (Exception e) when (e is System.IO.IOException || e is TaskCanceledException || e is AggregateException)
 			{

@@ -74,6 +74,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 			_incomingContractLogic.Dispose();
 			_outgoingContractLogic.Dispose();
 			_jsonRpc.Dispose();
+			_disconnectEvent.Dispose();
 		}
 	}
 }

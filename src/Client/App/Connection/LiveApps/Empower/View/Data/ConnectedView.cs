@@ -81,7 +81,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
                     out var exp)) {
                     // Rounds up, so 1.2 days left shows as 2 and 0.1 days shows as 1; a past
                     // timestamp gives zero or a negative count.
-                    var days = Math.Ceiling((exp - DateTime.Now).TotalDays).ToString();
+                    var days = Math.Ceiling((exp.ToUniversalTime() - DateTime.UtcNow).TotalDays).ToString();
                     contract.ExpirationDays = days;
                 } else {
                     Log.Error("Could not parse datetime: " + expiringAction.ExpirationTimestamp);
