@@ -90,6 +90,42 @@ namespace Shared.Tests
         }
 
         [Fact]
+        public void UpdateDownloadedWhileSignedOutIsKeptAndOfferedAtTheNextSignIn()
+        {
+            using var signedOut = new ManualResetEventSlim();
+            using var installer = new LoopbackHttpServer(_ => { signedOut.Wait(); return (200, "#!/bin/sh\n"); });
+            using var world = new EndToEnd(Data(d => d["clientUpdateUrl"] = $"http://127.0.0.1:{installer.Port}/installer.sh"));
+            using var ui = SignIn(world);
+            SessionTests.WaitUntil(() => installer.LastRequest != null);
+            var log = StandardErrorTee.Instance.Count;
+            ui.Call("disconnect");
+            StandardErrorTee.Instance.WaitFor("Logout done.", log);
+
+            signedOut.Set();
+            StandardErrorTee.Instance.WaitFor("Download completed", log);
+            Thread.Sleep(1000);
+            Assert.True(File.Exists(Path.Combine(world.DataFolder, "update", "installer.sh")));
+            ui.CallWhenPending("loginCredentials", new { username = "alice", password = "alice-password", rememberMe = false });
+            ui.WaitFor("setModel", m => (bool?)UpdateAction(m)?["isInformed"] == true);
+        }
+
+        [Fact]
+        public void DownloadThatCouldNotBeSavedIsTriedAgainAtTheNextSignIn()
+        {
+            using var installer = new LoopbackHttpServer(_ => (200, "#!/bin/sh\n"));
+            using var world = new EndToEnd(Data(d => d["clientUpdateUrl"] = $"http://127.0.0.1:{installer.Port}/installer.sh"));
+            var inTheWay = Directory.CreateDirectory(Path.Combine(world.DataFolder, "update", "installer.sh"));
+            using var ui = SignIn(world);
+            SessionTests.WaitUntil(() => installer.LastRequest != null);
+            Thread.Sleep(1000);
+
+            inTheWay.Delete();
+            ui.Call("disconnect");
+            ui.CallWhenPending("loginCredentials", new { username = "alice", password = "alice-password", rememberMe = false });
+            ui.WaitFor("setModel", m => (bool?)UpdateAction(m)?["isInformed"] == true);
+        }
+
+        [Fact]
         public void ClaimsTokenCarriesSystemOnDemandAndScriptClaims()
         {
             var file = StartTests.NewDataFolder() + ".present";

@@ -368,12 +368,15 @@ namespace Shared.Client.Logic
             if (internalState is LoggingInState)
             {
                 // Fresh login data for each sign-in. Controller and identity provider come from
-                // the selected profile and are null when no profile is selected.
+                // the selected profile and are null when no profile is selected. A waiting update
+                // notice is carried over.
+                var waitingNotices = _loginData.Consumables.OfType<UpdateClientConsumable>();
                 _loginData = new LoginData
                 {
                     ControllerUrl = _actionCenterProvider.AppSettings.Setup.SelectedProfile?.ControllerUrl,
                     IdentityProvider = _actionCenterProvider.AppSettings.Setup.SelectedProfile?.IdentityProvider
                 };
+                _loginData.Consumables.AddRange(waitingNotices);
                 // The auto-login flag is captured here, so later changes do not affect this
                 // attempt.
                 _loginLogic = _loginLogicFactory.Create(_loginData, _shouldAutoLogin, _isPlap);
@@ -482,9 +485,8 @@ namespace Shared.Client.Logic
                 _clientAppLogic.Dispose();
                 _clientAppLogic = null;
 
-                // Login data becomes null here; HandleUpdateStateChanged would then fail until a
-                // new sign-in creates it again.
-                _loginData = null;
+                // Fresh login data keeps update notices that arrive before the next sign-in.
+                _loginData = new LoginData();
             }
         }
 

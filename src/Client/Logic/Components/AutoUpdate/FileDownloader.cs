@@ -56,7 +56,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 Debug.Log.Info($"Download completed, file is in '{filePath}'");
                 OnDownloadCompleted?.Invoke(filePath);
             }
-            catch (HttpRequestException e)
+            catch (System.Exception e)
             {
                 _downloading = false;
                 Debug.Log.Error($"Error during file download. {e.Message}");
@@ -93,7 +93,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
 
             string downloadDestination = _downloadDestinationPath;
             
-            var folderInfo = SysDir.GetParent(downloadDestination);
+            var folderInfo = new DirectoryInfo(downloadDestination);
             if (!folderInfo.Exists)
             {
                 folderInfo.Create();

@@ -56,6 +56,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                     // Ignore, some code deletes downloaded directory for security reasons
                 }
 
+                UpdateStateChanged?.Invoke(new UpdateClientResult(UpdateClientState.Error));
                 return;
             }
             OnDownloadComplete(filePath);
