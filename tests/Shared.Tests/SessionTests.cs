@@ -55,12 +55,35 @@ namespace Shared.Tests
         public void ProfileLinkWithAnotherCaFingerprintIsRefused()
         {
             using var world = new EndToEnd();
+            Directory.CreateDirectory(world.DataFolder);
+            File.WriteAllText(Path.Combine(world.DataFolder, "secure.json"), "{\"profiles\":{\"1\":\"unreadable\"}}");
             using var ui = world.Start("client");
             ui.Call("ready", new { autoLogin = false });
 
             var refused = Assert.Throws<System.InvalidOperationException>(() =>
                 ui.Call("createProfile", new[] { world.ProfileLink("local", new string('0', 64)) }));
             Assert.Equal("The server certificate is not trusted.", refused.Message);
+
+            // The right link is stored beside the stored entry that cannot be read.
+            ui.Call("createProfile", new[] { world.ProfileLink("local") });
+            ui.Call("acceptUserApproval");
+            ui.WaitFor("setModel", m => (string)m["view"] == "login");
+        }
+
+        [Fact]
+        public void OlderSettingsWhoseProviderCannotBeReadAreSetUpFromTheirLink()
+        {
+            using var world = new EndToEnd();
+            Directory.CreateDirectory(world.DataFolder);
+            File.WriteAllText(Path.Combine(world.DataFolder, "settings.json"), new JObject
+            {
+                ["ControllerUrl"] = world.ProfileLink(null), ["SelectedProvider"] = "unreadable", ["HasUserApproval"] = true
+            }.ToString());
+            using var ui = world.Start("client");
+            ui.Call("ready", new { autoLogin = false });
+
+            var login = ui.WaitFor("setModel", m => (string)m["view"] == "login");
+            Assert.Equal("Local users", (string)login["login"]["setup"]["profiles"][0]["identityProvider"]);
         }
 
         [Fact]

@@ -86,8 +86,8 @@ namespace Shared.Client.Logic.Profile
 
         /// <summary>
         /// Turns the older single-server settings into a stored profile. It returns false when the
-        /// URL or the provider setting is absent, or when decoding fails with FormatException or
-        /// ArgumentNullException.
+        /// URL or the provider setting is absent, when no provider can be read from the setting or
+        /// the link, or when decoding fails with FormatException or ArgumentNullException.
         /// </summary>
         public bool TryMigrate()
         {
@@ -137,8 +137,14 @@ namespace Shared.Client.Logic.Profile
                         }
                     }
 
+                    // Without a provider no profile can be stored; the caller then sets up the
+                    // stored URL as a profile link, when it is one.
+                    if (provider == null)
+                    {
+                        return false;
+                    }
+
                     var controller = new ControllerUrl(controllerUrl, spaConfig);
-                    // The provider can still be null here, which gives a name ending in "-".
                     var profileName = $"{controllerUrl.Host}-{provider?.Name}";
                     SelectedProfile = new Profile(profileName, controller, provider);
                     _secureStorage.StoreProfile(SelectedProfile.ExtractedId, SelectedProfile.ToJsonString());
@@ -205,6 +211,15 @@ namespace Shared.Client.Logic.Profile
             {
                 var existingProfiles = FetchAllProfiles();
                 RenameIfExists(newProfile, existingProfiles);
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentNullException || e is UrlException)
+            {
+                // An unreadable stored entry must not keep the new profile from being stored.
+                Log.Error($"Stored profiles could not be read to check the new name. {e.Message}.");
+            }
+
+            try
+            {
                 string id = newProfile.ExtractedId;
                 _secureStorage.StoreProfile(id, newProfile.ToJsonString());
                 SelectedProfile = newProfile;
