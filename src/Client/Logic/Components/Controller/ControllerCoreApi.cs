@@ -48,7 +48,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
 
             // The old fetcher is disposed before the new one is created, so only one is ever held.
-            _implementation?.Dispose();
+            CleanUp();
             _implementation = CreateFetcherImpl(controllerUrl, apiVersion, caCert);
         }
 

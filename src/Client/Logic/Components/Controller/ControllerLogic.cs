@@ -178,7 +178,7 @@ namespace Shared.Client.Logic.Components.Controller
                 {
                     _tokenUpdateStatus = TokenUpdateStatus.RefreshClaimsToken;
                 }
-                else if (selectedProvider.RequireUiAction)
+                else if (selectedProvider?.RequireUiAction == true)
                 {
                     _tokenUpdateStatus = TokenUpdateStatus.StartTokenRenewal;
                 }
