@@ -273,6 +273,8 @@ namespace Shared.Client.Logic
             _loginLogic?.Dispose();
             _sitesLogic?.Dispose();
             _siteStatusProvider?.Dispose();
+            _clientAppLogic?.Dispose();
+            _userActionLifeCycleLogic?.Dispose();
             Shutdown();
             _actionCenterProvider.OnLogout -= HandleOnLogout;
             _actionCenterProvider.OnReady -= HandleOnReady;
