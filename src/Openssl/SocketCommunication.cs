@@ -98,9 +98,9 @@ namespace Shared.Openssl
                 try
                 {
                     _socket.Shutdown(SocketShutdown.Both);
+                    _socket.Close();
                 }
                 catch {}
-                _socket.Close();
 
                 _socket = null;
             }

@@ -87,7 +87,6 @@ namespace Shared.Openssl.Server
                         if (_running)
                         {
                             Log.Warn(_name.CreateCallerLog($"Listener stopped working unexpectedly: '{se.Message}'."));
-                            _tcpListener.Stop();
                             StartNewListener();
                         }
                     }
