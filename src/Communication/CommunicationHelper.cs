@@ -6,7 +6,7 @@ namespace Shared.Communication {
         /// -1 means no timeout; null means the 15000 ms default.
         /// </summary>
         public static CancellationTokenSource GetTimeoutTokenSource(int? timeout = null) {
-            return timeout == -1
+            return timeout == Timeout.Infinite
                 ? new CancellationTokenSource()
                 : new CancellationTokenSource(timeout ?? 15000);
         }

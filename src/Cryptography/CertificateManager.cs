@@ -177,15 +177,15 @@ namespace Shared.Cryptography {
 
                 // Only unexpired certificates are matched, so an expired one with the same alias
                 // stays in the store beside the new one.
-                var c = FindCert(store.Certificates, alias, DateTime.UtcNow);
-                if (c != null) {
+                var existingCertificate = FindCert(store.Certificates, alias, DateTime.UtcNow);
+                if (existingCertificate != null) {
                     // If the certificate already exists, then we do not need to
                     // delete and recreate them again.
-                    if (c.GetHashCode() == certificate.GetHashCode()) {
+                    if (existingCertificate.GetHashCode() == certificate.GetHashCode()) {
                         return;
                     }
 
-                    store.Remove(c);
+                    store.Remove(existingCertificate);
                 }
 
                 // The alias is written into FriendlyName, which FindCert later matches on; other
@@ -219,10 +219,10 @@ namespace Shared.Cryptography {
         private static X509Certificate2 FindCert(X509Certificate2Collection certificateCollection, string alias,
             DateTime validTime) {
             // Select only valid certificates
-            var expirationSorted = certificateCollection.Cast<X509Certificate2>()
+            var validCertificates = certificateCollection.Cast<X509Certificate2>()
                 .Where(certificate => certificate.NotAfter > validTime);
 
-            return expirationSorted.FirstOrDefault(certificate => OperatingSystem.IsWindows()
+            return validCertificates.FirstOrDefault(certificate => OperatingSystem.IsWindows()
                 ? certificate.FriendlyName == alias
                 : certificate.GetNameInfo(X509NameType.SimpleName, false) == alias);
         }

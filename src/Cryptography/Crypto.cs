@@ -15,9 +15,9 @@ namespace Shared.Cryptography {
 
         // This constant is used to determine the keysize of the encryption algorithm in bits.
         // We divide this by 8 within the code below to get the equivalent number of bytes.
-        private const int KeysizeInBits = 256;
+        private const int KeySizeInBits = 256;
 
-        private const int KeySizeInBytes = KeysizeInBits / 8;
+        private const int KeySizeInBytes = KeySizeInBits / 8;
         private const int AesBlockSizeInBytes = 128 / 8;
 
         public static string Encrypt(string plainText, string passPhrase) {
@@ -60,10 +60,8 @@ namespace Shared.Cryptography {
 
             var saltStringBytes = cipherTextBytesWithSaltAndIv.Take(KeySizeInBytes).ToArray();
             var ivStringBytes = cipherTextBytesWithSaltAndIv.Skip(KeySizeInBytes).Take(AesBlockSizeInBytes).ToArray();
-            // 48 is KeySizeInBytes + AesBlockSizeInBytes (32 + 16); changing either size requires
-            // changing this too.
             var cipherTextBytes = cipherTextBytesWithSaltAndIv
-                .Skip(KeySizeInBytes + AesBlockSizeInBytes).Take(cipherTextBytesWithSaltAndIv.Length - 48)
+                .Skip(KeySizeInBytes + AesBlockSizeInBytes).Take(cipherTextBytesWithSaltAndIv.Length - (KeySizeInBytes + AesBlockSizeInBytes))
                 .ToArray();
 
             using (var password = new Rfc2898DeriveBytes(passPhrase, saltStringBytes, DerivationIterations)) {

@@ -37,7 +37,7 @@ namespace Shared.Communication.Rest {
         /// extraTimeout is passed to the connection.
         /// </summary>
         public JsonRestResult<TContractType> Request<TContractType>(HttpMethod method, string location,
-            object postData, HttpHeaderDictionary dictionary, int extraTimeout = 0) {
+            object postData, HttpHeaderDictionary headers, int extraTimeout = 0) {
             var json = string.Empty;
 
             var httpUri = new HttpUri(location);
@@ -55,7 +55,7 @@ namespace Shared.Communication.Rest {
 
             // Caller headers are added after the defaults, so what a duplicate name does depends
             // on HttpHeaderDictionary.Add.
-            foreach (var genericHeader in dictionary.Headers) {
+            foreach (var genericHeader in headers.Headers) {
                 requestHeaders.Add(genericHeader.Key, genericHeader.Value);
             }
 
@@ -69,11 +69,10 @@ namespace Shared.Communication.Rest {
                 ? default(TContractType)
                 : Serializer.ToObject<TContractType>(response.Body);
 
-            var result = new JsonRestResult<TContractType>
+            return new JsonRestResult<TContractType>
             {
                 JsonObject = contract
             };
-            return result;
         }
 
         public class JsonRestResult<TContractType> {

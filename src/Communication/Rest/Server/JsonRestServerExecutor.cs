@@ -23,8 +23,6 @@ namespace Shared.Communication.Rest.Server {
         /// only the first parameter, so "application/json; charset=UTF-8" is rejected.
         /// </summary>
         protected override bool IsInvalidContentType(string contentType) {
-            var isInvalid = false;
-
             var contentAttributes = contentType.Split(';');
 
             var charset = "charset=utf-8";
@@ -34,9 +32,7 @@ namespace Shared.Communication.Rest.Server {
 
             var mime = contentAttributes[0];
 
-            isInvalid = mime != "application/json" || charset != "charset=utf-8";
-
-            return isInvalid;
+            return mime != "application/json" || charset != "charset=utf-8";
         }
     }
 }

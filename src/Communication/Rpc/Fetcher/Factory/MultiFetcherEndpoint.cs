@@ -16,12 +16,12 @@ namespace Shared.Communication.Rpc.Fetcher.Factory {
         /// Only http and https are accepted; anything else throws FormatException. With no SPA on
         /// the URL the built-in config is used.
         /// </summary>
-        public RestFetcher GetFetcher(ControllerUrl controllerUrl, string p12, HttpAcceptHeader acceptHeader = null) {
+        public RestFetcher GetFetcher(ControllerUrl controllerUrl, string caCertificate, HttpAcceptHeader acceptHeader = null) {
             switch (controllerUrl.Url.Scheme) {
                 case "https":
                 case "http":
                     var restFactory = new JsonRestConnectionFactory(controllerUrl.Url, _connectionTimeout);
-                    return new RestFetcher(restFactory, p12, controllerUrl.Spa ?? SpaConfig.BuiltIn(), acceptHeader);
+                    return new RestFetcher(restFactory, caCertificate, controllerUrl.Spa ?? SpaConfig.BuiltIn(), acceptHeader);
                 default:
                     throw new FormatException("Illegal scheme: '" + controllerUrl.Url.Scheme + "'");
             }

@@ -14,16 +14,16 @@ using Shared.Openssl.Exceptions;
 
 namespace Shared.Communication.Rpc.Fetcher.Factory {
     public class RestFetcher : IRestFetcher, IDisposable {
-        private readonly string _p12;
+        private readonly string _caCertificate;
         private readonly HttpAcceptHeader _acceptHeader;
-        private readonly JsonRestConnectionFactory _rest;
+        private readonly JsonRestConnectionFactory _restFactory;
         private readonly SpaConfig _spa;
         private RestBase _restConnection;
 
-        public RestFetcher(JsonRestConnectionFactory rest, string p12, SpaConfig spa,
+        public RestFetcher(JsonRestConnectionFactory restFactory, string caCertificate, SpaConfig spa,
             HttpAcceptHeader acceptHeader = null) {
-            _rest = rest;
-            _p12 = p12;
+            _restFactory = restFactory;
+            _caCertificate = caCertificate;
             _spa = spa;
             _acceptHeader = acceptHeader;
         }
@@ -33,15 +33,15 @@ namespace Shared.Communication.Rpc.Fetcher.Factory {
         /// the last one.
         /// </summary>
         public void Connect() {
-            _rest.ResolveIps();
-            while (_rest.HasMoreIps()) {
+            _restFactory.ResolveIps();
+            while (_restFactory.HasMoreIps()) {
                 try {
-                    _restConnection = _rest.CreateRest(_p12, _spa);
-                } catch (Exception e) when (e is IOException) {
-                    _rest.NextIp();
+                    _restConnection = _restFactory.CreateRest(_caCertificate, _spa);
+                } catch (IOException) {
+                    _restFactory.NextIp();
 
                     // Only throw on our last IP.
-                    if (!_rest.HasMoreIps()) {
+                    if (!_restFactory.HasMoreIps()) {
                         throw;
                     }
 
@@ -91,16 +91,16 @@ namespace Shared.Communication.Rpc.Fetcher.Factory {
             // If there is no connection, the IPs are resolved again.
             // If there is a connection, the server is called and a lost connection is re-established once.
             if (_restConnection == null) {
-                _rest.ResolveIps();
+                _restFactory.ResolveIps();
                 forceConnect = false;
             }
 
             RestBase.JsonRestResult<TReturnType> result = null;
 
-            while (_rest.HasMoreIps()) {
+            while (_restFactory.HasMoreIps()) {
                 try {
                     if (_restConnection == null) {
-                        _restConnection = _rest.CreateRest(_p12, _spa);
+                        _restConnection = _restFactory.CreateRest(_caCertificate, _spa);
                     }
 
                     result = _restConnection.Request<TReturnType>(method, path, inData, headerDictionary,
@@ -118,12 +118,12 @@ namespace Shared.Communication.Rpc.Fetcher.Factory {
 
                     if (forceConnect) {
                         Log.Debug("Existing REST connection lost. Reconnecting.");
-                        _rest.ResolveIps();
+                        _restFactory.ResolveIps();
                         forceConnect = false;
                     } else {
                         Log.Info($"REST connection could not be established. '{e.Message}'. Will try the next IP address.");
-                        _rest.NextIp();
-                        if (!_rest.HasMoreIps()) {
+                        _restFactory.NextIp();
+                        if (!_restFactory.HasMoreIps()) {
                             throw;
                         }
                     }
@@ -142,16 +142,17 @@ namespace Shared.Communication.Rpc.Fetcher.Factory {
 
             return result.JsonObject;
         }
-private static void GetMethodAndPath(string location, out HttpMethod method, out string path) {
-            var seperatorIndex = location.IndexOf(':');
-            if (seperatorIndex == -1) {
+
+        private static void GetMethodAndPath(string location, out HttpMethod method, out string path) {
+            var separatorIndex = location.IndexOf(':');
+            if (separatorIndex == -1) {
                 throw new FormatException(
                     "Must have a REST method in the location (method:path). '" + location + "'");
             }
 
-            var methodString = location.Substring(0, seperatorIndex).ToUpper();
+            var methodString = location.Substring(0, separatorIndex).ToUpper();
             method = HttpRequestReader.MethodFromString(methodString);
-            path = location.Substring(seperatorIndex + 1);
+            path = location.Substring(separatorIndex + 1);
         }
 
         /// <summary>
