@@ -51,9 +51,7 @@ namespace Shared.Http
             localDictionary.Add("Host", _hostname.HostName);
 
             var httpRequest = HttpRequestHeader.Write(method, uri, localDictionary);
-            var headerData = Encoding.UTF8.GetBytes(httpRequest);
-
-            return headerData;
+            return Encoding.UTF8.GetBytes(httpRequest);
         }
     }
 }

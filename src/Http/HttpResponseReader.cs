@@ -198,14 +198,12 @@ namespace Shared.Http
                 throw new IOException("Could not parse response code '" + code + "' from string '" + firstLine + "'");
             }
 
-            var info = new FirstLineInfo
+            return new FirstLineInfo
             {
                 Version = version,
                 Code = new HttpResponseCode(parsedCode),
                 ResponseText = text
             };
-
-            return info;
         }
 
         private static HttpHeaderDictionary ParseDictionary(string headers)
@@ -227,14 +225,12 @@ namespace Shared.Http
 
         private HttpResponse VerifyHeader(string headerString)
         {
-            var contents = headerString;
+            var firstLineEnd = headerString.IndexOf('\n');
 
-            var firstLineEnd = contents.IndexOf('\n');
-
-            var firstLine = contents.Substring(0, firstLineEnd);
+            var firstLine = headerString.Substring(0, firstLineEnd);
             firstLine = firstLine.Trim();
 
-            var headers = contents.Substring(firstLineEnd + 1);
+            var headers = headerString.Substring(firstLineEnd + 1);
 
             var headerDictionary = ParseDictionary(headers);
 
@@ -242,12 +238,10 @@ namespace Shared.Http
                 // We need to do another step and parse out the information that is in the first line:
                 var firstLineInfo = ParseFirstLine(firstLine);
 
-                var result = new HttpResponse(
+                return new HttpResponse(
                     headerDictionary,
                     firstLineInfo.Code,
                     firstLineInfo.ResponseText, null, firstLineInfo.Version);
-
-                return result;
             }
         }
 
@@ -301,8 +295,8 @@ namespace Shared.Http
                 }
                 else
                 {
-                    var contentLength = _lastResponse.Headers.Exists("Content-Length");
-                    if (contentLength)
+                    var hasContentLength = _lastResponse.Headers.Exists("Content-Length");
+                    if (hasContentLength)
                     {
                         var success = _lastResponse.Headers.GetInt("Content-Length", out _payloadLengthToWaitFor);
                         if (!success || _payloadLengthToWaitFor < 0)

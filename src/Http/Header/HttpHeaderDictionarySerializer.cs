@@ -7,13 +7,13 @@ namespace Shared.Http.Header
             var headers = string.Empty;
 
             var first = true;
-            foreach (var key in dictionary.Headers)
+            foreach (var header in dictionary.Headers)
             {
                 if (!first)
                 {
                     headers += "\r\n";
                 }
-                headers += key.Key + ": " + key.Value;
+                headers += header.Key + ": " + header.Value;
                 first = false;
             }
             return headers;

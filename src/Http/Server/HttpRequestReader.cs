@@ -115,14 +115,12 @@ namespace Shared.Http.Server
             var path = parts[1];
             var method = MethodFromString(parts[0]);
 
-            var info = new FirstLineInfo
+            return new FirstLineInfo
             {
                 Version = version,
                 Path = path,
                 Method = method
             };
-
-            return info;
         }
 
         private static HttpHeaderDictionary ParseDictionary(string headers)
@@ -158,12 +156,10 @@ namespace Shared.Http.Server
                 var firstLineInfo = ParseFirstLine(firstLine);
                 var uri = new HttpUri(firstLineInfo.Path);
 
-                var result = new HttpRequest(
+                return new HttpRequest(
                     firstLineInfo.Method,
                     headerDictionary,
                     uri, null);
-
-                return result;
             }
         }
 
@@ -194,8 +190,8 @@ namespace Shared.Http.Server
 
             _lastRequest = VerifyHeader(headerString);
 
-            var contentLength = _lastRequest.Headers.Exists("Content-Length");
-            if (contentLength)
+            var hasContentLength = _lastRequest.Headers.Exists("Content-Length");
+            if (hasContentLength)
             {
                 var success = _lastRequest.Headers.GetInt("Content-Length", out _payloadLengthToWaitFor);
                 if (!success || _payloadLengthToWaitFor < 0)

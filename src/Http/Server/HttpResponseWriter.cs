@@ -24,7 +24,7 @@ namespace Shared.Http.Server
             resultString += "\r\n\r\n";
             resultString += response.Body;
 
-            Debug.Log.Trace("-> " + resultString);
+            Log.Trace("-> " + resultString);
             stream.Send(Encoding.UTF8.GetBytes(resultString));
         }
     }

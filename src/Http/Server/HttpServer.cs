@@ -44,7 +44,7 @@ namespace Shared.Http.Server
                 {
                     using (var serverConnection = new HttpServerConnection(connection, _executor))
                     {
-                        Debug.Log.Info("A new HTTP connection has been opened to the client.");
+                        Log.Info("A new HTTP connection has been opened to the client.");
                         lock (_connections)
                         {
                             _connections.Add(serverConnection);

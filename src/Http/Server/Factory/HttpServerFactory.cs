@@ -1,4 +1,3 @@
-using Shared.Debug;
 using Shared.Http.Server.Interfaces;
 using Shared.Openssl.Server;
 
@@ -9,8 +8,7 @@ namespace Shared.Http.Server.Factory
         public static HttpServer CreateServer(int port, IHttpExecutor executor, string name = "HttpServer")
         {
             var listener = new TcpSocketListener(port, name, false);
-            var server = new HttpServer(listener, executor);
-            return server;
+            return new HttpServer(listener, executor);
         }
     }
 }
