@@ -62,7 +62,7 @@ namespace Shared.Openssl
             // that name is a hostname and not an IP literal.
             if (resolvedIpAddress != _url.Host)
             {
-                if (!_url.Host.Contains(":") && !IPAddress.TryParse(_url.Host, out var _))
+                if (!_url.Host.Contains(":") && !IPAddress.TryParse(_url.Host, out _))
                 {
                     sniHost = _url.Host;
                 }
@@ -110,13 +110,13 @@ namespace Shared.Openssl
                 var stringData = BufferAsString(data);
                 Log.Dump($"{DebugInformation()} : Send: octetCount {data.Length}, data: '{stringData}'");
             }
-            var octetcount = OpenSslWrapper.shim_write(_czHandle, data, data.Length, _timeout);
+            var octetsWritten = OpenSslWrapper.shim_write(_czHandle, data, data.Length, _timeout);
             // A short write is treated as a lost connection and the handle is released before
             // throwing.
-            if (octetcount != data.Length)
+            if (octetsWritten != data.Length)
             {
                 Dispose();
-                Log.Debug($"{DebugInformation()} : Send: error octetswritten '{octetcount}' not equal to data.Length '{data.Length}'");
+                Log.Debug($"{DebugInformation()} : Send: error octetswritten '{octetsWritten}' not equal to data.Length '{data.Length}'");
                 throw new OpenSslConnectException("Connection lost.");
             }
         }
@@ -137,16 +137,15 @@ namespace Shared.Openssl
         /// Dump output shows UTF-8 text when it has no control characters besides CR/LF, otherwise
         /// Base64.
         /// </summary>
-        private static string BufferAsString(byte[] receivedBuffer)
+        private static string BufferAsString(byte[] buffer)
         {
-            var protocol = System.Text.Encoding.UTF8.GetString(receivedBuffer, 0, receivedBuffer.Length);
-            if (IsPrintableString(protocol))
+            var text = System.Text.Encoding.UTF8.GetString(buffer);
+            if (IsPrintableString(text))
             {
-                return protocol;
+                return text;
             }
 
-            var base64str = Convert.ToBase64String(receivedBuffer);
-            return base64str;
+            return Convert.ToBase64String(buffer);
         }
 
         public byte[] Read(int extraTimeout = 0)

@@ -32,13 +32,13 @@ namespace Shared.Openssl
         {
             // Timeout arrives in seconds and is stored in milliseconds, e.g. 5 becomes 5000; null
             // gives 10000.
-            _timeout = ((timeout * 1000) ?? 10000);
+            _timeout = timeout * 1000 ?? 10000;
         }
 
         public SocketCommunication(Uri url, int? timeout, string debugName)
         {
             _url = url;
-            _timeout = ((timeout * 1000) ?? 10000);
+            _timeout = timeout * 1000 ?? 10000;
             // Only SendTimeout is set; Receive blocks without a timeout and extraTimeout is
             // ignored by Read.
             _socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) {SendTimeout = _timeout};
@@ -63,9 +63,8 @@ namespace Shared.Openssl
             }
 
             IAsyncResult result;
-            if (endPoint is DnsEndPoint)
+            if (endPoint is DnsEndPoint dnsEndPoint)
             {
-                var dnsEndPoint = (DnsEndPoint) endPoint;
                 result = _socket.BeginConnect(dnsEndPoint.Host, dnsEndPoint.Port, null, null);
             }
             else
@@ -114,11 +113,11 @@ namespace Shared.Openssl
             }
             try
             {
-                var octetcount = _socket.Send(data);
-                if (octetcount != data.Length)
+                var octetsWritten = _socket.Send(data);
+                if (octetsWritten != data.Length)
                 {
                     Dispose();
-                    Log.Debug($"Send [{_debugName}]: error octetswritten '{octetcount}' not equal to data.Length '{data.Length}'");
+                    Log.Debug($"Send [{_debugName}]: error octetswritten '{octetsWritten}' not equal to data.Length '{data.Length}'");
                     throw new IOException("Connection lost.");
                 }
             }

@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using Shared.Client.Logic.Provider.Contracts;
 
 namespace Shared.Service.Configurator
@@ -49,7 +48,7 @@ namespace Shared.Service.Configurator
             {
                 ParseCredentials(configuratorParams.Username, configuratorParams.Password),
                 ParseControllerUrl(configuratorParams.ControllerUrl, out var identityProviderName),
-                IdentityProviderName(identityProviderName),
+                ParseIdentityProviderName(identityProviderName),
                 ParseAuthenticationCertificate(configuratorParams.AuthenticationCertificatePath, configuratorParams.AuthenticationCertificatePassword),
                 ParseLocalComputerCertificate(configuratorParams.LocalComputerCertificateName)
             };
@@ -249,11 +248,11 @@ namespace Shared.Service.Configurator
             {
                 // Throws UrlException for an invalid URL before anything stored is changed.
                 var sanitizedUrl = UrlFormatter.ValidateControllerUrl(controllerUrl, 
-                    out UrlConfigContract data);
+                    out UrlConfigContract urlConfig);
                 
                 // Remove all previous profiles to be able to create a new one with updated controller url
                 _configuratorManager.RemoveProfiles();
-                identityProviderName = data.IdentityProviderName;
+                identityProviderName = urlConfig.IdentityProviderName;
                 // The unsanitized input is stored, while the reply reports the sanitized host.
                 _configuratorManager.ControllerUrl = new Uri(controllerUrl);
                 
@@ -274,7 +273,7 @@ namespace Shared.Service.Configurator
 
         }
 
-        private ParseResultContract IdentityProviderName(string identityProviderName)
+        private ParseResultContract ParseIdentityProviderName(string identityProviderName)
         {
             if (string.IsNullOrEmpty(identityProviderName))
             {
@@ -340,8 +339,8 @@ namespace Shared.Service.Configurator
 
             var certificates = _configuratorManager.GetLocalComputerCertificates();
             // Names are compared exactly, case-sensitive.
-            var certificateUsed = certificates.Exists(cert => cert.Name == localComputerCertificateName);
-            if (!certificateUsed)
+            var certificateFound = certificates.Exists(cert => cert.Name == localComputerCertificateName);
+            if (!certificateFound)
                 return new ParseResultContract
                 {
                     Success = false,
