@@ -20,7 +20,7 @@ namespace Shared.Proxy
     public class ProxyVpnDevice : IVpnDevice
     {
         private VpnDeployment _vpnDeployment = null;
-        private readonly Client.Logic.Components.Sites.Types.Sites _sites = new Client.Logic.Components.Sites.Types.Sites();
+        private readonly Sites _sites = new Sites();
         private readonly Dictionary<string, VpnProxySite> _vpnProxySites = new Dictionary<string, VpnProxySite>();
         private readonly object _redeployLock = new object();
         private bool _redeploying = false;
@@ -127,14 +127,14 @@ namespace Shared.Proxy
         /// ConnectSite. The buffer is copied into managed memory because native memory is only
         /// valid for the length of the call.
         /// </summary>
-        protected static void VpnProxySiteHandlerControlPacket(long id, IntPtr buf, int len, System.IntPtr param)
+        protected static void VpnProxySiteHandlerControlPacket(long id, IntPtr buf, int len, IntPtr param)
         {
             var handle = GCHandle.FromIntPtr(param);
-            var s = (VpnProxySite)handle.Target;
-            Log.Debug($"Vpn Control Packet Received on site: '{s.Name}' ControlPacketLen: {len}");
+            var site = (VpnProxySite)handle.Target;
+            Log.Debug($"Vpn Control Packet Received on site: '{site.Name}' ControlPacketLen: {len}");
             byte[] controlPacketBuffer = new byte[len];
             Marshal.Copy(buf, controlPacketBuffer, 0, len);
-            s.HandleControlPacket(controlPacketBuffer, len, true);
+            site.HandleControlPacket(controlPacketBuffer, len, true);
         }
 
         /// <summary>
@@ -142,30 +142,29 @@ namespace Shared.Proxy
         /// its native gateway id. Closes that arrive during a redeploy are ignored because Redeploy
         /// recreates every site itself.
         /// </summary>
-        protected static void VpnProxySiteClose(long id, System.IntPtr param)
+        protected static void VpnProxySiteClose(long id, IntPtr param)
         {
             if (param != IntPtr.Zero)
             {
                 var handle = GCHandle.FromIntPtr(param);
-                var p = (ProxyVpnDevice)handle.Target;
-                var s = p.GetProxySiteByVpnId(id);
-                if (!p.IsRedeploying && s is object)
+                var device = (ProxyVpnDevice)handle.Target;
+                var site = device.GetProxySiteByVpnId(id);
+                if (!device.IsRedeploying && site is object)
                 {
-                    Log.Info("Vpn Site '" + s.Name + "' closed. Reconnecting.");
-                    p.ReconnectSite(s);
+                    Log.Info("Vpn Site '" + site.Name + "' closed. Reconnecting.");
+                    device.ReconnectSite(site);
                 }
             }
         }
 
-        protected static void ProxyError(string message, System.IntPtr param)
+        protected static void ProxyError(string message, IntPtr param)
         {
             Log.Error(_debugName.CreateCallerLog("Error: " + message));
         }
 
         protected static void ProxyLog(string message, int level)
         {
-            LogLevel log_level = (LogLevel)level;
-            switch (log_level)
+            switch ((LogLevel)level)
             {
                 case LogLevel.Debug: Log.Debug(_debugName.CreateCallerLog(message ?? "")); break;
                 case LogLevel.Dump: Log.Dump(_debugName.CreateCallerLog(message ?? "")); break;
@@ -203,10 +202,10 @@ namespace Shared.Proxy
         {
             lock (_vpnProxySites)
             {
-                foreach (var var in _vpnProxySites)
+                foreach (var entry in _vpnProxySites)
                 {
-                    if (var.Value.ProxySiteId == id)
-                        return var.Value;
+                    if (entry.Value.ProxySiteId == id)
+                        return entry.Value;
                 }
             }
 
@@ -235,9 +234,7 @@ namespace Shared.Proxy
                 var siteStatus = SiteConfigToDeploy.ConvertToSiteStatus(site, gatewayId, gatewayHost, gatewayIp, status, error, protocolVersion);
                 foreach (var kvp in siteStatus)
                 {
-                    var name = kvp.Key;
-                    var value = kvp.Value;
-                    _sites.Statuses[name] = value;
+                    _sites.Statuses[kvp.Key] = kvp.Value;
                 }
                 OnSiteStatusChanged?.Invoke(_sites, _ip4, _ip6);
             }
@@ -482,10 +479,10 @@ namespace Shared.Proxy
             // addresses. Each is chosen independently.
             foreach (var site in _vpnDeployment.Sites)
             {
-                if ((ip4 is null))
+                if (ip4 is null)
                     ip4 = site.Ip4;
 
-                if ((ip6 is null))
+                if (ip6 is null)
                     ip6 = site.Ip6;
 
                 Log.Info($"Site '{site.Name}' Dynamic routes: {site.EntitlementBasedRouting}");
@@ -539,24 +536,24 @@ namespace Shared.Proxy
                         int dnsServerStart = "dns.server.".Length;
                         if (serviceDomain.IndexOf(':', dnsServerStart) == -1) //ipv4
                         {
-                            int slashCount = 0;
-                            int nextSlash = dnsServerStart;
-                            while (slashCount < 4 && (nextSlash = serviceDomain.IndexOf('.', nextSlash + 1)) != -1)
-                                slashCount += 1;
+                            int dotCount = 0;
+                            int nextDot = dnsServerStart;
+                            while (dotCount < 4 && (nextDot = serviceDomain.IndexOf('.', nextDot + 1)) != -1)
+                                dotCount += 1;
 
-                            searchDomain = serviceDomain.Substring(nextSlash + 1);
-                            Log.Info("DNS Server: " + serviceDomain.Substring(dnsServerStart, nextSlash - dnsServerStart) + " will be used for DNS Search Domain: " + searchDomain);
+                            searchDomain = serviceDomain.Substring(nextDot + 1);
+                            Log.Info("DNS Server: " + serviceDomain.Substring(dnsServerStart, nextDot - dnsServerStart) + " will be used for DNS Search Domain: " + searchDomain);
                         }
                         else// ipv6
                         {
                             // For IPv6 the server ends at the first dot after the prefix. For
                             // example, "dns.server.fd00::1.corp" gives server "fd00::1" and domain
                             // "corp".
-                            int nextSlash = serviceDomain.IndexOf('.', dnsServerStart);
-                            if (nextSlash != -1)
+                            int nextDot = serviceDomain.IndexOf('.', dnsServerStart);
+                            if (nextDot != -1)
                             {
-                                searchDomain = serviceDomain.Substring(nextSlash + 1);
-                                Log.Info("DNS Server: " + serviceDomain.Substring(dnsServerStart, nextSlash - dnsServerStart) + " will be used for DNS Search Domain: " + searchDomain);
+                                searchDomain = serviceDomain.Substring(nextDot + 1);
+                                Log.Info("DNS Server: " + serviceDomain.Substring(dnsServerStart, nextDot - dnsServerStart) + " will be used for DNS Search Domain: " + searchDomain);
                             }
                             else
                             {
@@ -640,9 +637,9 @@ namespace Shared.Proxy
                     Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
                     // Neither handle is ever freed here. Each successful connect pins one more
                     // site handle and one more device handle.
-                    GCHandle sHandle = GCHandle.Alloc(site);
-                    GCHandle pHandle = GCHandle.Alloc(this);
-                    site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(_proxyPtr, site.Name ?? "", site.Ip4 ?? "", site.Ip6 ?? "", site.TunnelContext, vpnCtrlCallback, GCHandle.ToIntPtr(sHandle), vpnCloseCallback, GCHandle.ToIntPtr(pHandle));
+                    GCHandle siteHandle = GCHandle.Alloc(site);
+                    GCHandle deviceHandle = GCHandle.Alloc(this);
+                    site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(_proxyPtr, site.Name ?? "", site.Ip4 ?? "", site.Ip6 ?? "", site.TunnelContext, vpnCtrlCallback, GCHandle.ToIntPtr(siteHandle), vpnCloseCallback, GCHandle.ToIntPtr(deviceHandle));
                     Log.Info("Site '" + site.Name + "' registered in SdpProxy");
 
                     lock (_vpnProxySites)
@@ -702,32 +699,32 @@ namespace Shared.Proxy
         /// The route must be in "address/prefix" form. Text with no '/' makes splitRoute[1] throw
         /// IndexOutOfRangeException.
         /// </summary>
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var splitRoute = routeIp4.Split('/');
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                var splitRoute = route.Split('/');
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, splitRoute[0], splitRoute[1], siteId);
             }
         }
 
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var splitRoute = routeIp4.Split('/');
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                var splitRoute = route.Split('/');
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, splitRoute[0], splitRoute[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var splitRoute = routeIp4.Split('/');
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                var splitRoute = route.Split('/');
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, splitRoute[0], splitRoute[1], siteId);
             }
         }

@@ -113,16 +113,16 @@ namespace Shared.Proxy
                 string method = (string)json["method"];
                 Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Method: " + method));
                 if (method != "login" && method != "update-tokens") return;
-                dynamic cryptomount = json["params"];
-                _entitlementToken = (string)cryptomount["entitlementToken"] ?? _entitlementToken;
-                _claimsToken = (string)cryptomount["claimsToken"] ?? _claimsToken;
-                _untrustedClaimsToken = (string)cryptomount["untrustedClaimsToken"] ?? _untrustedClaimsToken;
+                dynamic parameters = json["params"];
+                _entitlementToken = (string)parameters["entitlementToken"] ?? _entitlementToken;
+                _claimsToken = (string)parameters["claimsToken"] ?? _claimsToken;
+                _untrustedClaimsToken = (string)parameters["untrustedClaimsToken"] ?? _untrustedClaimsToken;
 
-                if (cryptomount["version"] != null)
+                if (parameters["version"] != null)
                 {
-                    _tokenVersion = (int)cryptomount["version"];
+                    _tokenVersion = (int)parameters["version"];
                 }
-                Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Updated"));
+                Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Updated"));
             }
             catch (Exception ex)
             {
@@ -139,30 +139,30 @@ namespace Shared.Proxy
         private void ResendCachedTokens()
         {
             Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Resending cached tokens"));
-            var methodObject = new JObject();
+            var loginParams = new JObject();
             if (_entitlementToken != null)
             {
-                methodObject.Add("entitlementToken", _entitlementToken);
+                loginParams.Add("entitlementToken", _entitlementToken);
             }
             if (_claimsToken != null)
             {
-                methodObject.Add("claimsToken", _claimsToken);
+                loginParams.Add("claimsToken", _claimsToken);
             }
             if (_untrustedClaimsToken != null)
             {
-                methodObject.Add("untrustedClaimsToken", _untrustedClaimsToken);
+                loginParams.Add("untrustedClaimsToken", _untrustedClaimsToken);
             }
-            if (methodObject.Count > 0)
+            if (loginParams.Count > 0)
             {
                 if (_tokenVersion > 0)
                 {
-                    methodObject.Add("version", _tokenVersion);
+                    loginParams.Add("version", _tokenVersion);
                 }
                 var cmd = new JObject
                 {
                     { "jsonrpc", "2.0" },
                     { "method", "login" },
-                    { "params", methodObject },
+                    { "params", loginParams },
                     { "id", CachedTokensLoginId }
                 };
                 SendTo(cmd.ToString(), false);
@@ -239,14 +239,13 @@ namespace Shared.Proxy
         /// </summary>
         private VpnGateway PickGateway()
         {
-            // Despite the name, this holds the smallest unhealthy count, meaning the best health.
-            uint worstHealthyState = Gateways.Min(gw => gw.AppsUnhealthy);
+            uint fewestUnhealthyApps = Gateways.Min(gw => gw.AppsUnhealthy);
 
             int totalWeight = 0;
             foreach (var gw in Gateways)
             {
                 if (DateTime.Now.Subtract(gw.DeadAt).TotalSeconds >= 30)
-                    if (gw.AppsUnhealthy <= worstHealthyState)
+                    if (gw.AppsUnhealthy <= fewestUnhealthyApps)
                         totalWeight += gw.Weight;
             }
             if (totalWeight > 0)
@@ -259,7 +258,7 @@ namespace Shared.Proxy
                 foreach (var gw in Gateways)
                 {
                     if (DateTime.Now.Subtract(gw.DeadAt).TotalSeconds >= 30)
-                        if (gw.AppsUnhealthy <= worstHealthyState)
+                        if (gw.AppsUnhealthy <= fewestUnhealthyApps)
                         {
                             totalWeight += gw.Weight;
                             if (totalWeight > r)
@@ -276,7 +275,7 @@ namespace Shared.Proxy
             // Fallback: when every gateway is healthy, pick the one that failed longest ago;
             // otherwise pick the one with the fewest unhealthy apps. Ties keep the earlier gateway
             // in the list.
-            if (worstHealthyState == 0)
+            if (fewestUnhealthyApps == 0)
                 result = Gateways.
                           Aggregate(result,
                                   (best, next) => best == null || best.DeadAt > next.DeadAt
@@ -368,10 +367,10 @@ namespace Shared.Proxy
 
             Log.Info(LogExtensions.CreateCallerLog(_debugName, "Closing VpnTunnel from Site '" + Name + "'"));
             // The field is cleared before disconnecting so later calls see no tunnel.
-            var tmp = _tunnelCtx;
+            var tunnel = _tunnelCtx;
             _tunnelCtx = IntPtr.Zero;
 
-            OpenSslWrapper.shim_disconnect(tmp);
+            OpenSslWrapper.shim_disconnect(tunnel);
         }
 
         /// <summary>
@@ -519,29 +518,29 @@ namespace Shared.Proxy
                     }
                     // An empty ROUTES payload is treated as uncompressed with no entries, so every
                     // current dynamic route gets removed.
-                    byte compression2 = data_len > 0 ? packet[CTRL_MSG_HDR_SIZE] : Uncompressed;
-                    Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Compression '{compression2}'"));
+                    byte routesCompression = data_len > 0 ? packet[CTRL_MSG_HDR_SIZE] : Uncompressed;
+                    Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Compression '{routesCompression}'"));
 
-                    byte[] buf2 = packet;
-                    var pos2 = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
+                    byte[] routesBuffer = packet;
+                    var routesPos = CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE;
                     data_len = data_len > 0 ? data_len - CTRL_COMPRESSION_HDR_SIZE : 0;
-                    switch (compression2)
+                    switch (routesCompression)
                     {
                         case Uncompressed:
                             break;
                         case ZlibCompression:
                             Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Got compressed routes"));
-                            byte[] unpacked_msg2 = new byte[data_len * 64];
-                            var unpackedlen2 = OpenSslWrapper.shim_unpack(compression2, buf2, pos2, data_len,
-                                                                          unpacked_msg2, unpacked_msg2.Length);
-                            if (unpackedlen2 < 0)
+                            byte[] unpackedRoutes = new byte[data_len * 64];
+                            var unpackedRoutesLength = OpenSslWrapper.shim_unpack(routesCompression, routesBuffer, routesPos, data_len,
+                                                                          unpackedRoutes, unpackedRoutes.Length);
+                            if (unpackedRoutesLength < 0)
                             {
                                 Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Failed to unpack routes"));
                                 return;
                             }
-                            buf2 = unpacked_msg2;
-                            data_len = unpackedlen2;
-                            pos2 = 0;
+                            routesBuffer = unpackedRoutes;
+                            data_len = unpackedRoutesLength;
+                            routesPos = 0;
                             break;
                         default:
                             Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Unsupported compression type"));
@@ -551,53 +550,53 @@ namespace Shared.Proxy
 
                     // Each entry is family(1) + prefix(1) + 4 or 16 address bytes. A truncated or
                     // unknown entry stops parsing, but the routes already read are still applied.
-                    var end = data_len + pos2;
-                    while (pos2 < end)
+                    var end = data_len + routesPos;
+                    while (routesPos < end)
                     {
-                        if (pos2 + 2 > end)
+                        if (routesPos + 2 > end)
                         {
-                            Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Short route data in ROUTES message, {pos2}/{end}"));
+                            Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Short route data in ROUTES message, {routesPos}/{end}"));
                             break;
                         }
-                        byte af = buf2[pos2++];
-                        byte prefixLength = buf2[pos2++];
+                        byte af = routesBuffer[routesPos++];
+                        byte prefixLength = routesBuffer[routesPos++];
                         string newroute = null;
                         if (af == IpRouteInet4 && prefixLength < 33)
                         {
-                            if ((pos2 + 4) > end)
+                            if ((routesPos + 4) > end)
                             {
-                                Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Short IPv4 route data in ROUTES message, {pos2}/{end}"));
+                                Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Short IPv4 route data in ROUTES message, {routesPos}/{end}"));
                                 break;
                             }
 
-                            byte[] bid4h = new byte[4];
-                            Array.Copy(buf2, pos2, bid4h, 0, 4);
+                            byte[] ip4Bytes = new byte[4];
+                            Array.Copy(routesBuffer, routesPos, ip4Bytes, 0, 4);
                             // Prefix 0 and non-routable addresses are skipped, as are IPv4 routes
                             // when the site has no Ip4. The bytes are still consumed so parsing
                             // stays aligned.
-                            if (Ip4 != null && prefixLength > 0 && IsIP4Routeable(bid4h))
+                            if (Ip4 != null && prefixLength > 0 && IsIP4Routeable(ip4Bytes))
                             {
-                                var address = new IPAddress(bid4h);
+                                var address = new IPAddress(ip4Bytes);
                                 newroute = address + "/" + prefixLength;
                             }
-                            pos2 += 4;
+                            routesPos += 4;
                         }
                         else if (af == IpRouteInet6 && prefixLength < 129)
                         {
-                            if ((pos2 + 16) > end)
+                            if ((routesPos + 16) > end)
                             {
-                                Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Short IPv6 route data in ROUTES message, {pos2}/{end}"));
+                                Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Short IPv6 route data in ROUTES message, {routesPos}/{end}"));
                                 break;
                             }
 
-                            byte[] bid6h = new byte[16];
-                            Array.Copy(buf2, pos2, bid6h, 0, 16);
-                            if (Ip6 != null && prefixLength > 0 && IsIP6Routeable(bid6h))
+                            byte[] ip6Bytes = new byte[16];
+                            Array.Copy(routesBuffer, routesPos, ip6Bytes, 0, 16);
+                            if (Ip6 != null && prefixLength > 0 && IsIP6Routeable(ip6Bytes))
                             {
-                                var address = new IPAddress(bid6h);
+                                var address = new IPAddress(ip6Bytes);
                                 newroute = address + "/" + prefixLength;
                             }
-                            pos2 += 16;
+                            routesPos += 16;
                         }
                         else
                         {
@@ -617,7 +616,7 @@ namespace Shared.Proxy
                 case VpnSubTypeFragment:
                     // Fragment payload: [4] inner subtype, [5] inner compression, [6..9]
                     // big-endian count of bytes still to come after this fragment, then data.
-                    if (data_len <= (4 + CTRL_FRAGMENT_HDR_SIZE + 1))  // Has to be at least type, sub, len then version, actual msg, crc.
+                    if (data_len <= (CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + 1))  // Has to be at least type, sub, len then version, actual msg, crc.
                     {
                         Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Too short fragment"));
                         // Too short -> Bail out
@@ -672,7 +671,7 @@ namespace Shared.Proxy
                         Array.Resize(ref fragmentPacket, (int)newLength);
                     }
                     // Append data (skip fragment header)
-                    Array.Copy(packet, 4 + CTRL_FRAGMENT_HDR_SIZE, fragmentPacket, 1+ CTRL_MSG_HDR_SIZE + fragmentPacketPos, fragdatalen);
+                    Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, fragmentPacket, 1+ CTRL_MSG_HDR_SIZE + fragmentPacketPos, fragdatalen);
                     fragmentPacketPos += fragdatalen;
 
                     // We got last packet, do callback
@@ -756,7 +755,7 @@ namespace Shared.Proxy
                 if (now.Subtract(gw.DeadAt).TotalSeconds > 2*60)
                     if (gw.AppsUnhealthy < _currentVpnGateway.AppsUnhealthy)
                     {
-                        Log.Warn(LogExtensions.CreateCallerLog(_debugName, $"Unhealthy gateway detected"));
+                        Log.Warn(LogExtensions.CreateCallerLog(_debugName, "Unhealthy gateway detected"));
                         return false;
                     }
             }
@@ -767,10 +766,9 @@ namespace Shared.Proxy
         /// <summary>
         /// Reads a big-endian unsigned 32-bit value. Example: bytes 00 00 01 02 give 258.
         /// </summary>
-        private uint GetUInt32(byte[] x, int pos)
+        private uint GetUInt32(byte[] buffer, int pos)
         {
-            uint time = ((uint)x[pos] << 24) | ((uint)x[pos + 1] << 16) | ((uint)x[pos + 2] << 8) | (uint)(x[pos + 3]);
-            return time;
+            return ((uint)buffer[pos] << 24) | ((uint)buffer[pos + 1] << 16) | ((uint)buffer[pos + 2] << 8) | (uint)buffer[pos + 3];
         }
 
         /// <summary>
@@ -810,20 +808,20 @@ namespace Shared.Proxy
             {
                 UpdateCachedTokens(msg);
             }
-            byte[] tmp_msg = Encoding.UTF8.GetBytes(msg);
-            var orig_data_len = tmp_msg.Length;
+            byte[] msgBytes = Encoding.UTF8.GetBytes(msg);
+            var orig_data_len = msgBytes.Length;
             byte[] packet = new byte[1 + CTRL_MSG_HDR_SIZE + orig_data_len];
             packet[0] = VpnTypeCtrl;
             packet[1] = VpnSubTypeJsonRpc;
             packet[4] = Uncompressed;
-            Buffer.BlockCopy(tmp_msg, 0, packet, 1 + CTRL_MSG_HDR_SIZE, orig_data_len);
+            Buffer.BlockCopy(msgBytes, 0, packet, 1 + CTRL_MSG_HDR_SIZE, orig_data_len);
 
             var data_len = orig_data_len;
             // Only messages over 100 bytes are compressed. The packed output is limited to the
             // original length, so the compressed form is used only when it fits in that space.
             if (data_len > 100)
             {
-                var packlen = OpenSslWrapper.shim_pack(ZlibCompression, tmp_msg, data_len, packet, 5, data_len);
+                var packlen = OpenSslWrapper.shim_pack(ZlibCompression, msgBytes, data_len, packet, 5, data_len);
                 if (packlen > 0)
                 {
                     data_len = packlen;
@@ -836,9 +834,9 @@ namespace Shared.Proxy
 
             // DTLS cannot fragment, so a message larger than one TLS record (header 4 + payload >
             // 16384) is refused outright.
-            if (data_len + 4 > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
+            if (data_len + CTRL_MSG_HDR_SIZE > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
             {
-                Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Packet size too large for DTLS: {data_len + 4}"));
+                Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Packet size too large for DTLS: {data_len + CTRL_MSG_HDR_SIZE}"));
                 return false;
             }
 
@@ -866,13 +864,13 @@ namespace Shared.Proxy
                     fpacket[4] = VpnSubTypeJsonRpc; // The sub protocol, only JSONRPC in spec
                     fpacket[5] = packet[4]; // compression of the whole message
                     // Next is the length of data remaining after this fragment
-                    var totallength = data_len - pos - subpktLen;
-                    fpacket[6] = (byte)((totallength >> 24) & 0xFF);
-                    fpacket[7] = (byte)((totallength >> 16) & 0xFF);
-                    fpacket[8] = (byte)((totallength >> 8) & 0xFF);
-                    fpacket[9] = (byte)((totallength >> 0) & 0xFF);
+                    var remainingLength = data_len - pos - subpktLen;
+                    fpacket[6] = (byte)((remainingLength >> 24) & 0xFF);
+                    fpacket[7] = (byte)((remainingLength >> 16) & 0xFF);
+                    fpacket[8] = (byte)((remainingLength >> 8) & 0xFF);
+                    fpacket[9] = (byte)((remainingLength >> 0) & 0xFF);
 
-                    System.Array.Copy(packet, 1 + CTRL_MSG_HDR_SIZE + pos, fpacket, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, subpktLen);
+                    Array.Copy(packet, 1 + CTRL_MSG_HDR_SIZE + pos, fpacket, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, subpktLen);
 
                     var wlen = _tunnelCtx != IntPtr.Zero ? OpenSslWrapper.shim_write(_tunnelCtx, fpacket, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE + subpktLen, 0) : -1;
 
