@@ -258,8 +258,8 @@ namespace Shared.Client.Logic.Components.Controller
         {
             Log.Info($"SSL certificate of controller '{controllerUrl.Url.Host}' was not accepted. " +
                      "Trying the next CA certificate stored in the system.");
-            var nxtCaCert = _secureStorage.FetchNextCaCertificate(controllerUrl.Url.Host);
-            if (nxtCaCert == null)
+            var nextCaCert = _secureStorage.FetchNextCaCertificate(controllerUrl.Url.Host);
+            if (nextCaCert == null)
             {
                 // With no backup CA there is nothing to migrate, so any pending forced update is
                 // cleared.
@@ -268,14 +268,14 @@ namespace Shared.Client.Logic.Components.Controller
                 return false;
             }
 
-            CoreApi.Initialize(controllerUrl, nxtCaCert);
+            CoreApi.Initialize(controllerUrl, nextCaCert);
 
             Log.Info("Next CA certificate is in use. Migrating storage.");
             var currentOnBoardingPrefix = ControllerOnBoarding.GetOnBoardingPrefix(_certificateProvider.CaCertificate);
-            var nextOnBoardingPrefix = ControllerOnBoarding.GetOnBoardingPrefix(nxtCaCert);
+            var nextOnBoardingPrefix = ControllerOnBoarding.GetOnBoardingPrefix(nextCaCert);
             _secureStorage.MigrateNextCaCertificate(controllerUrl.Url.Host, currentOnBoardingPrefix,
                 nextOnBoardingPrefix);
-            _certificateProvider.CaCertificate = nxtCaCert;
+            _certificateProvider.CaCertificate = nextCaCert;
             // Certificates issued under the old CA must be fetched again, so a VPN certificate
             // update is forced.
             _certificateProvider.CertificationForceUpdate = CertificationForceUpdate.VpnCert;
@@ -427,7 +427,7 @@ namespace Shared.Client.Logic.Components.Controller
         /// Reports failure through errorMessage and a false return instead of throwing for network,
         /// HTTP and not-initialized cases.
         /// </summary>
-        public bool ValidateEnterPassword(EnterPasswordInfo? info, out ErrorMessage ? errorMessage)
+        public bool ValidateEnterPassword(EnterPasswordInfo? info, out ErrorMessage? errorMessage)
         {
             Log.Info($"Sending Password to controller. {info}]");
             errorMessage = null;

@@ -16,7 +16,6 @@ using Shared.Communication.Rpc.Fetcher.Factory;
 using Shared.Debug;
 using Shared.Http.Exceptions;
 using Shared.Utility.Json;
-using AuthenticationResponse = Shared.Client.Tokens.AuthenticationResponse;
 
 namespace Shared.Client.Logic.Components.Controller
 {
@@ -74,9 +73,9 @@ namespace Shared.Client.Logic.Components.Controller
             };
         }
 
-        private static string CreateAuthorizationBearer(AuthTokenContract claimsTokenContract)
+        private static string CreateAuthorizationBearer(AuthTokenContract authTokenContract)
         {
-            var json = Serializer.ToJson(claimsTokenContract);
+            var json = Serializer.ToJson(authTokenContract);
             var jsonBytes = Encoding.UTF8.GetBytes(json);
             // The bearer value is the token contract serialized to JSON, UTF-8 encoded and then
             // Base64 encoded, not a raw JWT. For example, a contract that serializes to {"a":1}
@@ -104,8 +103,8 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 // Error 406 means the contract is not supported.
                 // This contract was introduced when we began supporting several api versions on the controller.
-                var ce = ControllerErrorContract.TranslateControllerHttpBody(e.Body);
-                throw new ControllerApiVersionIncompatibleException(e.Message, e, ce);
+                var errorContract = ControllerErrorContract.TranslateControllerHttpBody(e.Body);
+                throw new ControllerApiVersionIncompatibleException(e.Message, e, errorContract);
             }
         }
 
@@ -335,8 +334,7 @@ namespace Shared.Client.Logic.Components.Controller
                 {
                     return null;
                 }
-                var iDp = IdentityProvider.CreateDefaultProviderFromType(response.Name, response.DisplayName, response.Type, response.RedirectUrl);
-                return iDp;
+                return IdentityProvider.CreateDefaultProviderFromType(response.Name, response.DisplayName, response.Type, response.RedirectUrl);
             }
             catch (HttpNotFoundException)
             {
@@ -354,8 +352,7 @@ namespace Shared.Client.Logic.Components.Controller
                 {
                     return null;
                 }
-                var iDp = IdentityProvider.CreateDefaultProviderFromType(response.Name, response.DisplayName, response.Type, response.RedirectUrl);
-                return iDp;
+                return IdentityProvider.CreateDefaultProviderFromType(response.Name, response.DisplayName, response.Type, response.RedirectUrl);
             }
             catch (HttpNotFoundException)
             {

@@ -13,6 +13,7 @@ using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Debug;
 using Shared.Http.Exceptions;
+using Shared.Openssl.Exceptions;
 
 namespace Shared.Client.Logic.Components.Controller
 {
@@ -36,7 +37,7 @@ namespace Shared.Client.Logic.Components.Controller
         public event LogoutDelegate OnLogout;
 
         private const int MaxTokenUpdateRetries = 5;
-        private readonly Types.ControllerUrl _controllerUrl;
+        private readonly ControllerUrl _controllerUrl;
         private readonly IdentityProvider _identityProvider;
         private readonly UserActionLifeCycleLogic _userActionLifeCycleLogic;
         private readonly ITokenProvider _tokenProvider;
@@ -51,7 +52,7 @@ namespace Shared.Client.Logic.Components.Controller
         private bool _checkNextCaCertificate = true;
 
         public ControllerLogic(bool isService,
-            Types.ControllerUrl controllerUrl,
+            ControllerUrl controllerUrl,
             IdentityProvider identityProvider,
             ControllerApi controllerApi,
             UserActionLifeCycleLogic userActionLifeCycleLogic,
@@ -94,7 +95,7 @@ namespace Shared.Client.Logic.Components.Controller
                 _controllerTimeout.TimeoutBehavior = Timeout.Behavior.Inactive;
                 Status = LogicStatus.Idle;
             }
-            catch (Openssl.Exceptions.CertificateInvalidException e)
+            catch (CertificateInvalidException e)
             {
                 // Deal with rolling CAs/certificates
                 // Failure means the client rejected the controller server certificate.
@@ -142,7 +143,7 @@ namespace Shared.Client.Logic.Components.Controller
             }
         }
 
-        private void InternalProcess(Types.ControllerUrl controllerUrl, IdentityProvider selectedProvider)
+        private void InternalProcess(ControllerUrl controllerUrl, IdentityProvider selectedProvider)
         {
             // Check for the next CA
             if (_certificateProvider.CertificationForceUpdate == CertificationForceUpdate.NextCaCert)

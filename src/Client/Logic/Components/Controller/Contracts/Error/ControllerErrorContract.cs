@@ -13,8 +13,8 @@ namespace Shared.Client.Logic.Components.Controller.Contracts.Error
         public int MaxSupportedVersion { get; set; }
 
         /// <summary>
-        /// Parses a gateway error body into this contract; the version range fields let the caller
-        /// see which client versions the gateway accepts.
+        /// Parses a controller error body into this contract; the version range fields let the caller
+        /// see which client versions the controller accepts.
         /// </summary>
         public static ControllerErrorContract TranslateControllerHttpBody(string body)
         {

@@ -3,7 +3,7 @@ using System.Runtime.Serialization;
 namespace Shared.Client.Logic.Components.Controller.Contracts.Error
 {
     /// <summary>
-    /// Base error body shared by gateway error replies, holding an error id and a readable message.
+    /// Base error body shared by controller error replies, holding an error id and a readable message.
     /// </summary>
     [DataContract]
     public class RestErrorContract
