@@ -323,19 +323,19 @@ namespace Shared.Client.Logic.Components.ControlChannel
             OnOtpAuth?.Invoke(remedyOtp);
         }
 
-        private void NotifyOnTokenRenewal(TokenRenewal token)
+        private void NotifyOnTokenRenewal(TokenRenewal tokenRenewal)
         {
-            OnTokenRenewal?.Invoke(token);
+            OnTokenRenewal?.Invoke(tokenRenewal);
         }
 
-        private void NotifyOnRevocation(TokenRevocation token)
+        private void NotifyOnRevocation(TokenRevocation tokenRevocation)
         {
-            OnTokenRevocation?.Invoke(token);
+            OnTokenRevocation?.Invoke(tokenRevocation);
         }
 
-        private void NotifyOnSessionRemoved(SessionRemoved session)
+        private void NotifyOnSessionRemoved(SessionRemoved sessionRemoved)
         {
-            OnSessionRemoved?.Invoke(session);
+            OnSessionRemoved?.Invoke(sessionRemoved);
         }
 
         private void NotifyOnControlChannelClosed(DisconnectReason reason)

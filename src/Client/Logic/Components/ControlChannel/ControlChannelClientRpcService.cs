@@ -124,8 +124,8 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 Log.Debug($"On Apps Update notification '{Serializer.ToJson(apps)}'");
             }
             // The payload is a JSON object keyed by app id; each value becomes an AppContract.
-            var appContract = apps.ToObject<System.Collections.Generic.Dictionary<string, AppContract>>();
-            _receiver.HandleAppUpdate(new AppsContract { Apps = appContract });
+            var appContracts = apps.ToObject<System.Collections.Generic.Dictionary<string, AppContract>>();
+            _receiver.HandleAppUpdate(new AppsContract { Apps = appContracts });
         }
 
         /// <summary>

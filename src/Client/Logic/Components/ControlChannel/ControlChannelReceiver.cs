@@ -76,7 +76,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
         /// The notice carries no token id, so the current claims token id is used; ClaimsToken must
         /// not be null here.
         /// </summary>
-        public void HandleSessionRemoved(SessionRemoved reason)
+        public void HandleSessionRemoved(SessionRemoved sessionRemoved)
         {
             var tokenId = _tokenProvider.ClaimsToken.Info.TokenId;
             Log.Info(

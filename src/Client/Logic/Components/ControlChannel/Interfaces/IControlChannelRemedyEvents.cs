@@ -14,7 +14,7 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
         void HandleReason(RemedyReason reason);
         void HandleTokenRenewal(TokenRenewal tokenRenewal);
         void HandleTokenRevocation(TokenRevocation tokenRevocation);
-        void HandleSessionRemoved(SessionRemoved reason);
+        void HandleSessionRemoved(SessionRemoved sessionRemoved);
         void HandleAppUpdate(AppsContract appsContract);
     }
 }
