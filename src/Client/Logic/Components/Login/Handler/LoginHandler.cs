@@ -88,12 +88,11 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
             DefaultActionData(_consumerLoginAction);
 
-            var loginAction = _consumerLoginAction;
-            loginAction.OnUserInput += HandleInputLoginLoginAction;
-            loginAction.OnCancel += HandleCancelLoginLoginAction;
+            _consumerLoginAction.OnUserInput += HandleLoginActionInput;
+            _consumerLoginAction.OnCancel += HandleLoginActionCancel;
 
             RequestNewInput(_consumerLoginAction);
-            loginAction.LogoutErrorMessage = null;
+            _consumerLoginAction.LogoutErrorMessage = null;
             return _taskSource.Task;
         }
         
@@ -101,9 +100,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
             Log.Info("User input required for '"+GetType().Name+"'.");
             
-            var loginAction = _consumerLoginAction;
-            loginAction.ErrorMessage = errorMessage;
-            loginAction.LogoutErrorMessage = logoutErrorMessage;
+            _consumerLoginAction.ErrorMessage = errorMessage;
+            _consumerLoginAction.LogoutErrorMessage = logoutErrorMessage;
             return StartAsync();
         }
 
@@ -119,7 +117,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             return _taskSource.Task;
         }
 
-        private void HandleInputLoginLoginAction()
+        private void HandleLoginActionInput()
         {
             if (_consumerLoginAction.GoToSetup)
             {
@@ -148,7 +146,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing));
         }
 
-        private void HandleCancelLoginLoginAction()
+        private void HandleLoginActionCancel()
         {
             Log.Debug("Process cancel for action");
             RequestNewInput(_consumerLoginAction, true);
@@ -168,9 +166,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
         {
             Log.Debug($"Finish handler with new state '{result.LoginState}'");
             
-            var loginAction = _consumerLoginAction;
-            loginAction.OnUserInput -= HandleInputLoginLoginAction;
-            loginAction.OnCancel -= HandleCancelLoginLoginAction;
+            _consumerLoginAction.OnUserInput -= HandleLoginActionInput;
+            _consumerLoginAction.OnCancel -= HandleLoginActionCancel;
 
             CleanUp();
 

@@ -88,8 +88,8 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 {
                     string token = null;
                     // The cast fails unless the on-boarding seed is a FIDO2Otp.
-                    var radius = (FIDO2Otp) LoginData.OnBoardingOtpSeed;
-                    FIDO2Result temp;
+                    var fido2Otp = (FIDO2Otp) LoginData.OnBoardingOtpSeed;
+                    FIDO2Result pinWaitResult;
                     FIDO2Result result;
                     FIDO2ErrorCode lastError = FIDO2ErrorCode.NO_ERROR;
 
@@ -99,25 +99,25 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
                         if (!action.FIDO2PinRequired || action.Fido2Pin != null)
                         {
-                            challenge = radius.Challenge;
+                            challenge = fido2Otp.Challenge;
                             if (action.Fido2Pin != null)
                             {
                                 // The PIN travels inside the challenge JSON, so the challenge is
                                 // parsed and rewritten rather than sent as is.
-                                var radiusJson = JObject.Parse(radius.Challenge);
-                                radiusJson["pin"] = action.Fido2Pin;
-                                challenge = radiusJson.ToString();
+                                var challengeJson = JObject.Parse(fido2Otp.Challenge);
+                                challengeJson["pin"] = action.Fido2Pin;
+                                challenge = challengeJson.ToString();
                             }
                         }
                         else
                         {
-                            temp = await AuthenticateOrRegisterAsync(radius.IsRegistrationFlow, radius.Challenge);
+                            pinWaitResult = await AuthenticateOrRegisterAsync(fido2Otp.IsRegistrationFlow, fido2Otp.Challenge);
 
                             // A denied operation while waiting for a PIN drops the PIN requirement
                             // and asks the user again.
-                            if (temp.ErrorCode.error_code == FIDO2ErrorCode.FIDO_ERR_OPERATION_DENIED)
+                            if (pinWaitResult.ErrorCode.error_code == FIDO2ErrorCode.FIDO_ERR_OPERATION_DENIED)
                             {
-                                lastError = temp.ErrorCode.error_code;
+                                lastError = pinWaitResult.ErrorCode.error_code;
                                 action.FIDO2PinRequired = false;
                                 action.Processing = false;
                                 RequestNewInput(action);
@@ -128,7 +128,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                             continue;
                         }
 
-                        FIDO2Error lastErrorTemp;
+                        FIDO2Error keyError;
                         using (var tokenSource = new System.Threading.CancellationTokenSource())
                         {
                             if (!string.IsNullOrEmpty(action.Fido2Pin))
@@ -147,9 +147,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
                                 #pragma warning restore 4014
                             }
 
-                            result = await AuthenticateOrRegisterAsync(radius.IsRegistrationFlow, challenge);
+                            result = await AuthenticateOrRegisterAsync(fido2Otp.IsRegistrationFlow, challenge);
                             tokenSource.Cancel();
-                            lastErrorTemp = result.ErrorCode;
+                            keyError = result.ErrorCode;
                             token = result.Result;
                         }
 
@@ -161,16 +161,16 @@ namespace Shared.Client.Logic.Components.Login.Handler
                         }
 
                         //We should only enter here when we are hw ready and are only waiting for user interactions
-                        if (string.IsNullOrEmpty(token) || lastErrorTemp.error_code !=
+                        if (string.IsNullOrEmpty(token) || keyError.error_code !=
                             FIDO2ErrorCode.NO_ERROR)
                         {
-                            if (lastErrorTemp.IsPinInvalid())
+                            if (keyError.IsPinInvalid())
                             {
-                                lastError = lastErrorTemp.error_code;
+                                lastError = keyError.error_code;
                                 action.Fido2Pin = null;
                                 action.FIDO2PinRequired = true;
                                 action.Processing = false;
-                                if (lastErrorTemp.error_code == FIDO2ErrorCode.FIDO_ERR_PIN_AUTH_BLOCKED)
+                                if (keyError.error_code == FIDO2ErrorCode.FIDO_ERR_PIN_AUTH_BLOCKED)
                                 {
                                     action.ErrorMessage = new ErrorMessage(DisplayMessages.FIDO2PinBlocked);
                                 }
@@ -181,31 +181,31 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
                                 RequestNewInput(action);
                             }
-                            else if (lastError == lastErrorTemp.error_code)
+                            else if (lastError == keyError.error_code)
                             {
                                 Task.Delay(500).Wait();
                             }
                             else
                             {
-                                lastError = lastErrorTemp.error_code;
-                                Log.Info($"FIDO2 Result: {lastErrorTemp.error_code}");
-                                if (lastErrorTemp.ShouldRetry())
+                                lastError = keyError.error_code;
+                                Log.Info($"FIDO2 Result: {keyError.error_code}");
+                                if (keyError.ShouldRetry())
                                 {
                                     action.ErrorMessage = null;
                                     RequestNewInput(action);
                                 }
-                                else if (lastErrorTemp.IsInvalidKey())
+                                else if (keyError.IsInvalidKey())
 
                                 {
                                     action.ErrorMessage = new ErrorMessage(DisplayMessages.FIDO2IncorrectKeyError);
                                     RequestNewInput(action);
                                 }
-                                else if (lastErrorTemp.error_code == FIDO2ErrorCode.USER_CANCELLED)
+                                else if (keyError.error_code == FIDO2ErrorCode.USER_CANCELLED)
                                 {
                                     _backToLoginError = new ErrorMessage(DisplayMessages.FIDO2UserCancelled);
                                     break;
                                 }
-                                else if (lastErrorTemp.IsPinRequired())
+                                else if (keyError.IsPinRequired())
                                 {
                                     action.FIDO2PinRequired = true;
                                     action.Processing = false;

@@ -1,9 +1,11 @@
 using System;
+using System.Threading.Tasks;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Login.Tasks;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Resources;
 using Shared.Debug;
@@ -62,7 +64,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         /// </summary>
         protected override void DefaultActionData(OnBoardingOtpAction action)
         {
-            action.Message = LoginData.OnBoardingOtpMessage?.Replace("%RADIUS_MESSAGE%", string.Empty) ??
+            action.Message = LoginData.OnBoardingOtpMessage?.Replace(RadiusChallenge.RadiusMessagePlaceholder, string.Empty) ??
                              DisplayMessages.DefaultOnBoardingOtpPushMessage;
             action.Push = true;
             action.WaitingPush = true;
@@ -72,7 +74,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
         private void StartOtpTask()
         {
             var pushTask = new PushOtpTask();
-            pushTask.Task = System.Threading.Tasks.Task.Run(() =>
+            pushTask.Task = Task.Run(() =>
             {
                 try
                 {
