@@ -1,8 +1,6 @@
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
-using SysDir = System.IO.Directory;
-using SysPath = System.IO.Path;
 
 namespace Shared.Client.Logic.Components.AutoUpdate
 {
@@ -69,7 +67,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                     if (UsesTemporaryDirs)
                     {
                         // We store installer in temporary dir, clean up
-                        SysDir.Delete(_downloadDestinationPath, false);
+                        Directory.Delete(_downloadDestinationPath, false);
                     }
                 }
                 catch (System.Exception exception)
@@ -100,9 +98,9 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 SetFolderPermission(folderInfo.FullName);
             }
 
-            string urlFileName = new System.Uri(url).LocalPath;
+            string urlPath = new System.Uri(url).LocalPath;
 
-            downloadDestination = SysPath.Combine(downloadDestination, SysPath.GetFileName(urlFileName));
+            downloadDestination = Path.Combine(downloadDestination, Path.GetFileName(urlPath));
 
             Debug.Log.Info($"Starting package download to '{downloadDestination}' from '{url}'.");
             DownloadFile(url, downloadDestination);

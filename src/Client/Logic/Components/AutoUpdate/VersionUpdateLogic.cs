@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
-using SysDir = System.IO.Directory;
+using Shared.Client.Logic.Components.Ui.Types;
 
 namespace Shared.Client.Logic.Components.AutoUpdate
 {
@@ -90,6 +90,6 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             return SettingsManager.HasPendingVersionUpdate;
         }
 
-        public abstract bool StartUpdating(out Ui.Types.ErrorMessage errorMessage);
+        public abstract bool StartUpdating(out ErrorMessage errorMessage);
     }
 }

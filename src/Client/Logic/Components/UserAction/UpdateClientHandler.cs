@@ -51,7 +51,7 @@ namespace Shared.Client.Logic.Components.UserAction
 
                     // Only the first completion stores the start delegate; later completions just
                     // refresh the existing notice.
-                    _startUpdating = result.startUpdateAction;
+                    _startUpdating = result.StartUpdating;
                     _updateClientAction = new NewClientUpdateAction
                     {
                         IsInformed = true,
