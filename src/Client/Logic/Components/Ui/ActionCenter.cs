@@ -216,8 +216,6 @@ namespace Shared.Client.Logic.Components.Ui
             OnSendCurrentState?.Invoke();
         }
 
-        #region IActionCenterProvider
-
         /// <summary>
         /// Pending OTP tasks are stopped before the actions are cleared. Entitlements, rules and
         /// session details are kept.
@@ -304,9 +302,6 @@ namespace Shared.Client.Logic.Components.Ui
         {
             OnAppCanceled?.Invoke();
         }
-        #endregion
-
-        #region IActionCenterConsumer
 
         /// <summary>
         /// Returns a copy, so callers can iterate while actions are added or removed.
@@ -323,9 +318,6 @@ namespace Shared.Client.Logic.Components.Ui
             var isAppLink = _shortcutHandler.HandleUrl(uri);
             OnAppShortcutLaunched?.Invoke(uri, source, isAppLink);
         }
-        #endregion
-
-        #region IAppLauncher
 
         /// <summary>
         /// An action already in the list is not added again, but it is still reset to waiting and
@@ -379,7 +371,6 @@ namespace Shared.Client.Logic.Components.Ui
             }
 
         }
-        #endregion
 
         private void NotifyActionUpdated(IAction action)
         {
@@ -463,7 +454,7 @@ namespace Shared.Client.Logic.Components.Ui
 
         private void NotifyOnSitesUpdated()
         {
-            Log.Trace("[NotifyOnServiceUpdated]");
+            Log.Trace("[NotifyOnSitesUpdated]");
             OnSitesUpdated?.Invoke();
         }
 
@@ -475,7 +466,7 @@ namespace Shared.Client.Logic.Components.Ui
 
         private void NotifyOnSessionDetailsChanged()
         {
-            Log.Trace("[NotifyOnVpnServiceSettingsChanged]");
+            Log.Trace("[NotifyOnSessionDetailsChanged]");
             OnSessionDetailsChanged?.Invoke();
         }
 

@@ -9,15 +9,15 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         public string Password { get; set; }
 
         /// <summary>
-        /// Calls SubmitWithLinks with gotoSetup and false.
+        /// Calls SubmitWithLinks with goToSetup and false.
         /// </summary>
-        public void Submit(string username, string password, bool rememberMe, bool gotoSetup = false, bool useStoredCredentials = false)
+        public void Submit(string username, string password, bool rememberMe, bool goToSetup = false, bool useStoredCredentials = false)
         {
             Username = username;
             Password = password;
             RememberMe = rememberMe;
             UseStoredCredentials = useStoredCredentials;
-            SubmitWithLinks(gotoSetup, false);
+            SubmitWithLinks(goToSetup, false);
         }
 
         /// <summary>

@@ -7,10 +7,10 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     ///</summary>
     public class EnterPasswordSamlAction : UserAction
     {
+        public RemedyProperties RemedyProperties { get; }
         /// <summary>
         /// Claim name of SAML provider.  
         /// </summary>
-        public RemedyProperties RemedyProperties { get; }
         public string Name { get; }
 
         /// <summary>
