@@ -104,19 +104,19 @@ namespace Shared.Client.Logic.Components.UserAction
             ValidateEnterPassword(credentialsAction, enterPasswordInfo);
         }
 
-        private void HandleEnterPasswordCertificateResult(EnterPasswordCertificateAction certificationAction)
+        private void HandleEnterPasswordCertificateResult(EnterPasswordCertificateAction certificateAction)
         {
             try
             {
                 // The signing function may throw a cryptographic error, and that error text is
                 // shown on the prompt so the user can try again.
-                var enterPasswordInfo = EnterPasswordInfo.Certificate(certificationAction.RemedyProperties, certificationAction.CreateSignedDataFunction());
-                ValidateEnterPassword(certificationAction, enterPasswordInfo);
+                var enterPasswordInfo = EnterPasswordInfo.Certificate(certificateAction.RemedyProperties, certificateAction.CreateSignedDataFunction());
+                ValidateEnterPassword(certificateAction, enterPasswordInfo);
             }
             catch (System.Security.Cryptography.CryptographicException ex)
             {
-                certificationAction.ErrorMessage = new ErrorMessage(ex.Message);
-                Logic.RequestNewInput(certificationAction);
+                certificateAction.ErrorMessage = new ErrorMessage(ex.Message);
+                Logic.RequestNewInput(certificateAction);
             }
         }
 

@@ -15,9 +15,9 @@ namespace Shared.Client.Logic.Components.UserAction
         {
         }
 
-        public override void Consume(IConsumable blueprint, ConsumableProperties props)
+        public override void Consume(IConsumable action, ConsumableProperties props)
         {
-            if (!(blueprint is PasswordWarningConsumable passwordWarningConsumable))
+            if (!(action is PasswordWarningConsumable passwordWarningConsumable))
             {
                 return;
             }

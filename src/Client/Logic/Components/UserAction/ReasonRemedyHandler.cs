@@ -26,8 +26,8 @@ namespace Shared.Client.Logic.Components.UserAction
                 return;
             }
 
-            var additionalProperties = remedyReason.RemedyProperties;
-            var reasonAction = new ReasonAction(remedyReason.ActionIdentifier, additionalProperties.ClaimSuffix, remedyReason.Message, additionalProperties.DisplayName);
+            var remedyProperties = remedyReason.RemedyProperties;
+            var reasonAction = new ReasonAction(remedyReason.ActionIdentifier, remedyProperties.ClaimSuffix, remedyReason.Message, remedyProperties.DisplayName);
 
             RequestAction(reasonAction, props);
         }

@@ -90,7 +90,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
                     return _rpc;
                 }
 
-                System.IO.Stream stream;
+                Stream stream;
                 try
                 {
                     stream = _communicationFactory.CreateCommunication().AsStream("VPN driver");

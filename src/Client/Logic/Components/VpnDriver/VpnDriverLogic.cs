@@ -29,7 +29,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
 
         private VpnDriverStatusContract _pendingStatus;
         private bool _restartRequested;
-        private string _deployed;
+        private string _deployedSignature;
         private SessionDetailsContract _sessionDetails;
 
         public event VpnDriverSettingsChanged OnVpnDriverSettingsChanged;
@@ -88,7 +88,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
             _vpnDriver.OnStatusChanged -= HandleStatusChanged;
             _vpnDriver.OnControlChannelErrorReceived -= HandleControlChannelError;
             _vpnDriver.OnConnectionLost -= HandleConnectionLost;
-            if (_deployed == null)
+            if (_deployedSignature == null)
             {
                 return;
             }
@@ -103,7 +103,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 Log.Warn($"VPN driver logout failed. Reason: {e.Message}");
             }
 
-            _deployed = null;
+            _deployedSignature = null;
         }
 
         /// <summary>
@@ -117,17 +117,17 @@ namespace Shared.Client.Logic.Components.VpnDriver
             var ca = _certificateProvider.CaCertificate;
             if (deployment == null || !deployment.Sites.Any() || p12 == null || ca == null)
             {
-                Status = _deployed == null ? LogicStatus.Working : LogicStatus.Idle;
+                Status = _deployedSignature == null ? LogicStatus.Working : LogicStatus.Idle;
                 return;
             }
 
             var deploymentJson = Serializer.ToJson(deployment);
             var signature = deploymentJson + "\n" + p12 + "\n" + ca;
-            if (signature != _deployed)
+            if (signature != _deployedSignature)
             {
                 Log.Info($"Deploying {deployment.Sites.Count} site(s) to the VPN driver.");
                 _vpnDriver.Deploy(deploymentJson, p12, ca);
-                _deployed = signature;
+                _deployedSignature = signature;
             }
 
             Status = LogicStatus.Idle;
@@ -167,7 +167,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             lock (_lock)
             {
-                var restart = _restartRequested && _deployed != null;
+                var restart = _restartRequested && _deployedSignature != null;
                 _restartRequested = false;
                 return restart;
             }
@@ -200,7 +200,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
                 _pendingStatus = new VpnDriverStatusContract();
             }
 
-            _deployed = null;
+            _deployedSignature = null;
             _backoffTimeout.TimeoutBehavior = Timeout.Behavior.Inactive;
         }
     }

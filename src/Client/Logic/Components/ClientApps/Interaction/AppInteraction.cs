@@ -137,7 +137,7 @@ namespace Shared.Client.Logic.Components.ClientApps.Interaction
         {
             if (_existingAppInteraction == null)
             {
-                Log.Warn($"App Shortcut is not available for interaction.");
+                Log.Warn("App Shortcut is not available for interaction.");
                 return;
             }
 
