@@ -54,7 +54,7 @@ namespace Shared.Client.Logic
         private readonly LoginLogicFactory _loginLogicFactory;
         private readonly VpnDriverLogicFactory _vpnDriverLogicFactory;
         private readonly ClientIdleLogicFactory _clientIdleLogicFactory;
-        private readonly ClientAppsFactory _clientAppsesFactory;
+        private readonly ClientAppsFactory _clientAppsFactory;
         private readonly IVersionUpdateLogic _versionUpdateLogic;
         private readonly ITokenProvider _tokenProvider;
         private readonly IActionCenterProvider _actionCenterProvider;
@@ -127,7 +127,7 @@ namespace Shared.Client.Logic
             _sitesLogicFactory = sitesLogicFactory;
             _siteStatusProviderFactory = siteStatusProviderFactory;
             _clientIdleLogicFactory = clientIdleLogicFactory;
-            _clientAppsesFactory = clientAppsFactory;
+            _clientAppsFactory = clientAppsFactory;
             _versionUpdateLogic = versionUpdateLogic;
             _tokenProvider = tokenProvider;
             _actionCenterProvider = actionCenterProvider;
@@ -402,7 +402,7 @@ namespace Shared.Client.Logic
 
                 _sitesLogic = _sitesLogicFactory.Create(_siteStatusProvider, _userActionLifeCycleLogic);
 
-                _clientAppLogic = _clientAppsesFactory.Create(_sitesLogic, _userActionLifeCycleLogic);
+                _clientAppLogic = _clientAppsFactory.Create(_sitesLogic, _userActionLifeCycleLogic);
                 _clientAppLogic.ParseEntitlementToken(_actionCenterProvider.SiteEntitlements);
 
                 _controllerLogic = _controllerLogicFactory.Create(_loginData, _userActionLifeCycleLogic);
@@ -740,7 +740,7 @@ namespace Shared.Client.Logic
         public ConnectedSitesStatus GetConnectedSites()
         {
             List<Site> sites = _sitesLogic.GetSites();
-            int connectedSites = sites.Count(service => service.Connected);
+            int connectedSites = sites.Count(site => site.Connected);
 
             if (connectedSites == 0)
             {

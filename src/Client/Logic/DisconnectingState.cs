@@ -16,7 +16,7 @@ namespace Shared.Client.Logic
         protected override bool IsValidTransition(IInternalState newState)
         {
             // After disconnecting the logic may go idle, log in again, or return to setup.
-            return (newState is IdleState || (newState is LoggingInState)) || (newState is SetupState);
+            return newState is IdleState || newState is LoggingInState || newState is SetupState;
         }
 
         public override void Process(Time currentTime)

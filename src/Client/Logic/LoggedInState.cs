@@ -15,7 +15,7 @@ namespace Shared.Client.Logic
         /// Starts as Connecting so the first pass compares against the same value the base
         /// constructor reported.
         /// </summary>
-        private ConnectionStatus _prevConnectedSitesStatus = ConnectionStatus.Connecting;
+        private ConnectionStatus _prevConnectionStatus = ConnectionStatus.Connecting;
 
         public LoggedInState(BusinessLogic businessLogic, int connectingTimeout) :
             base(businessLogic, ConnectionStatus.Connecting)
@@ -25,14 +25,14 @@ namespace Shared.Client.Logic
 
         protected override bool IsValidTransition(IInternalState newState)
         {
-            return newState is LoggedInState || (newState is DisconnectingState);
+            return newState is LoggedInState || newState is DisconnectingState;
         }
 
         public override void Process(Time currentTime)
         {
             BusinessLogic.ProcessSubLogic(currentTime);
 
-            var newConnectionStatus = _prevConnectedSitesStatus;
+            var newConnectionStatus = _prevConnectionStatus;
             var connectedSites = BusinessLogic.GetConnectedSites();
 
             // Connected needs both an idle logic and every site connected; either alone keeps the
@@ -46,7 +46,7 @@ namespace Shared.Client.Logic
             {
                 // Dropping from Connected restarts the connecting window instead of reporting a
                 // failure at once.
-                if (_prevConnectedSitesStatus == ConnectionStatus.Connected)
+                if (_prevConnectionStatus == ConnectionStatus.Connected)
                 {
                     // When the logic goes busy, the status is reset to connecting and the timeout is activated again.
                     newConnectionStatus = ConnectionStatus.Connecting;
@@ -68,12 +68,12 @@ namespace Shared.Client.Logic
             }
             // The UI is refreshed only on a change, so repeated passes with the same status cause
             // no refresh.
-            if (newConnectionStatus != _prevConnectedSitesStatus)
+            if (newConnectionStatus != _prevConnectionStatus)
             {
                 ConnectionStatus = newConnectionStatus;
                 BusinessLogic.RefreshConnectionStatus();
             }
-            _prevConnectedSitesStatus = newConnectionStatus;
+            _prevConnectionStatus = newConnectionStatus;
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace Shared.Client.Logic
         {
             _connectingTimeout = new Timeout(connectingTimeout, Timeout.Behavior.Normal);
             ConnectionStatus = ConnectionStatus.Connecting;
-            _prevConnectedSitesStatus = ConnectionStatus.Connecting;
+            _prevConnectionStatus = ConnectionStatus.Connecting;
         }
 
         public override string ToString()

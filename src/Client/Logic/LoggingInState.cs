@@ -17,7 +17,7 @@ namespace Shared.Client.Logic
         protected override bool IsValidTransition(IInternalState newState)
         {
             // Only setup or a finished login may follow; any other requested state is rejected.
-            return newState is SetupState || (newState is LoggedInState);
+            return newState is SetupState || newState is LoggedInState;
         }
 
         public override void Process(Time currentTime)
