@@ -52,10 +52,8 @@ namespace Shared.Client.Logic.IdentityProviders
 
             // The signed bytes and the Base64 data field hold the same time value, so the server
             // can check the signature over exactly the data it receives.
-            var date = SecureCertificate.GetUtcTime();
-            var dataBytes = date;
-            var dataStr = Convert.ToBase64String(date);
-            var data = dataStr;
+            var dataBytes = SecureCertificate.GetUtcTime();
+            var data = Convert.ToBase64String(dataBytes);
 
             var signatureBytes = SecureCertificate.SignData(dataBytes);
 

@@ -53,9 +53,9 @@ namespace Shared.Client.Logic.Profile
         /// </summary>
         public static Profile CreateFromJson(string json)
         {
-            var p = Utility.Json.Serializer.ToObject<ProfileContract>(json, new IdentityProviderConverter());
-            var url = new ControllerUrl(new Uri(p.ControllerUrl), p.Spa);
-            return new Profile(p.Name, url, p.IdentityProvider);
+            var contract = Utility.Json.Serializer.ToObject<ProfileContract>(json, new IdentityProviderConverter());
+            var url = new ControllerUrl(new Uri(contract.ControllerUrl), contract.Spa);
+            return new Profile(contract.Name, url, contract.IdentityProvider);
         }
 
         public string ToJsonString()

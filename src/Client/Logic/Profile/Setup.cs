@@ -98,12 +98,12 @@ namespace Shared.Client.Logic.Profile
                 // The older SPA config is stored as Base64 of UTF-8 JSON, and an invalid Base64
                 // string throws a FormatException, which is caught below.
                 var customSpaConfig = customConfig == null ? null:Encoding.UTF8.GetString(Convert.FromBase64String(customConfig));
-                var identityProvider = _settingsManager.SelectedProvider;
+                var selectedProvider = _settingsManager.SelectedProvider;
 
-                if (controllerUrl != null && identityProvider != null)
+                if (controllerUrl != null && selectedProvider != null)
                 {
                     SpaConfig spaConfig = customSpaConfig != null ? Serializer.ToObject<SpaConfig>(customSpaConfig, null) : SpaConfig.BuiltIn();
-                    var provider = IdentityProvider.ParseIdentityProvider(identityProvider);
+                    var provider = IdentityProvider.ParseIdentityProvider(selectedProvider);
 
                     controllerUrl = UrlFormatter.NormalizedControllerUrl(controllerUrl.ToString(), out var controllerConfig);
 

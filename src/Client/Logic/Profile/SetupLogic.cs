@@ -101,8 +101,8 @@ namespace Shared.Client.Logic.Profile
 
                 // The stored controller URL counts as a profile only when it carries an embedded
                 // config.
-                var checkControllerUrl = UrlFormatter.GetUrlConfig(controllerUrl);
-                if (!string.IsNullOrEmpty(checkControllerUrl))
+                var embeddedConfig = UrlFormatter.GetUrlConfig(controllerUrl);
+                if (!string.IsNullOrEmpty(embeddedConfig))
                 {
                     profilesList.Add(controllerUrl.ToString());
                 }
@@ -131,8 +131,8 @@ namespace Shared.Client.Logic.Profile
                 return null;
             }
 
-            var includesConfig = UrlFormatter.GetUrlConfig(uri);
-            if (string.IsNullOrEmpty(includesConfig))
+            var embeddedConfig = UrlFormatter.GetUrlConfig(uri);
+            if (string.IsNullOrEmpty(embeddedConfig))
             {
                 Log.Info("No setup is stored.");
                 return null;
@@ -175,15 +175,15 @@ namespace Shared.Client.Logic.Profile
                 {
                     var uri = UrlFormatter.ValidateControllerUrl(url, out var urlConfig);
 
-                    var controllerConfig = new Components.Controller.Types.ControllerUrl(uri, urlConfig.Spa);
+                    var controllerUrl = new Components.Controller.Types.ControllerUrl(uri, urlConfig.Spa);
                     _controllerLoginApi.CleanUp();
                     // The controller reports which identity provider it resolved and any newly
                     // trusted certificate, and both are used to name and store the profile.
-                    _controllerLoginApi.InitializeController(controllerConfig, urlConfig.CaFingerprint, urlConfig.IdentityProviderName, out var identityProvider, out var newCertificate);
+                    _controllerLoginApi.InitializeController(controllerUrl, urlConfig.CaFingerprint, urlConfig.IdentityProviderName, out var identityProvider, out var newCertificate);
 
                     var profileName = urlConfig.ProfileName ?? $"{uri.Host}-{identityProvider.Name}";
 
-                    _currentSetup.StoreProfile(profileName, controllerConfig, identityProvider, newCertificate);
+                    _currentSetup.StoreProfile(profileName, controllerUrl, identityProvider, newCertificate);
                     // After a successful creation the headless retry interval starts over from its
                     // shortest value.
                     _headlessRetryTimeout.Reset();
