@@ -122,14 +122,14 @@ namespace Shared.Client.DeviceClaims
 
         private static ComparableList GetClientIps()
         {
-            var networkList = new List<string>();
+            var clientIps = new List<string>();
             try
             {
                 foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
                 {
                     if (networkInterface.OperationalStatus == OperationalStatus.Up)
                     {
-                        networkList.AddRange(networkInterface.GetIPProperties().UnicastAddresses
+                        clientIps.AddRange(networkInterface.GetIPProperties().UnicastAddresses
                             .Where(ipInfo => !ipInfo.Address.IsIPv6LinkLocal // Disable IPv6 Link-local address. Fe80::
                                              && !IPAddress.IsLoopback(ipInfo.Address) // Disable loopback IP Address: 127.*.*.* and ::1%1
                                              && !ipInfo.Address.ToString().StartsWith("169.254.")) // Disable IPv4 Link-Local: 169.254.*.*
@@ -141,8 +141,7 @@ namespace Shared.Client.DeviceClaims
             {
                 Log.Error($"Unable to get client IPs for device claims: {e.InnerException?.Message ?? e.Message}");
             }
-            var UniqueClientIps = new ComparableList(networkList.Distinct().ToList());
-            return UniqueClientIps;
+            return new ComparableList(clientIps.Distinct().ToList());
         }
 
         public static ComparableList GetMacAddresses()
@@ -152,7 +151,7 @@ namespace Shared.Client.DeviceClaims
                 return new ComparableList(
                         NetworkInterface.GetAllNetworkInterfaces()
                             .Where(nic => !string.IsNullOrEmpty(nic.GetPhysicalAddress().ToString()))
-                            .Where(nic => !(nic.NetworkInterfaceType == NetworkInterfaceType.Loopback))
+                            .Where(nic => nic.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                             .Select(nic => nic.GetPhysicalAddress().ToString()).ToList()
                             .Distinct().ToList());
             }

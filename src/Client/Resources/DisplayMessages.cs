@@ -94,8 +94,7 @@ namespace Shared.Client.Resources {
 		internal static string DisplayNameNoSpecialChar => I18NHelper.Localize("errorMessage.displayName.noSpecialChar");
 
 		/// <summary>
-		/// These texts describe failures of requests between processes, ordered the same as the
-		/// keys in the bundle's errorMessage.jsonRpc group.
+		/// These texts describe failures of requests between processes.
 		/// </summary>
 		internal static string JsonRpcErrorRequestFailed => I18NHelper.Localize("errorMessage.jsonRpc.requestFailed");
 		internal static string JsonRpcErrorInternalError => I18NHelper.Localize("errorMessage.jsonRpc.internalError");

@@ -18,12 +18,11 @@ namespace Shared.Client.Resources {
 		/// </summary>
 		private static void LoadBundle() {
 			if (_bundle == null) {
-				string fileName = Assembly.GetExecutingAssembly().GetManifestResourceNames().First(r => r.Contains("locales.json"));
+				string resourceName = Assembly.GetExecutingAssembly().GetManifestResourceNames().First(r => r.Contains("locales.json"));
 
-				using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(fileName))
+				using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
 				using (StreamReader reader = new StreamReader(stream)) {
-					string result = reader.ReadToEnd();
-					_bundle = Serializer.ToObject<Dictionary<string,Dictionary<string,string>>>(result, null);
+					_bundle = Serializer.ToObject<Dictionary<string,Dictionary<string,string>>>(reader.ReadToEnd());
 				}
 
 				if (_bundle == null) {
