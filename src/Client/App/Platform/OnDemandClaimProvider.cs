@@ -10,9 +10,8 @@ namespace Shared.Client.App.Platform
 {
 	/// <summary>
 	/// Answers on-demand claims from the file system, the process list and, where the system runs
-	/// systemd, its services (through systemctl). Where it runs no service manager, as these build
-	/// machines do, no service runs and none is listed; this system has no registry, so those claims
-	/// are always absent.
+	/// systemd, its services (through systemctl). Where it runs no service manager, no service runs
+	/// and none is listed; this system has no registry, so those claims are always absent.
 	/// </summary>
 	public class OnDemandClaimProvider : IOnDemandClaimProvider
 	{

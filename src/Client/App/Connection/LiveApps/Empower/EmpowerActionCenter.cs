@@ -120,7 +120,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 			ActionCenter.AppTriggered(id);
 		}
 
-		public void RespondAppCanceled()
+		public void RespondToAppCanceled()
 		{
 			ActionCenter.AppCanceled();
 		}
@@ -201,8 +201,8 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 			{
 				CleanUp();
 			}
-			var viewModel = ConnectionStatusToViewParser.Parse(connectionStatus, AppSettings.Setup, ViewAction);
-			OnCurrentViewUpdated?.Invoke(viewModel);
+			var view = ConnectionStatusToViewParser.Parse(connectionStatus, AppSettings.Setup, ViewAction);
+			OnCurrentViewUpdated?.Invoke(view);
 		}
 
 		private void SitesUpdated()

@@ -46,7 +46,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming
 		public void AppCanceled()
 		{
 			NoteRequest();
-			_empowerActionCenter.RespondAppCanceled();
+			_empowerActionCenter.RespondToAppCanceled();
 		}
 
 		[JsonRpcMethod("setLocale")]

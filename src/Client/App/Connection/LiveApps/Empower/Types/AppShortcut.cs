@@ -23,21 +23,21 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Types
         public List<ClientAppRemedy> Remedies;
 
         public static AppShortcutStore FromClientApps(
-            ConcurrentDictionary<string, IEnumerable<StoredClientApp>> sourceClientAppsEnumerable) {
+            ConcurrentDictionary<string, IEnumerable<StoredClientApp>> clientApps) {
             // Keys are copied from the source dictionary; a duplicate key would make Add throw,
             // which cannot happen when copying a dictionary.
-            var destinationDict = new AppShortcutStore();
+            var shortcutStore = new AppShortcutStore();
             // Iterating a ConcurrentDictionary is a moment-in-time walk, so entries added during
             // the copy may or may not appear.
-            foreach (var sourceClientApps in sourceClientAppsEnumerable) {
-                destinationDict.Add(sourceClientApps.Key, FromClientApp(sourceClientApps.Value));
+            foreach (var siteClientApps in clientApps) {
+                shortcutStore.Add(siteClientApps.Key, FromClientApp(siteClientApps.Value));
             }
 
-            return destinationDict;
+            return shortcutStore;
         }
 
-        private static List<AppShortcut> FromClientApp(IEnumerable<StoredClientApp> storedClientApp) {
-            return storedClientApp.Select(app => new AppShortcut {
+        private static List<AppShortcut> FromClientApp(IEnumerable<StoredClientApp> storedClientApps) {
+            return storedClientApps.Select(app => new AppShortcut {
                 Id = app.ClientApp.Id,
                 Name = app.ClientApp.DisplayName,
                 EntitlementName = app.ClientApp.EntitlementName,

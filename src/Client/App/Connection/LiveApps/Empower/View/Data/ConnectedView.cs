@@ -54,14 +54,14 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
                 contract.ProviderName = enterPasswordSaml.Name;
             }
 
-            if (action is OtpAction otpProvider)
+            if (action is OtpAction otpAction)
             {
                 // Enrollment data (barcode, secret, URL) is sent only for code-based OTP; FIDO2
                 // and push prompts leave these fields unset.
-                if (!otpProvider.FIDO2 && !otpProvider.Push) {
-                    contract.Barcode = otpProvider.Barcode;
-                    contract.Secret = otpProvider.Secret;
-                    contract.OtpUrl = otpProvider.OtpUrl;
+                if (!otpAction.FIDO2 && !otpAction.Push) {
+                    contract.Barcode = otpAction.Barcode;
+                    contract.Secret = otpAction.Secret;
+                    contract.OtpUrl = otpAction.OtpUrl;
                 }
             }
 
@@ -78,10 +78,10 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
                 // RoundtripKind keeps the offset or UTC marker from the timestamp. On a parse
                 // failure the error is logged and ExpirationDays stays unset rather than throwing.
                 if (DateTime.TryParse(expiringAction.ExpirationTimestamp, null, DateTimeStyles.RoundtripKind,
-                    out var exp)) {
+                    out var expiration)) {
                     // Rounds up, so 1.2 days left shows as 2 and 0.1 days shows as 1; a past
                     // timestamp gives zero or a negative count.
-                    var days = Math.Ceiling((exp.ToUniversalTime() - DateTime.UtcNow).TotalDays).ToString();
+                    var days = Math.Ceiling((expiration.ToUniversalTime() - DateTime.UtcNow).TotalDays).ToString();
                     contract.ExpirationDays = days;
                 } else {
                     Log.Error("Could not parse datetime: " + expiringAction.ExpirationTimestamp);
@@ -105,22 +105,22 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.View.Data
         }
 
         private List<EntitlementDataContract> GetEntitlementsContracts(
-            List<Shared.Client.Tokens.SiteEntitlements> siteEntitlementses, List<Vpn.Site> sites)
+            List<Shared.Client.Tokens.SiteEntitlements> siteEntitlementsList, List<Vpn.Site> sites)
         {
             var resultEntitlements = new List<EntitlementDataContract>();
             // A null entitlement list yields an empty list, so the view never receives null here.
-            if (siteEntitlementses == null) {
+            if (siteEntitlementsList == null) {
                 return resultEntitlements;
             }
 
             // Copies before sorting so the caller's list order is left unchanged; sorting relies
             // on the SiteEntitlements comparison.
-            siteEntitlementses = siteEntitlementses.ToList();
-            siteEntitlementses.Sort();
+            siteEntitlementsList = siteEntitlementsList.ToList();
+            siteEntitlementsList.Sort();
 
             // Only entitlements of sites currently connected are included; a name with no matching
             // site counts as not connected.
-            var connectedEntitlements = siteEntitlementses.Where(siteEnt => sites.Find(site => site.Name == siteEnt.Name)?.Connected ?? false);
+            var connectedEntitlements = siteEntitlementsList.Where(siteEnt => sites.Find(site => site.Name == siteEnt.Name)?.Connected ?? false);
             foreach (var siteEntitlements in connectedEntitlements) {
                 // This sorts the shared Entitlements list in place, so the model's order changes
                 // too; the following ToList iterates a copy.
